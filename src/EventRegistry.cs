@@ -482,7 +482,7 @@ namespace RepoTwitchIntegration
                     "RANDOM_EVENT_SELECTION_SNAPSHOT_READ",
                     request,
                     snapshot.BuildLogDetails(),
-                    throttled: true);
+                    includeSnapshot: true);
             }
 
             if (enabled.Length <= 0) return null;

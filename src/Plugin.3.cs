@@ -1114,6 +1114,7 @@ namespace RepoTwitchIntegration
         private void Update()
         {
             RtiWidget.Tick();
+            RepoMessageManager.Tick();
             RtiEventSelectionSnapshotManager.TickMainThread();
             RtiTriggerSelectionSnapshotManager.TickMainThread();
             RtiCrashBreadcrumbs.Tick();

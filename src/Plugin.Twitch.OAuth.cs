@@ -23,7 +23,7 @@ namespace RepoTwitchIntegration
         private static readonly object OAuthLock = new object();
         private static readonly object TokenValidationLock = new object();
         private const string RtiClientId = "YOUR_TWITCH_CLIENT_ID";
-        private const string AuthorizationEndpoint = "https://id.twitch.tv/oauth2/authorize";
+        private static readonly string AuthorizationEndpoint = RtiTwitchEndpoints.Map("https://id.twitch.tv/oauth2/authorize");
         /// <summary>
         /// Must match exactly the redirect URI registered for the client with Twitch. Its host and
         /// port must also match the listener prefix below.
@@ -35,7 +35,7 @@ namespace RepoTwitchIntegration
         /// </summary>
         private const string OAuthListenerPrefix = "http://localhost:7778/";
         private const string TwitchIntegrationScopes = "channel:read:redemptions bits:read";
-        private const string TokenValidateEndpoint = "https://id.twitch.tv/oauth2/validate";
+        private static readonly string TokenValidateEndpoint = RtiTwitchEndpoints.Map("https://id.twitch.tv/oauth2/validate");
         private const int FallbackTokenLifetimeSeconds = 14400;
 
         /// <summary>

@@ -828,7 +828,7 @@ namespace RepoTwitchIntegration
             MultiplayerHandlingOption multiplayerHandling =
                 boonDefinition != null
                     ? boonDefinition.MultiplayerHandling
-                    : MultiplayerHandlingOption.WinningUser;
+                    : MultiplayerHandlingOption.TargetPlayer;
 
             bool protectedAllPlayersHandling =
                 boonDefinition != null && boonDefinition.ProtectedAllPlayersHandling;

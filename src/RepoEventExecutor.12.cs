@@ -22,7 +22,7 @@ namespace RepoTwitchIntegration
                 nextRefreshTime = Time.time + refreshIntervalSeconds;
                 // The duration covers the remaining lifetime plus half a second and is never under
                 // 1 second. With 3 seconds left it is 3.5; with the expiry already passed it is 1.
-                EnforceEventItemInteractionOptions(gameObject, grabbable, equippable, Math.Max(1f, expireAtTime - Time.time + 0.5f), enableGameObject: true);
+                EnforceEventItemInteractionOptions(gameObject, grabbable, equippable, Math.Max(1f, expireAtTime - Time.time + 0.5f), nativeToggleReady: true);
             }
             private float refreshIntervalSeconds = 0.25f;
         }

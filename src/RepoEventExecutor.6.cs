@@ -926,10 +926,10 @@ namespace RepoTwitchIntegration
 
                 EnforceEventItemInteractionOptions(
                     spawnedObject,
-                    allowPickup: false,
-                    allowNaturalPhysics: true,
-                    eventEndProtectionSeconds: protectionSeconds + 0.5f,
-                    touchPassable: true);
+                    grabbable: false,
+                    equippable: true,
+                    duration: protectionSeconds + 0.5f,
+                    nativeToggleReady: true);
 
                 // Passing true also re-enables renderers on inactive children.
                 Renderer[] renderers = spawnedObject.GetComponentsInChildren<Renderer>(true);

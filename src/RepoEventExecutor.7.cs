@@ -116,22 +116,22 @@ namespace RepoTwitchIntegration
                 bool localApplied = RtiPlayerEffectManager.ApplyLocalIfTargeted(
                     eventDefinition.Command,
                     eventDefinition.Name,
-                    durationSeconds: 0.1f,
-                    intensity: 1f,
+                    duration: 0.1f,
+                    strength: 1f,
                     targets: targetInfos,
                     user: result.User,
                     triggerId: result.TriggerId,
-                    report: out string localReport,
-                    dataPayloadOverride: effectData);
+                    reason: out string localReport,
+                    effectData: effectData);
 
                 bool synced = RtiNetworkManager.BroadcastPlayerEffectSync(
                     result,
                     eventDefinition.Command,
                     eventDefinition.Name,
-                    durationSeconds: 0.1f,
-                    intensity: 1f,
-                    targetPlayerInfos: targetInfos,
-                    dataPayloadOverride: effectData);
+                    duration: 0.1f,
+                    strength: 1f,
+                    targets: targetInfos,
+                    effectData: effectData);
 
                 if (localApplied)
                 {

@@ -42,7 +42,7 @@ namespace RepoTwitchIntegration
             internal void Cancel() { try { Cancellation.Cancel(); } catch (ObjectDisposedException) { } try { Socket.Abort(); } catch (ObjectDisposedException) { } }
             public void Dispose() { Socket.Dispose(); Cancellation.Dispose(); }
         }
-        private const string EventSubWebSocketUrl = "wss://eventsub.wss.twitch.tv/ws"; private const string EventSubSubscriptionEndpoint = "https://api.twitch.tv/helix/eventsub/subscriptions"; private const string RtiClientId = "YOUR_TWITCH_CLIENT_ID"; private const string ChannelPointRedeemSubscriptionType = "channel.channel_points_custom_reward_redemption.add"; private const string CustomPowerUpRedeemSubscriptionType = "channel.custom_power_up_redemption.add"; private const string EventSubVersion = "1"; private static EventSubConnection activeConnection; private static EventSubConnection pendingConnection; private static bool autoReconnectScheduled; private static int reconnectAttempts; private const int AutoReconnectDelayMilliseconds = 5000;
+        private static readonly string EventSubWebSocketUrl = RtiTwitchEndpoints.Map("wss://eventsub.wss.twitch.tv/ws"); private static readonly string EventSubSubscriptionEndpoint = RtiTwitchEndpoints.Map("https://api.twitch.tv/helix/eventsub/subscriptions"); private const string RtiClientId = "YOUR_TWITCH_CLIENT_ID"; private const string ChannelPointRedeemSubscriptionType = "channel.channel_points_custom_reward_redemption.add"; private const string CustomPowerUpRedeemSubscriptionType = "channel.custom_power_up_redemption.add"; private const string EventSubVersion = "1"; private static EventSubConnection activeConnection; private static EventSubConnection pendingConnection; private static bool autoReconnectScheduled; private static int reconnectAttempts; private const int AutoReconnectDelayMilliseconds = 5000;
         private static bool ShouldListenForChannelPointRedeems
         {
             // Enabling the TTS redeem trigger subscribes to both redemption types, whatever the
@@ -801,7 +801,7 @@ namespace RepoTwitchIntegration
             var url = ExtractReconnectUrl(json);
             // Only an absolute wss URL on the EventSub host is followed. Anything else throws and
             // falls back to a full reconnect through the error path.
-            if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || uri == null || uri.Scheme != "wss" || !string.Equals(uri.Host, "eventsub.wss.twitch.tv", StringComparison.OrdinalIgnoreCase))
+            if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || uri == null || uri.Scheme != new Uri(EventSubWebSocketUrl).Scheme || !string.Equals(uri.Host, new Uri(EventSubWebSocketUrl).Host, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("EventSub reconnect URL was invalid.");
             StartReconnectConnection(connection, url);
         }

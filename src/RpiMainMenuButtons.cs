@@ -15,6 +15,7 @@ namespace RepoTwitchIntegration
 		WaitingForOAuth,
 		Disabled,
 		Error,
+		Partial,
 	}
 
 	internal enum RtiMainMenuLaunchAction

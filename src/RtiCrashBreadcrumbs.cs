@@ -238,9 +238,9 @@ namespace RepoTwitchIntegration
                 true);
         }
 
-        public static void MarkSessionEvent(string stage, string details, bool includeSnapshot)
+        public static void MarkSessionEvent(string stage, string details, bool force = false)
         {
-            WriteRecord(stage, "", "", "", "", details, includeSnapshot);
+            WriteRecord(stage, "", "", "", "", details, force);
         }
 
         public static void MarkRequest(string stage, TriggerRequest request, string details = "", bool includeSnapshot = false)
@@ -282,7 +282,7 @@ namespace RepoTwitchIntegration
                 "rejected");
         }
 
-        public static void MarkResult(string stage, TriggerResult result, string details = "", bool includeSnapshot = false)
+        public static void MarkResult(string stage, TriggerResult result, string details = "", bool force = false)
         {
             if (!initialized)
             {
@@ -291,7 +291,7 @@ namespace RepoTwitchIntegration
 
             if (result == null)
             {
-                WriteRecord(stage, "", "", "", "", "result=null; " + details, includeSnapshot);
+                WriteRecord(stage, "", "", "", "", "result=null; " + details, force);
                 return;
             }
 
@@ -303,7 +303,7 @@ namespace RepoTwitchIntegration
                 result.SelectedName,
                 result.SelectedCommand,
                 BuildResultDetails(result, details),
-                includeSnapshot);
+                force);
         }
 
         /// <summary>

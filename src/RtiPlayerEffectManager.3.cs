@@ -311,7 +311,7 @@ namespace RepoTwitchIntegration
         private static Color GetMoshpitThemeColor(
             bool bananaModeEnabled,
             int index,
-            float alpha)
+            float alpha = 1f)
         {
             Color color = index % 2 == 0
                 ? GetMoshpitPrimaryColor(bananaModeEnabled)
@@ -694,7 +694,7 @@ namespace RepoTwitchIntegration
                 // This is started as an independent coroutine and not awaited. The method returns
                 // before any upgrade is applied.
                 MainThreadDispatcher.StartRoutine(
-                    ApplyTemporaryUpgradeThresholdEffectForPlayer(
+                    StartTemporaryUpgradeEffect(
                         target.Avatar,
                         sessionKey,
                         effectKey,
@@ -944,7 +944,7 @@ namespace RepoTwitchIntegration
                                 ":local:" +
                                 GetTemporaryUpgradePlayerKey(playerAvatar);
 
-            yield return ApplyTemporaryUpgradeThresholdEffectForPlayer(
+            yield return StartTemporaryUpgradeEffect(
                 playerAvatar,
                 sessionKey,
                 effectKey,

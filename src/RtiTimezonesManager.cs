@@ -250,7 +250,7 @@ namespace RepoTwitchIntegration
                 "; spawnRadiusMaximum=" + spawnRadiusMaximum.ToString() +
                 "; originTargets=" + FormatTargets(originTargets) +
                 "; targetReason=" + targetReason,
-                includeCallStack: true);
+                force: true);
 
             float sessionEndTime = Time.time + Math.Max(1f, sessionDuration);
             float nextPlacementTime = Time.time;
@@ -289,7 +289,7 @@ namespace RepoTwitchIntegration
                         "; acceptedZones=" + acceptedZoneCount +
                         "; skippedZones=" + skippedZoneCount +
                         "; originActors=" + FormatActorNumbers(originActorNumbers),
-                        includeCallStack: true);
+                        force: true);
 
                     // The next slot is scheduled before any placement is tried. An interval where
                     // the limit is hit or every placement fails still waits a full spawn interval.
@@ -347,7 +347,7 @@ namespace RepoTwitchIntegration
                                 "; targetActor=" + actorNumber +
                                 "; targetName=" + targetPlayer.PlayerName +
                                 "; activeZones=" + activeZones.Count,
-                                includeCallStack: true);
+                                force: true);
 
                             if (!TryCreateZoneData(
                                 targetPlayer,
@@ -369,7 +369,7 @@ namespace RepoTwitchIntegration
                                     "; targetName=" + targetPlayer.PlayerName +
                                     "; activeZones=" + activeZones.Count +
                                     "; placementReport=" + placementReport,
-                                    includeCallStack: true);
+                                    force: true);
 
                                 if (Plugin.ExtendedLogging != null && Plugin.ExtendedLogging.Value)
                                 {
@@ -401,7 +401,7 @@ namespace RepoTwitchIntegration
                                 "; radius=" + zoneData.Radius.ToString() +
                                 "; lifecycleSeconds=" + zoneData.TotalSeconds.ToString() +
                                 "; placementReport=" + placementReport,
-                                includeCallStack: true);
+                                force: true);
 
                             // The host keeps only position, radius and expiry, and uses them for
                             // the overlap checks on later placements.
@@ -423,7 +423,7 @@ namespace RepoTwitchIntegration
                                 "CHRONOSHIFTERS_LOCAL_APPLY_START",
                                 result,
                                 "zoneId=" + zoneData.ZoneId + "; recipients=" + FormatTargets(syncRecipients),
-                                includeCallStack: true);
+                                force: true);
 
                             // The host and the broadcast receive the same effectData and duration,
                             // so every client runs an identical zone.
@@ -442,7 +442,7 @@ namespace RepoTwitchIntegration
                                 "CHRONOSHIFTERS_LOCAL_APPLY_RETURNED",
                                 result,
                                 "zoneId=" + zoneData.ZoneId + "; appliedLocally=" + appliedLocally + "; reason=" + localApplyReason,
-                                includeCallStack: true);
+                                force: true);
 
                             bool syncSent = RtiNetworkManager.BroadcastPlayerEffectSync(
                                 result,
@@ -461,7 +461,7 @@ namespace RepoTwitchIntegration
                                 "; activeZonesAfter=" + activeZones.Count +
                                 "; acceptedZones=" + acceptedZoneCount +
                                 "; skippedZones=" + skippedZoneCount,
-                                includeCallStack: true);
+                                force: true);
 
                             if (Plugin.ExtendedLogging != null && Plugin.ExtendedLogging.Value)
                             {

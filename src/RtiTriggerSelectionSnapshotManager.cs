@@ -17,7 +17,7 @@ namespace RepoTwitchIntegration
         /// every Next call on this shared instance goes through this lock.
         /// </summary>
         private static readonly object RandomLock = new object();
-        private static readonly Random Random = new Random();
+        private static readonly System.Random Random = new System.Random();
 
         /// <summary>
         /// Before the first publish the arrays are null. Every reader falls back to an empty array,
@@ -71,7 +71,7 @@ namespace RepoTwitchIntegration
             // tick at 10.0 s does not rebuild again before 10.5 s.
             nextRefreshRealtime = now + RefreshIntervalSeconds;
 
-            List<EnemyDefinition> enemies = EnemyRegistry.GetEnabledEnemiesForWarmupSnapshot(includeHiddenFromDash100: true);
+            List<EnemyDefinition> enemies = EnemyRegistry.GetEnabledEnemiesForWarmupSnapshot(includeModdedEnemies: true);
             List<RtiEnemySelectionCandidate> enemyCandidates = new List<RtiEnemySelectionCandidate>();
             foreach (EnemyDefinition enemy in enemies)
             {

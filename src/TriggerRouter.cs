@@ -182,9 +182,9 @@ namespace RepoTwitchIntegration
 			{
 				// The two marks bracket the selection call, so a start mark with no returned mark
 				// means the run stopped inside GetRandomEvent.
-				RtiCrashBreadcrumbs.MarkRequest("RANDOM_EVENT_SELECTION_START", request, "", checkpoint: true);
+				RtiCrashBreadcrumbs.MarkRequest("RANDOM_EVENT_SELECTION_START", request, "", includeSnapshot: true);
 				EventDefinition? randomEventDefinition = EventRegistry.GetRandomEvent(request);
-				RtiCrashBreadcrumbs.MarkRequest("RANDOM_EVENT_SELECTION_RETURNED", request, randomEventDefinition == null ? "selected=null" : $"selectedName={randomEventDefinition.Name}; selectedCommand={randomEventDefinition.Command}; spawnKind={randomEventDefinition.SpawnKind}", checkpoint: true);
+				RtiCrashBreadcrumbs.MarkRequest("RANDOM_EVENT_SELECTION_RETURNED", request, randomEventDefinition == null ? "selected=null" : $"selectedName={randomEventDefinition.Name}; selectedCommand={randomEventDefinition.Command}; spawnKind={randomEventDefinition.SpawnKind}", includeSnapshot: true);
 				if (randomEventDefinition == null)
 				{
 					return new TriggerResult { Status = "Ignored", Effect = request.Effect, User = request.User, Message = "No enabled events available." };

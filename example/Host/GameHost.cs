@@ -1,0 +1,153 @@
+// The host example: plays BepInEx (folders, chainloader) and the player (typed lines) around the
+// game stand-in, and runs its frames on one thread, the main thread. Tests boot through it too.
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using BepInEx;
+using BepInEx.Bootstrap;
+using RepoTwitchIntegration;
+using UnityEngine;
+
+namespace Host
+{
+    public sealed class GameHost
+    {
+        private readonly ConcurrentQueue<Action> work = new ConcurrentQueue<Action>();
+        private readonly ManualResetEventSlim booted = new ManualResetEventSlim();
+        private readonly Thread frameThread;
+        private volatile bool stopping;
+        private Exception bootError;
+
+        public string Root { get; }
+
+        private GameHost(string root)
+        {
+            Root = Path.GetFullPath(root);
+            frameThread = new Thread(RunFrames) { Name = "Main thread", IsBackground = true };
+        }
+
+        /// <summary>Sets the BepInEx folders under root, loads the plug-in, opens the main menu and runs frames.</summary>
+        public static GameHost Start(string root)
+        {
+            GameHost host = new GameHost(root);
+            host.frameThread.Start();
+            host.booted.Wait();
+            if (host.bootError != null) throw new InvalidOperationException("Boot failed.", host.bootError);
+            return host;
+        }
+
+        private void Boot()
+        {
+            Directory.CreateDirectory(Root);
+            Paths.SetRoot(Root);
+            // The chainloader's part: every plug-in found is listed, then each is added to the manager object.
+            foreach (Type type in new[] { typeof(Plugin) })
+            {
+                BepInPlugin metadata = type.GetCustomAttribute<BepInPlugin>();
+                foreach (BepInDependency dependency in type.GetCustomAttributes<BepInDependency>())
+                {
+                    Console.WriteLine("[Host] " + metadata.Name + " depends on " + dependency.DependencyGUID + " (" + dependency.Flags + ")");
+                }
+                Chainloader.PluginInfos[metadata.GUID] = new PluginInfo { Metadata = metadata };
+            }
+            GameObject manager = new GameObject("BepInEx_Manager");
+            UnityEngine.Object.DontDestroyOnLoad(manager);
+            Chainloader.PluginInfos["dalvino.repo.twitchintegration"].Instance = manager.AddComponent<Plugin>();
+            GameStandIn.Start();
+        }
+
+        private void RunFrames()
+        {
+            try
+            {
+                Boot();
+            }
+            catch (Exception e)
+            {
+                bootError = e;
+                booted.Set();
+                return;
+            }
+            booted.Set();
+            Stopwatch clock = Stopwatch.StartNew();
+            const double frame = 1.0 / 60.0;
+            double next = 0;
+            while (!stopping)
+            {
+                while (work.TryDequeue(out Action action))
+                {
+                    try { action(); }
+                    catch (Exception e) { Console.WriteLine("[Host] " + e); }
+                }
+                EngineLoop.RunFrame((float)frame);
+                next += frame;
+                double wait = next - clock.Elapsed.TotalSeconds;
+                if (wait > 0) Thread.Sleep(TimeSpan.FromSeconds(wait));
+                else if (wait < -1) next = clock.Elapsed.TotalSeconds;
+            }
+            EngineLoop.Shutdown();
+        }
+
+        /// <summary>What the player does: `click &lt;label&gt;` presses that button; any other line goes to the console.</summary>
+        public void Send(string line)
+        {
+            line = (line ?? string.Empty).Trim();
+            if (line.Length == 0) return;
+            work.Enqueue(() =>
+            {
+                if (line.StartsWith("click ", StringComparison.OrdinalIgnoreCase))
+                {
+                    string label = line.Substring(6).Trim();
+                    if (!GameStandIn.Click(label)) Console.WriteLine("[Host] No visible button labelled '" + label + "'.");
+                }
+                else
+                {
+                    GameStandIn.Type(line);
+                }
+            });
+        }
+
+        /// <summary>Runs f on the main thread between frames and waits for its result.</summary>
+        public T OnMain<T>(Func<T> f)
+        {
+            if (Thread.CurrentThread == frameThread) return f();
+            T result = default;
+            Exception error = null;
+            using ManualResetEventSlim done = new ManualResetEventSlim();
+            work.Enqueue(() =>
+            {
+                try { result = f(); }
+                catch (Exception e) { error = e; }
+                done.Set();
+            });
+            done.Wait();
+            if (error != null) throw new InvalidOperationException("Main-thread call failed.", error);
+            return result;
+        }
+
+        /// <summary>Quits the game: the last frame ends, then OnApplicationQuit runs.</summary>
+        public void Stop()
+        {
+            stopping = true;
+            frameThread.Join();
+        }
+    }
+
+    public static class Program
+    {
+        public static void Main(string[] args)
+        {
+            GameHost host = GameHost.Start(args.Length > 0 ? args[0] : "run");
+            Console.WriteLine("[Host] Game running. BepInEx root: " + host.Root + ". Type `click <label>` or a console command; end input to quit.");
+            string line;
+            while ((line = Console.ReadLine()) != null && !line.Trim().Equals("quit", StringComparison.OrdinalIgnoreCase))
+            {
+                host.Send(line);
+            }
+            host.Stop();
+        }
+    }
+}

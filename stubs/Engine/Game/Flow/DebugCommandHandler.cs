@@ -1,0 +1,114 @@
+// Stand-in for the game's command console (R.E.P.O. DebugCommandHandler): plain; not the real game.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public class DebugCommandHandler : MonoBehaviour
+{
+    public class ChatCommand
+    {
+        public string name;
+        public string description;
+        public Action<bool, string[]> execute;
+        public Func<bool, string, string[], List<string>> suggest;
+        public Func<bool> isEnabled;
+        public bool debugOnly;
+
+        public ChatCommand(string name, string description, Action<bool, string[]> execute, Func<bool, string, string[], List<string>> suggest, Func<bool> isEnabled, bool debugOnly)
+        {
+            this.name = name;
+            this.description = description;
+            this.execute = execute;
+            this.suggest = suggest;
+            this.isEnabled = isEnabled;
+            this.debugOnly = debugOnly;
+        }
+    }
+
+    public static DebugCommandHandler instance;
+    private static readonly Dictionary<string, ChatCommand> commands = new Dictionary<string, ChatCommand>(StringComparer.OrdinalIgnoreCase);
+    public List<string> enemyNoVision = new List<string>();
+    public int commandSuccessCount;
+
+    private void Awake()
+    {
+        instance = this;
+        Register(new ChatCommand("help", "Lists the commands.", (console, args) =>
+        {
+            foreach (ChatCommand command in commands.Values)
+            {
+                Reply(command.name + " - " + command.description);
+            }
+        }, null, () => true, false));
+        Register(new ChatCommand("menu", "Goes to the main menu.", (console, args) => Go(RunManager.instance.levelMainMenu), null, () => true, false));
+        Register(new ChatCommand("play", "Starts a singleplayer level.", (console, args) =>
+        {
+            GameManager.instance.SetGameMode(0);
+            RunManager run = RunManager.instance;
+            Go(run.levels[run.levelsCompleted % run.levels.Count]);
+        }, null, () => true, false));
+        Register(new ChatCommand("shop", "Goes to the shop.", (console, args) => Go(RunManager.instance.levelShop), null, () => !SemiFunc.MenuLevel(), false));
+        Register(new ChatCommand("lobby", "Goes to the truck lobby.", (console, args) => Go(RunManager.instance.levelLobby), null, () => !SemiFunc.MenuLevel(), false));
+        Register(new ChatCommand("next", "Completes the current level and goes on.", (console, args) =>
+        {
+            RunManager.instance.ChangeLevel(true, false);
+            Reply("Now in " + RunManager.instance.levelCurrent.NarrativeName + ".");
+        }, null, () => !SemiFunc.MenuLevel(), false));
+        Register(new ChatCommand("say", "Sends a chat message.", (console, args) => ChatManager.instance.ChatSend(string.Join(" ", args)), null, () => PlayerAvatar.instance != null, false));
+        Register(new ChatCommand("esc", "Opens the escape menu.", (console, args) => MenuManager.instance.PageOpen(MenuPageIndex.Escape), null, () => !SemiFunc.MenuLevel() && !MenuManager.instance.PageCheck(MenuPageIndex.Escape), false));
+    }
+
+    private static void Go(Level level)
+    {
+        RunManager.instance.SetLevel(level);
+        Reply("Now in " + level.NarrativeName + ".");
+    }
+
+    public static void Register(ChatCommand command)
+    {
+        if (command != null && !string.IsNullOrWhiteSpace(command.name))
+        {
+            commands[command.name] = command;
+        }
+    }
+
+    // A typed console line: the first word names the command, the rest are its arguments.
+    public void ParseAndRunCommand(string line)
+    {
+        string[] words = (line ?? "").Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+        if (words.Length == 0)
+        {
+            return;
+        }
+        if (!commands.TryGetValue(words[0], out ChatCommand command))
+        {
+            Reply("Unknown command: " + words[0]);
+            return;
+        }
+        if (command.isEnabled != null && !command.isEnabled())
+        {
+            Reply("Command is not available now: " + command.name);
+            return;
+        }
+        string[] args = new string[words.Length - 1];
+        Array.Copy(words, 1, args, 0, args.Length);
+        try
+        {
+            command.execute?.Invoke(true, args);
+        }
+        catch (Exception exception)
+        {
+            Reply("Command " + command.name + " failed: " + exception.Message);
+        }
+    }
+
+    private void CommandSuccessEffect()
+    {
+        commandSuccessCount++;
+    }
+
+    public static void Reply(string text)
+    {
+        Debug.Log("[Console] " + text);
+    }
+}
