@@ -359,7 +359,7 @@ namespace RepoTwitchIntegration
                             result
                         );
 
-                        if (!result.SuppressIndividualMessage)
+                        if (!result.SuppressIndividualMessage && !String.Equals(result.SelectedCommand, "eventstaff", StringComparison.OrdinalIgnoreCase))
                         {
                             RtiCrashBreadcrumbs.MarkResult(
                                 "EVENT_TRIGGER_MESSAGE_START",

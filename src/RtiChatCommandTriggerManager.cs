@@ -25,6 +25,10 @@ internal static class RtiChatCommandTriggerManager
         if (!TryExtractCommandText(message, commandPrefix, out string commandText))
             return false;
 
+        // The TTS chat command (default "!rti tts") shares the prefix; it is left to the TTS manager.
+        if (RtiTwitchTtsTriggerOptions.CommandEnabled && message.TrimStart().StartsWith(RtiTwitchTtsTriggerOptions.ChatCommandName, StringComparison.OrdinalIgnoreCase))
+            return false;
+
         if (!RtiChatCommandTriggerOptions.Enabled)
         {
             LogIgnored("Ignored RTI chat command because Chat Commands Triggers are disabled.", user, message);

@@ -53,6 +53,14 @@ namespace Host
                 }
                 Chainloader.PluginInfos[metadata.GUID] = new PluginInfo { Metadata = metadata };
             }
+            // The soft dependency TwitchChatAPI is loaded first when its DLL is in the plug-in folder.
+            string chatApi = Path.Combine(Paths.PluginPath, "TwitchChatAPI.dll");
+            if (File.Exists(chatApi))
+            {
+                Assembly assembly = Assembly.LoadFrom(chatApi);
+                Chainloader.PluginInfos["TwitchChatAPI"] = new PluginInfo { Metadata = new BepInPlugin("TwitchChatAPI", assembly.GetName().Name, assembly.GetName().Version?.ToString()) };
+                Console.WriteLine("[Host] Loaded " + chatApi);
+            }
             GameObject manager = new GameObject("BepInEx_Manager");
             UnityEngine.Object.DontDestroyOnLoad(manager);
             Chainloader.PluginInfos["dalvino.repo.twitchintegration"].Instance = manager.AddComponent<Plugin>();
@@ -131,7 +139,8 @@ namespace Host
         /// <summary>Quits the game: the last frame ends, then OnApplicationQuit runs.</summary>
         public void Stop()
         {
-            stopping = true;
+            // Queued behind the lines already sent, so they still run before the game quits.
+            work.Enqueue(() => stopping = true);
             frameThread.Join();
         }
     }

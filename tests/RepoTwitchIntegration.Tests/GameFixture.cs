@@ -15,6 +15,7 @@ public sealed class GameFixture : IDisposable
 
     public GameHost Host { get; }
     public int Port { get; }
+    public string TwitchUrl { get; }
     public HttpClient Http { get; } = new HttpClient();
 
     public GameFixture()
@@ -27,6 +28,17 @@ public sealed class GameFixture : IDisposable
         probe.Stop();
         File.WriteAllText(Path.Combine(root, "config", "dalvino.repo.twitchintegration.cfg"),
             "[Global Options]\nDebug Test Commands Enabled = true\n\n[Web Request Config]\nWeb Request Port = " + Port + "\n");
+        // The Twitch stand-in, in-process on a free port, and TwitchChatAPI in the plug-in folder (read once at start).
+        probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int twitchPort = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        new Thread(() => TwitchServer.Program.Main(new[] { "--port", twitchPort.ToString() })) { IsBackground = true }.Start();
+        TwitchUrl = "http://127.0.0.1:" + twitchPort;
+        Environment.SetEnvironmentVariable("RTI_TWITCH_BASE_URL", TwitchUrl);
+        Directory.CreateDirectory(Path.Combine(root, "plugins"));
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "TwitchChatAPI.dll"), Path.Combine(root, "plugins", "TwitchChatAPI.dll"));
+        WaitFor(() => { try { using TcpClient c = new TcpClient("127.0.0.1", twitchPort); return true; } catch (SocketException) { return false; } });
         output = new RecordingWriter(Console.Out);
         Console.SetOut(output);
         Host = GameHost.Start(root);
@@ -75,6 +87,7 @@ public sealed class GameFixture : IDisposable
     {
         Host.Send("play");
         Assert.True(WaitFor(() => Main(() => SemiFunc.RunIsLevel() && LevelGenerator.Instance != null && LevelGenerator.Instance.Generated)), "level not generated");
+        Thread.Sleep(500); // the plug-in refreshes its player list every 0.25 s
     }
 
     public void Dispose()

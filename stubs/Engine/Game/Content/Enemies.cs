@@ -48,6 +48,15 @@ public class EnemyParent : MonoBehaviour
         }
     }
 
+    // An enemy set up in its despawned state waits its despawn time, then spawns.
+    private void Start()
+    {
+        if (!Spawned)
+        {
+            DespawnedTimerSet(Random.Range(DespawnedTimeMin, DespawnedTimeMax));
+        }
+    }
+
     private void Update()
     {
         if (Spawned)
@@ -174,6 +183,14 @@ public class EnemyRigidbody : MonoBehaviour
 {
     public Enemy enemy;
     public Rigidbody rb;
+    public GrabForce grabForceNeeded = new GrabForce();
+}
+
+// The grab strength a player needs to hold the enemy.
+[System.Serializable]
+public class GrabForce
+{
+    public float amount = 1f;
 }
 
 public class EnemyNavMeshAgent : MonoBehaviour

@@ -84,10 +84,6 @@ public static class GameContent
     private static bool registered;
     private static ParticlePrefabExplosion explosionPrefab;
 
-    public static List<EnemySetup> EnemySetups { get; } = new List<EnemySetup>();
-    public static List<Item> Items { get; } = new List<Item>();
-    public static List<PrefabRef> Valuables { get; } = new List<PrefabRef>();
-
     public static void Register()
     {
         if (registered)
@@ -223,7 +219,6 @@ public static class GameContent
         {
             setup.spawnObjects.Add(new PrefabRef { PrefabName = root.name, ResourcePath = path });
         }
-        EnemySetups.Add(setup);
         return setup;
     }
 
@@ -267,7 +262,6 @@ public static class GameContent
         {
             prefab.AddComponent<ItemOrbZeroGravity>();
         }
-        Items.Add(item);
         if (StatsManager.instance != null)
         {
             StatsManager.instance.itemDictionary[item.name] = item;
@@ -292,7 +286,6 @@ public static class GameContent
             }
         }
         PrefabRef prefabRef = new PrefabRef { PrefabName = name, ResourcePath = path };
-        Valuables.Add(prefabRef);
         REPOLib.Modules.Valuables.RegisterValuable(prefabRef);
     }
 }

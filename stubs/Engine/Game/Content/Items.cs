@@ -38,10 +38,6 @@ public class ItemToggle : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ToggleItem(bool toggle, int player = -1)
     {
-        if (disabled)
-        {
-            return;
-        }
         toggleState = toggle;
         playerTogglePhotonID = player;
     }

@@ -249,6 +249,7 @@ public class ValuableLovePotion : MonoBehaviour
 {
     public PhysGrabObject physGrabObject;
     public bool isActive;
+    public PlayerAvatar playerHolding;
 
     private void Start()
     {
@@ -258,10 +259,28 @@ public class ValuableLovePotion : MonoBehaviour
         }
     }
 
+    // The holder says who they love; the game runs this part in multiplayer only.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
-        isActive = physGrabObject != null && physGrabObject.grabbed && SemiFunc.IsMultiplayer();
+        PlayerAvatar holder = physGrabObject != null && physGrabObject.grabbed && physGrabObject.playerGrabbing.Count > 0 && physGrabObject.playerGrabbing[0] != null
+            ? physGrabObject.playerGrabbing[0].playerAvatar
+            : null;
+        isActive = holder != null && SemiFunc.IsMultiplayer();
+        if (isActive && holder != playerHolding && holder.isLocal && ChatManager.instance != null)
+        {
+            PlayerAvatar loved = holder;
+            foreach (PlayerAvatar other in SemiFunc.PlayerGetAllPlayerAvatarWithinRange(50f, transform.position))
+            {
+                if (other != holder)
+                {
+                    loved = other;
+                    break;
+                }
+            }
+            ChatManager.instance.PossessChat("I love " + SemiFunc.PlayerGetName(loved) + "!", 2f);
+        }
+        playerHolding = isActive ? holder : null;
     }
 }
 

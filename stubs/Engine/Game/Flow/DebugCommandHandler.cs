@@ -55,6 +55,11 @@ public class DebugCommandHandler : MonoBehaviour
             Reply("Now in " + RunManager.instance.levelCurrent.NarrativeName + ".");
         }, null, () => !SemiFunc.MenuLevel(), false));
         Register(new ChatCommand("say", "Sends a chat message.", (console, args) => ChatManager.instance.ChatSend(string.Join(" ", args)), null, () => PlayerAvatar.instance != null, false));
+        Register(new ChatCommand("grab", "Presses grab (left mouse) on what the player looks at.", (console, args) =>
+        {
+            Input.SetKey(KeyCode.Mouse0, true);
+            Input.SetKey(KeyCode.Mouse0, false);
+        }, null, () => PlayerAvatar.instance != null, false));
         Register(new ChatCommand("esc", "Opens the escape menu.", (console, args) => MenuManager.instance.PageOpen(MenuPageIndex.Escape), null, () => !SemiFunc.MenuLevel() && !MenuManager.instance.PageCheck(MenuPageIndex.Escape), false));
     }
 

@@ -28,7 +28,7 @@ public static class GameStandIn
         Manager<ChatManager>("Chat Manager");
         Manager<DebugCommandHandler>("Debug Command Handler");
         Manager<PostProcessing>("Post Processing");
-        Canvas<HUDCanvas>("HUD Canvas");
+        HudLayer(HudLayer(Canvas<HUDCanvas>("HUD Canvas").transform, "HUD"), "Game Hud");
         Canvas<MenuManager>("Menu Canvas");
         CreateTtsPrefab();
         GameContent.Register();
@@ -78,6 +78,16 @@ public static class GameStandIn
         GameObject managerObject = new GameObject(name);
         Object.DontDestroyOnLoad(managerObject);
         return managerObject.AddComponent<T>();
+    }
+
+    // A full-size UI layer under the HUD; "HUD/Game Hud" holds the game's HUD elements.
+    private static Transform HudLayer(Transform parent, string name)
+    {
+        RectTransform layer = (RectTransform)new GameObject(name, typeof(RectTransform)).transform;
+        layer.SetParent(parent, false);
+        layer.anchorMin = Vector2.zero;
+        layer.anchorMax = Vector2.one;
+        return layer;
     }
 
     private static T Canvas<T>(string name) where T : Component
@@ -161,6 +171,7 @@ public static class GameStandIn
         truck.transform.position = new Vector3(0f, 0f, -6f);
         Child(truck.transform, "Truck Screen").AddComponent<TruckScreenText>();
         Child(truck.transform, "Charging Station").AddComponent<ChargingStation>();
+        Child(truck.transform, "Truck Interior Back");
         if (SemiFunc.RunIsLevel())
         {
             new GameObject("Extraction Point").AddComponent<ExtractionPoint>().transform.position = new Vector3(0f, 0f, 30f);
@@ -208,6 +219,7 @@ public static class GameStandIn
         avatar.playerHealth.playerAvatar = avatar;
         avatar.tumble = playerObject.AddComponent<PlayerTumble>();
         avatar.tumble.playerAvatar = avatar;
+        avatar.playerExpression = playerObject.AddComponent<PlayerExpression>();
         avatar.physGrabber = playerObject.AddComponent<PhysGrabber>();
         avatar.physGrabber.playerAvatar = avatar;
         avatar.physGrabber.isLocal = true;
@@ -247,6 +259,7 @@ public static class GameStandIn
 
         PlayerExpressionsUI expressions = new GameObject("Player Expressions UI").AddComponent<PlayerExpressionsUI>();
         expressions.playerAvatarVisuals = avatar.playerAvatarVisuals;
+        expressions.playerExpression = expressions.gameObject.AddComponent<PlayerExpression>();
         new GameObject("Lobby Chat UI").AddComponent<LobbyChatUI>().isGameplay = true;
     }
 }

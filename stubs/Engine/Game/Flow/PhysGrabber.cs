@@ -12,10 +12,13 @@ public class PhysGrabber : MonoBehaviour
     public GameObject physGrabBeam;
     public float grabStrength = 1f;
     public float grabRange = 4f;
+    public float grabReleaseDistance = 10f;
     public float overrideGrabStrength;
     public float overrideGrabStrengthTimer;
     public float overrideGrabDistance;
     public float overrideGrabDistanceTimer;
+    public bool overrideDisableRotationControls;
+    public float overrideDisableRotationControlsTimer;
     public float physGrabBeamOverChargeTimer;
     public float physGrabBeamOverChargeAmount;
     public float physGrabBeamOverchargeDecreaseCooldown;
@@ -38,6 +41,7 @@ public class PhysGrabber : MonoBehaviour
         float dt = Time.deltaTime;
         if (overrideGrabStrengthTimer > 0f && (overrideGrabStrengthTimer -= dt) <= 0f) overrideGrabStrength = 0f;
         if (overrideGrabDistanceTimer > 0f && (overrideGrabDistanceTimer -= dt) <= 0f) overrideGrabDistance = 0f;
+        if (overrideDisableRotationControlsTimer > 0f && (overrideDisableRotationControlsTimer -= dt) <= 0f) overrideDisableRotationControls = false;
         if (grabbed && grabbedPhysGrabObject == null)
         {
             ReleaseObject(-1, 0.1f);
@@ -87,6 +91,17 @@ public class PhysGrabber : MonoBehaviour
     {
         overrideGrabDistance = distance;
         overrideGrabDistanceTimer = time;
+    }
+
+    public void OverrideGrabDistance(float distance)
+    {
+        OverrideGrabDistance(distance, 0.1f);
+    }
+
+    public void OverrideDisableRotationControls()
+    {
+        overrideDisableRotationControls = true;
+        overrideDisableRotationControlsTimer = 0.1f;
     }
 }
 

@@ -21,7 +21,9 @@ public class PlayerAvatar : MonoBehaviour
     public PlayerVoiceChat voiceChat;
     public PlayerDeathHead playerDeathHead;
     public PlayerTumble tumble;
+    public PlayerExpression playerExpression;
     public float upgradeCrouchRest;
+    public float upgradeTumbleWings;
     public bool upgradeCrouchRestActive;
     public float pupilSizeOverride = 1f;
     public float pupilSizeOverrideTimer;
@@ -210,8 +212,12 @@ public class PlayerController : MonoBehaviour
         if (overrideTimeScaleTimer > 0f && (overrideTimeScaleTimer -= dt) <= 0f) overrideTimeScale = 1f;
     }
 
+    // The override hands the walk, crouch and sprint speeds back to the player's own ones.
     public void OverrideSpeed(float speedMulti, float time, float releaseTime)
     {
+        MoveSpeed = 1f;
+        CrouchSpeed = 0.5f;
+        SprintSpeed = playerOriginalSprintSpeed;
         overrideSpeedMultiplier = speedMulti;
         overrideSpeedTimer = time;
     }
@@ -247,10 +253,23 @@ public class PlayerExpressionsUI : MonoBehaviour
 {
     public static PlayerExpressionsUI instance;
     public PlayerAvatarVisuals playerAvatarVisuals;
+    public PlayerExpression playerExpression;
 
     private void Awake()
     {
         instance = this;
+    }
+}
+
+public class PlayerExpression : MonoBehaviour
+{
+    public int overrideExpression;
+    public float overrideExpressionAmount;
+
+    public void OverrideExpressionSet(int expression, float amount)
+    {
+        overrideExpression = expression;
+        overrideExpressionAmount = amount;
     }
 }
 
@@ -277,6 +296,11 @@ public class PlayerTumble : MonoBehaviour
     public void TumbleOverrideTime(float time)
     {
         tumbleTimer = Mathf.Max(tumbleTimer, time);
+    }
+
+    public void TumbleRequest(bool tumbling, bool playerInput)
+    {
+        isTumbling = tumbling;
     }
 }
 

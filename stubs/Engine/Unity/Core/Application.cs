@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.IO;
 
 namespace UnityEngine
 {
@@ -15,31 +14,12 @@ namespace UnityEngine
         Exception
     }
 
-    public enum RuntimePlatform
-    {
-        WindowsPlayer = 2,
-        LinuxPlayer = 13
-    }
-
     public static class Debug
     {
         public static void Log(object message) => Application.Emit(Convert.ToString(message), "", LogType.Log);
-        public static void Log(object message, Object context) => Log(message);
         public static void LogWarning(object message) => Application.Emit(Convert.ToString(message), "", LogType.Warning);
-        public static void LogWarning(object message, Object context) => LogWarning(message);
         public static void LogError(object message) => Application.Emit(Convert.ToString(message), "", LogType.Error);
-        public static void LogError(object message, Object context) => LogError(message);
         public static void LogException(Exception exception) => Application.Emit(exception.GetType().Name + ": " + exception.Message, exception.StackTrace ?? "", LogType.Exception);
-        public static void LogException(Exception exception, Object context) => LogException(exception);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
-        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
-        public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration)
-        {
-        }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration)
-        {
-        }
     }
 
     public static class Application
@@ -53,29 +33,12 @@ namespace UnityEngine
         public static event Action quitting;
 
         public static bool isPlaying => true;
-        public static bool isEditor => false;
-        public static bool isFocused => true;
-        public static bool isBatchMode => false;
         public static string version => "0.1.0";
         public static string unityVersion => "2022.3.21f1";
-        public static string productName => "REPO";
-        public static string companyName => "semiwork";
-        public static RuntimePlatform platform => RuntimePlatform.WindowsPlayer;
-        public static int targetFrameRate { get; set; } = -1;
-        public static bool runInBackground { get; set; } = true;
-        public static string dataPath => Path.Combine(Environment.CurrentDirectory, "REPO_Data");
-        public static string persistentDataPath => Path.Combine(Environment.CurrentDirectory, "PersistentData");
-        public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
-        public static string temporaryCachePath => Path.GetTempPath();
 
         public static void OpenURL(string url)
         {
             Console.WriteLine("[Application.OpenURL] " + url);
-        }
-
-        public static void Quit()
-        {
-            EngineLoop.Shutdown();
         }
 
         internal static void Emit(string message, string stackTrace, LogType type)
@@ -118,48 +81,8 @@ namespace UnityEngine
     public enum KeyCode
     {
         None = 0,
-        Backspace = 8,
-        Tab = 9,
-        Return = 13,
-        Escape = 27,
-        Space = 32,
-        Alpha0 = 48,
-        Alpha1 = 49,
-        Alpha2 = 50,
-        Alpha3 = 51,
-        A = 97,
-        B = 98,
-        C = 99,
-        D = 100,
         E = 101,
         F = 102,
-        G = 103,
-        H = 104,
-        I = 105,
-        J = 106,
-        K = 107,
-        L = 108,
-        M = 109,
-        N = 110,
-        O = 111,
-        P = 112,
-        Q = 113,
-        R = 114,
-        S = 115,
-        T = 116,
-        U = 117,
-        V = 118,
-        W = 119,
-        X = 120,
-        Y = 121,
-        Z = 122,
-        UpArrow = 273,
-        DownArrow = 274,
-        RightArrow = 275,
-        LeftArrow = 276,
-        F1 = 282,
-        LeftShift = 304,
-        LeftControl = 306,
         Mouse0 = 323,
         Mouse1 = 324,
         Mouse2 = 325
@@ -169,41 +92,14 @@ namespace UnityEngine
     public static class Input
     {
         private static readonly Dictionary<KeyCode, int> downFrame = new Dictionary<KeyCode, int>();
-        private static readonly Dictionary<KeyCode, int> upFrame = new Dictionary<KeyCode, int>();
         private static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
-        private static readonly Dictionary<string, float> axes = new Dictionary<string, float>();
-
-        public static Vector3 mousePosition { get; set; }
-        public static bool anyKey => held.Count > 0;
-        public static bool anyKeyDown
-        {
-            get
-            {
-                lock (held)
-                {
-                    foreach (KeyValuePair<KeyCode, int> pair in downFrame)
-                    {
-                        if (pair.Value == Time.frameCount) return true;
-                    }
-                }
-                return false;
-            }
-        }
 
         public static void SetKey(KeyCode key, bool pressed)
         {
             lock (held)
             {
                 if (pressed && held.Add(key)) downFrame[key] = Time.frameCount + 1;
-                else if (!pressed && held.Remove(key)) upFrame[key] = Time.frameCount + 1;
-            }
-        }
-
-        public static void SetAxis(string axisName, float value)
-        {
-            lock (held)
-            {
-                axes[axisName] = value;
+                else if (!pressed) held.Remove(key);
             }
         }
 
@@ -223,35 +119,14 @@ namespace UnityEngine
             }
         }
 
-        public static bool GetKeyUp(KeyCode key)
-        {
-            lock (held)
-            {
-                return upFrame.TryGetValue(key, out int f) && f == Time.frameCount;
-            }
-        }
-
         public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-
-        public static float GetAxis(string axisName)
-        {
-            lock (held)
-            {
-                return axes.TryGetValue(axisName, out float v) ? v : 0f;
-            }
-        }
-
-        public static float GetAxisRaw(string axisName) => GetAxis(axisName);
     }
 
     public static class Screen
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
-        public static float dpi => 96f;
-        public static bool fullScreen { get; set; } = true;
     }
 
     public static class SystemInfo
@@ -262,8 +137,6 @@ namespace UnityEngine
         public static int graphicsMemorySize => 0;
         public static string processorType => Environment.GetEnvironmentVariable("PROCESSOR_IDENTIFIER") ?? System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture.ToString();
         public static int processorCount => Environment.ProcessorCount;
-        public static string deviceUniqueIdentifier => Environment.MachineName;
-        public static string deviceName => Environment.MachineName;
     }
 
     public struct LayerMask
@@ -312,18 +185,6 @@ namespace UnityEngine
         }
     }
 
-    public class UnityException : Exception
-    {
-        public UnityException()
-        {
-        }
-
-        public UnityException(string message)
-            : base(message)
-        {
-        }
-    }
-
     public class MissingReferenceException : Exception
     {
         public MissingReferenceException()
@@ -336,81 +197,9 @@ namespace UnityEngine
         }
     }
 
-    public class MissingComponentException : Exception
-    {
-        public MissingComponentException(string message)
-            : base(message)
-        {
-        }
-    }
-
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class SerializeField : Attribute
     {
-    }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class HideInInspector : Attribute
-    {
-    }
-
-    [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
-    public class HeaderAttribute : Attribute
-    {
-        public readonly string header;
-
-        public HeaderAttribute(string header)
-        {
-            this.header = header;
-        }
-    }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class TooltipAttribute : Attribute
-    {
-        public readonly string tooltip;
-
-        public TooltipAttribute(string tooltip)
-        {
-            this.tooltip = tooltip;
-        }
-    }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class RangeAttribute : Attribute
-    {
-        public readonly float min;
-        public readonly float max;
-
-        public RangeAttribute(float min, float max)
-        {
-            this.min = min;
-            this.max = max;
-        }
-    }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class SpaceAttribute : Attribute
-    {
-        public SpaceAttribute()
-        {
-        }
-
-        public SpaceAttribute(float height)
-        {
-        }
-    }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class TextAreaAttribute : Attribute
-    {
-        public TextAreaAttribute()
-        {
-        }
-
-        public TextAreaAttribute(int minLines, int maxLines)
-        {
-        }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -439,19 +228,4 @@ namespace UnityEngine
         }
     }
 
-    [AttributeUsage(AttributeTargets.Class)]
-    public sealed class DisallowMultipleComponent : Attribute
-    {
-    }
-
-    [AttributeUsage(AttributeTargets.Class)]
-    public sealed class DefaultExecutionOrder : Attribute
-    {
-        public DefaultExecutionOrder(int order)
-        {
-            this.order = order;
-        }
-
-        public int order { get; }
-    }
 }

@@ -84,7 +84,7 @@ namespace UnityEngine
             }
         }
 
-        internal void ActivateBehaviour()
+        internal void EnableBehaviour()
         {
             if (!m_Awoken)
             {
@@ -100,7 +100,7 @@ namespace UnityEngine
             }
         }
 
-        internal void DeactivateBehaviour()
+        internal void DisableBehaviour()
         {
             StopAllCoroutines();
             if (m_OnEnableCalled)
@@ -127,7 +127,7 @@ namespace UnityEngine
         internal void DestroyBehaviour()
         {
             if (m_Destroyed) return;
-            DeactivateBehaviour();
+            DisableBehaviour();
             if (m_Awoken) Call(Msg.OnDestroy);
             EngineLoop.RemoveBehaviour(this);
         }
@@ -148,10 +148,6 @@ namespace UnityEngine
         internal bool HasLateUpdate => Msg.LateUpdate != null;
         internal bool HasFixedUpdate => Msg.FixedUpdate != null;
 
-        public bool useGUILayout { get; set; } = true;
-
-        public static void print(object message) => Debug.Log(message);
-
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             if (routine == null) throw new NullReferenceException("routine is null");
@@ -166,51 +162,12 @@ namespace UnityEngine
             return c;
         }
 
-        public Coroutine StartCoroutine(string methodName) => StartCoroutine(methodName, null);
-
-        public Coroutine StartCoroutine(string methodName, object value)
-        {
-            MethodInfo m = null;
-            for (Type t = GetType(); t != null && m == null; t = t.BaseType)
-            {
-                foreach (MethodInfo candidate in t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                {
-                    if (candidate.Name == methodName && candidate.GetParameters().Length == (value == null ? 0 : 1))
-                    {
-                        m = candidate;
-                        break;
-                    }
-                }
-            }
-            if (m == null) return null;
-            IEnumerator routine = (IEnumerator)m.Invoke(this, value == null ? null : new[] { value });
-            Coroutine c = StartCoroutine(routine);
-            if (c != null) c.methodName = methodName;
-            return c;
-        }
-
         public void StopCoroutine(Coroutine routine)
         {
             if (routine != null && routine.owner == this) routine.Stop();
         }
 
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (Coroutine c in EngineLoop.CoroutinesOf(this))
-            {
-                if (c.routine == routine) c.Stop();
-            }
-        }
-
-        public void StopCoroutine(string methodName)
-        {
-            foreach (Coroutine c in EngineLoop.CoroutinesOf(this))
-            {
-                if (c.methodName == methodName) c.Stop();
-            }
-        }
-
-        public void StopAllCoroutines()
+        internal void StopAllCoroutines()
         {
             foreach (Coroutine c in EngineLoop.CoroutinesOf(this)) c.Stop();
         }
@@ -230,10 +187,6 @@ namespace UnityEngine
         }
     }
 
-    public sealed class WaitForEndOfFrame : YieldInstruction
-    {
-    }
-
     public sealed class WaitForFixedUpdate : YieldInstruction
     {
     }
@@ -243,21 +196,20 @@ namespace UnityEngine
         public abstract bool keepWaiting { get; }
         public object Current => null;
         public bool MoveNext() => keepWaiting;
-        public virtual void Reset()
+        public void Reset()
         {
         }
     }
 
     public class WaitForSecondsRealtime : CustomYieldInstruction
     {
+        private readonly float waitTime;
         private float waitUntil = -1f;
 
         public WaitForSecondsRealtime(float time)
         {
             waitTime = time;
         }
-
-        public float waitTime { get; set; }
 
         public override bool keepWaiting
         {
@@ -269,32 +221,6 @@ namespace UnityEngine
                 return false;
             }
         }
-
-        public override void Reset() => waitUntil = -1f;
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> predicate;
-
-        public WaitUntil(Func<bool> predicate)
-        {
-            this.predicate = predicate;
-        }
-
-        public override bool keepWaiting => !predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> predicate;
-
-        public WaitWhile(Func<bool> predicate)
-        {
-            this.predicate = predicate;
-        }
-
-        public override bool keepWaiting => predicate();
     }
 
     public sealed class Coroutine : YieldInstruction
@@ -305,13 +231,10 @@ namespace UnityEngine
             Seconds,
             Custom,
             Other,
-            EndOfFrame,
             Fixed
         }
 
         internal readonly MonoBehaviour owner;
-        internal readonly IEnumerator routine;
-        internal string methodName;
         private readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal bool done;
         internal Wait wait;
@@ -324,7 +247,6 @@ namespace UnityEngine
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             this.owner = owner;
-            this.routine = routine;
             stack.Push(routine);
         }
 
@@ -339,8 +261,6 @@ namespace UnityEngine
             if (done) return false;
             switch (wait)
             {
-                case Wait.EndOfFrame:
-                    return phase == Wait.EndOfFrame;
                 case Wait.Fixed:
                     return phase == Wait.Fixed && yieldFixedStep < EngineLoop.fixedStep;
                 default:
@@ -398,9 +318,6 @@ namespace UnityEngine
                         wait = Wait.Seconds;
                         resumeAt = Time.time + w.m_Seconds;
                         return;
-                    case WaitForEndOfFrame _:
-                        wait = Wait.EndOfFrame;
-                        return;
                     case WaitForFixedUpdate _:
                         wait = Wait.Fixed;
                         return;
@@ -439,16 +356,11 @@ namespace UnityEngine
         public static float deltaTime => inFixedStep ? fixedDeltaTime : m_DeltaTime;
         public static float unscaledTime => m_UnscaledTime;
         public static float unscaledDeltaTime => m_UnscaledDeltaTime;
-        public static float fixedTime => m_FixedTime;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
         public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
-        public static double realtimeSinceStartupAsDouble => clock.Elapsed.TotalSeconds;
-        public static float timeSinceLevelLoad => m_Time - EngineLoop.levelLoadTime;
-        public static float smoothDeltaTime => m_DeltaTime;
         public static int frameCount { get; internal set; }
         public static float timeScale { get; set; } = 1f;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
+        internal const float maximumDeltaTime = 0.3333333f;
     }
 
     // Runs the engine's frames. The host (or game stand-in) calls RunFrame once per frame from its main thread.
@@ -459,11 +371,10 @@ namespace UnityEngine
         private static readonly List<KeyValuePair<Object, float>> destroyQueue = new List<KeyValuePair<Object, float>>();
         private static float fixedAccumulator;
         internal static int fixedStep;
-        internal static float levelLoadTime;
 
         public static Thread MainThread { get; private set; }
         public static bool IsMainThread => Thread.CurrentThread == MainThread;
-        public static bool IsShutDown { get; private set; }
+        private static bool shutDown;
 
         internal static void NoteMainThread()
         {
@@ -488,7 +399,6 @@ namespace UnityEngine
         {
             lock (destroyQueue)
             {
-                obj.m_DestroyPending = true;
                 destroyQueue.Add(new KeyValuePair<Object, float>(obj, Time.time + Math.Max(0f, delay)));
             }
         }
@@ -539,7 +449,6 @@ namespace UnityEngine
             {
                 if (mb.Running && mb.HasLateUpdate) mb.RunLateUpdate();
             }
-            RunCoroutines(Coroutine.Wait.EndOfFrame);
             ProcessDestroys();
             coroutines.RemoveAll(c => c.done);
         }
@@ -590,13 +499,12 @@ namespace UnityEngine
             {
                 if (o is GameObject go && !go.m_Destroyed && go.transform.m_Parent == null && !go.m_IsAsset && go.m_Scene == scene) Object.DestroyNow(go);
             }
-            levelLoadTime = Time.m_Time;
         }
 
         public static void Shutdown()
         {
-            if (IsShutDown) return;
-            IsShutDown = true;
+            if (shutDown) return;
+            shutDown = true;
             foreach (MonoBehaviour mb in behaviours.ToArray())
             {
                 if (mb.m_OnEnableCalled && !mb.m_Destroyed) mb.RunApplicationQuit();

@@ -77,7 +77,6 @@ namespace UnityEngine
         }
         internal bool IsAsset => transform.root.gameObject.m_IsAsset;
         internal bool IsLive => !m_Destroyed && activeInHierarchy && !IsAsset;
-        public bool isStatic { get; set; }
 
         public bool CompareTag(string tag) => this.tag == tag;
 
@@ -97,7 +96,7 @@ namespace UnityEngine
             if (!m_ActiveSelf || m_Destroyed) return;
             foreach (Component c in m_Components.ToArray())
             {
-                if (c is MonoBehaviour mb && !mb.m_Destroyed && m_ActiveSelf && IsLive) mb.ActivateBehaviour();
+                if (c is MonoBehaviour mb && !mb.m_Destroyed && m_ActiveSelf && IsLive) mb.EnableBehaviour();
             }
             foreach (Transform child in transform.m_Children.ToArray())
             {
@@ -113,7 +112,7 @@ namespace UnityEngine
             }
             foreach (Component c in m_Components.ToArray())
             {
-                if (c is MonoBehaviour mb) mb.DeactivateBehaviour();
+                if (c is MonoBehaviour mb) mb.DisableBehaviour();
             }
         }
 
@@ -168,7 +167,7 @@ namespace UnityEngine
             Component c = (Component)Activator.CreateInstance(componentType, true);
             c.m_GameObject = this;
             m_Components.Add(c);
-            if (c is MonoBehaviour mb && IsLive) mb.ActivateBehaviour();
+            if (c is MonoBehaviour mb && IsLive) mb.EnableBehaviour();
             return c;
         }
 
@@ -190,53 +189,23 @@ namespace UnityEngine
             return null;
         }
 
-        public Component GetComponent(string type)
-        {
-            foreach (Component c in m_Components)
-            {
-                if (c.GetType().Name == type && !c.m_Destroyed) return c;
-            }
-            return null;
-        }
-
         public bool TryGetComponent<T>(out T component)
         {
             component = GetComponent<T>();
             return component != null;
         }
 
-        public bool TryGetComponent(Type type, out Component component)
-        {
-            component = GetComponent(type);
-            return component != null;
-        }
-
         public T[] GetComponents<T>()
         {
-            List<T> result = new List<T>();
-            GetComponents(result);
-            return result.ToArray();
-        }
-
-        public void GetComponents<T>(List<T> results)
-        {
-            results.Clear();
+            List<T> results = new List<T>();
             foreach (Component c in m_Components)
             {
                 if (c is T t && !c.m_Destroyed) results.Add(t);
             }
+            return results.ToArray();
         }
 
-        public Component[] GetComponents(Type type)
-        {
-            List<Component> result = new List<Component>();
-            foreach (Component c in m_Components)
-            {
-                if (type.IsInstanceOfType(c) && !c.m_Destroyed) result.Add(c);
-            }
-            return result.ToArray();
-        }
-
+        // Pre-order over this object and its children; inactive objects only when asked.
         private void CollectInChildren<T>(List<T> results, bool includeInactive, bool first)
         {
             if (!includeInactive && !activeInHierarchy) return;
@@ -255,26 +224,14 @@ namespace UnityEngine
             }
         }
 
-        public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
-
-        public T GetComponentInChildren<T>(bool includeInactive)
+        public T GetComponentInChildren<T>(bool includeInactive = false)
         {
             List<T> results = new List<T>();
             CollectInChildren(results, includeInactive, true);
             return results.Count > 0 ? results[0] : default;
         }
 
-        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
-
-        public Component GetComponentInChildren(Type type, bool includeInactive)
-        {
-            foreach (Component c in GetComponentsInChildren(type, includeInactive)) return c;
-            return null;
-        }
-
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
-
-        public T[] GetComponentsInChildren<T>(bool includeInactive)
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
             List<T> results = new List<T>();
             CollectInChildren(results, includeInactive, false);
@@ -287,10 +244,6 @@ namespace UnityEngine
             CollectInChildren(results, includeInactive, false);
         }
 
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
-
-        public Component[] GetComponentsInChildren(Type type) => GetComponentsInChildren(type, false);
-
         public Component[] GetComponentsInChildren(Type type, bool includeInactive)
         {
             List<Component> all = new List<Component>();
@@ -298,9 +251,7 @@ namespace UnityEngine
             return all.FindAll(type.IsInstanceOfType).ToArray();
         }
 
-        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
-
-        public T GetComponentInParent<T>(bool includeInactive)
+        public T GetComponentInParent<T>(bool includeInactive = false)
         {
             for (Transform t = transform; t != null; t = t.m_Parent)
             {
@@ -311,22 +262,7 @@ namespace UnityEngine
             return default;
         }
 
-        public Component GetComponentInParent(Type type) => GetComponentInParent(type, false);
-
-        public Component GetComponentInParent(Type type, bool includeInactive)
-        {
-            for (Transform t = transform; t != null; t = t.m_Parent)
-            {
-                if (!includeInactive && !t.m_GameObject.activeInHierarchy) continue;
-                Component found = t.m_GameObject.GetComponent(type);
-                if (found != null) return found;
-            }
-            return null;
-        }
-
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
-
-        public T[] GetComponentsInParent<T>(bool includeInactive)
+        public T[] GetComponentsInParent<T>(bool includeInactive = false)
         {
             List<T> results = new List<T>();
             for (Transform t = transform; t != null; t = t.m_Parent)
@@ -359,24 +295,6 @@ namespace UnityEngine
                 t = t.m_Parent;
             }
             return !rooted || t == null;
-        }
-
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-
-        public static GameObject FindGameObjectWithTag(string tag)
-        {
-            GameObject[] all = FindGameObjectsWithTag(tag);
-            return all.Length > 0 ? all[0] : null;
-        }
-
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-        {
-            List<GameObject> result = new List<GameObject>();
-            foreach (Object o in AllLive())
-            {
-                if (o is GameObject go && !go.m_Destroyed && !go.IsAsset && go.activeInHierarchy && go.tag == tag) result.Add(go);
-            }
-            return result.ToArray();
         }
 
         public static GameObject CreatePrimitive(PrimitiveType type)
@@ -429,27 +347,13 @@ namespace UnityEngine
 
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
         public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
-        public Component GetComponent(string type) => m_GameObject.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => m_GameObject.TryGetComponent(out component);
-        public bool TryGetComponent(Type type, out Component component) => m_GameObject.TryGetComponent(type, out component);
         public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => m_GameObject.GetComponents(results);
-        public Component[] GetComponents(Type type) => m_GameObject.GetComponents(type);
-        public T GetComponentInChildren<T>() => m_GameObject.GetComponentInChildren<T>(false);
-        public T GetComponentInChildren<T>(bool includeInactive) => m_GameObject.GetComponentInChildren<T>(includeInactive);
-        public Component GetComponentInChildren(Type type) => m_GameObject.GetComponentInChildren(type, false);
-        public Component GetComponentInChildren(Type type, bool includeInactive) => m_GameObject.GetComponentInChildren(type, includeInactive);
-        public T[] GetComponentsInChildren<T>() => m_GameObject.GetComponentsInChildren<T>(false);
-        public T[] GetComponentsInChildren<T>(bool includeInactive) => m_GameObject.GetComponentsInChildren<T>(includeInactive);
+        public T GetComponentInChildren<T>(bool includeInactive = false) => m_GameObject.GetComponentInChildren<T>(includeInactive);
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_GameObject.GetComponentsInChildren<T>(includeInactive);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => m_GameObject.GetComponentsInChildren(includeInactive, results);
-        public void GetComponentsInChildren<T>(List<T> results) => m_GameObject.GetComponentsInChildren(false, results);
-        public Component[] GetComponentsInChildren(Type type) => m_GameObject.GetComponentsInChildren(type, false);
         public Component[] GetComponentsInChildren(Type type, bool includeInactive) => m_GameObject.GetComponentsInChildren(type, includeInactive);
-        public T GetComponentInParent<T>() => m_GameObject.GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive) => m_GameObject.GetComponentInParent<T>(includeInactive);
-        public Component GetComponentInParent(Type type) => m_GameObject.GetComponentInParent(type, false);
-        public Component GetComponentInParent(Type type, bool includeInactive) => m_GameObject.GetComponentInParent(type, includeInactive);
-        public T[] GetComponentsInParent<T>() => m_GameObject.GetComponentsInParent<T>(false);
-        public T[] GetComponentsInParent<T>(bool includeInactive) => m_GameObject.GetComponentsInParent<T>(includeInactive);
+        public T GetComponentInParent<T>(bool includeInactive = false) => m_GameObject.GetComponentInParent<T>(includeInactive);
+        public T[] GetComponentsInParent<T>(bool includeInactive = false) => m_GameObject.GetComponentsInParent<T>(includeInactive);
     }
 }

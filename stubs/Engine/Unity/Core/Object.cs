@@ -42,7 +42,6 @@ namespace UnityEngine
 
         internal int m_InstanceID;
         internal bool m_Destroyed;
-        internal bool m_DestroyPending;
         private string m_ObjectName = "";
 
         public HideFlags hideFlags { get; set; }
@@ -122,10 +121,6 @@ namespace UnityEngine
             EngineLoop.QueueDestroy(obj, t);
         }
 
-        public static void DestroyImmediate(Object obj) => DestroyNow(obj);
-
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => DestroyNow(obj);
-
         internal static void DestroyNow(Object obj)
         {
             if (!IsAlive(obj)) return;
@@ -162,31 +157,16 @@ namespace UnityEngine
 
         // Instantiate
 
-        public static Object Instantiate(Object original) => CloneObject(original, null, false, null, null);
-        public static Object Instantiate(Object original, Transform parent) => CloneObject(original, parent, false, null, null);
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) => CloneObject(original, parent, instantiateInWorldSpace, null, null);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => CloneObject(original, null, true, position, rotation);
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) => CloneObject(original, parent, true, position, rotation);
-        public static T Instantiate<T>(T original) where T : Object => (T)CloneObject(original, null, false, null, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)CloneObject(original, parent, false, null, null);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)CloneObject(original, parent, worldPositionStays, null, null);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)CloneObject(original, null, true, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)CloneObject(original, parent, true, position, rotation);
+        public static T Instantiate<T>(T original) where T : Object => (T)CloneObject(original, null, null);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)CloneObject(original, position, rotation);
 
-        private static Object CloneObject(Object original, Transform parent, bool worldSpace, Vector3? position, Quaternion? rotation)
+        // Clones a GameObject (or a component's GameObject) with its children and components; the copy sits at
+        // the scene root, at the given pose or at the original's world pose.
+        private static Object CloneObject(Object original, Vector3? position, Quaternion? rotation)
         {
             if (!IsAlive(original)) throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject srcGo = original as GameObject ?? (original as Component)?.gameObject;
-            if (srcGo == null)
-            {
-                Object copy = (Object)original.MemberwiseClone();
-                copy.m_Destroyed = false;
-                copy.m_DestroyPending = false;
-                Register(copy);
-                CopyCollections(copy, copy.GetType(), typeof(Object));
-                copy.name = original.name + "(Clone)";
-                return copy;
-            }
+            if (srcGo == null) throw new ArgumentException("Only GameObjects and components are instantiated here.");
             var map = new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance);
             GameObject clone = CloneGameObject(srcGo, map);
             foreach (KeyValuePair<Object, Object> pair in map.ToList())
@@ -195,27 +175,8 @@ namespace UnityEngine
             }
             clone.m_Name = srcGo.m_Name + "(Clone)";
             Transform t = clone.transform;
-            Transform srcT = srcGo.transform;
-            if (position.HasValue)
-            {
-                t.SetParentNoActivation(parent, false);
-                t.position = position.Value;
-                t.rotation = rotation.Value;
-            }
-            else if (parent != null)
-            {
-                t.SetParentNoActivation(parent, false);
-                if (worldSpace)
-                {
-                    t.position = srcT.position;
-                    t.rotation = srcT.rotation;
-                }
-            }
-            else
-            {
-                t.position = srcT.position;
-                t.rotation = srcT.rotation;
-            }
+            t.position = position ?? srcGo.transform.position;
+            t.rotation = rotation ?? srcGo.transform.rotation;
             if (clone.IsLive) clone.Activate();
             return original is Component ? map[original] : clone;
         }
@@ -346,22 +307,6 @@ namespace UnityEngine
             return value;
         }
 
-        private static void CopyCollections(object obj, Type type, Type stop)
-        {
-            for (Type t = type; t != null && t != stop; t = t.BaseType)
-            {
-                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                {
-                    object v = f.GetValue(obj);
-                    if (v is Array arr) f.SetValue(obj, arr.Clone());
-                    else if (v != null && v.GetType().IsGenericType && (v.GetType().GetGenericTypeDefinition() == typeof(List<>) || v.GetType().GetGenericTypeDefinition() == typeof(Dictionary<,>)))
-                    {
-                        f.SetValue(obj, Activator.CreateInstance(v.GetType(), v));
-                    }
-                }
-            }
-        }
-
         // Find
 
         private static bool InScene(Object o, bool includeInactive)
@@ -387,23 +332,7 @@ namespace UnityEngine
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindAll(typeof(T), false, sortMode == FindObjectsSortMode.InstanceID).Cast<T>().ToArray();
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object => FindAll(typeof(T), findObjectsInactive == FindObjectsInactive.Include, sortMode == FindObjectsSortMode.InstanceID).Cast<T>().ToArray();
         public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode) => FindAll(type, false, sortMode == FindObjectsSortMode.InstanceID).ToArray();
-        public static Object[] FindObjectsByType(Type type, FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) => FindAll(type, findObjectsInactive == FindObjectsInactive.Include, sortMode == FindObjectsSortMode.InstanceID).ToArray();
-        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.InstanceID);
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => FindObjectsByType<T>(includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude, FindObjectsSortMode.InstanceID);
-        public static Object[] FindObjectsOfType(Type type) => FindObjectsByType(type, FindObjectsSortMode.InstanceID);
-        public static Object[] FindObjectsOfType(Type type, bool includeInactive) => FindObjectsByType(type, includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude, FindObjectsSortMode.InstanceID);
-        public static T FindObjectOfType<T>() where T : Object => FindFirstObjectByType<T>();
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => FindFirstObjectByType<T>(includeInactive ? FindObjectsInactive.Include : FindObjectsInactive.Exclude);
-        public static Object FindObjectOfType(Type type) => FindAll(type, false, true).FirstOrDefault();
-        public static Object FindObjectOfType(Type type, bool includeInactive) => FindAll(type, includeInactive, true).FirstOrDefault();
         public static T FindFirstObjectByType<T>() where T : Object => (T)FindAll(typeof(T), false, true).FirstOrDefault();
-        public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => (T)FindAll(typeof(T), findObjectsInactive == FindObjectsInactive.Include, true).FirstOrDefault();
-        public static Object FindFirstObjectByType(Type type) => FindAll(type, false, true).FirstOrDefault();
-        public static Object FindFirstObjectByType(Type type, FindObjectsInactive findObjectsInactive) => FindAll(type, findObjectsInactive == FindObjectsInactive.Include, true).FirstOrDefault();
-        public static T FindAnyObjectByType<T>() where T : Object => (T)FindAll(typeof(T), false, false).FirstOrDefault();
-        public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object => (T)FindAll(typeof(T), findObjectsInactive == FindObjectsInactive.Include, false).FirstOrDefault();
-        public static Object FindAnyObjectByType(Type type) => FindAll(type, false, false).FirstOrDefault();
-        public static Object FindAnyObjectByType(Type type, FindObjectsInactive findObjectsInactive) => FindAll(type, findObjectsInactive == FindObjectsInactive.Include, false).FirstOrDefault();
 
         internal static List<Object> FindAllIncludingAssets(Type type)
         {
@@ -438,9 +367,7 @@ namespace UnityEngine
             }
         }
 
-        public static Object Load(string path) => Load(path, typeof(Object));
-
-        public static Object Load(string path, Type systemTypeInstance)
+        private static Object Load(string path, Type systemTypeInstance)
         {
             Object o;
             lock (assets)
@@ -455,26 +382,7 @@ namespace UnityEngine
 
         public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;
 
-        public static T[] LoadAll<T>(string path) where T : Object
-        {
-            List<T> result = new List<T>();
-            lock (assets)
-            {
-                foreach (KeyValuePair<string, Object> pair in assets)
-                {
-                    if ((path.Length == 0 || pair.Key.StartsWith(path.TrimEnd('/') + "/", StringComparison.OrdinalIgnoreCase)) && pair.Value is T t && Object.IsAlive(t)) result.Add(t);
-                }
-            }
-            return result.ToArray();
-        }
-
-        public static Object[] FindObjectsOfTypeAll(Type type) => Object.FindAllIncludingAssets(type).ToArray();
-
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.FindAllIncludingAssets(typeof(T)).Cast<T>().ToArray();
-
-        public static void UnloadAsset(Object assetToUnload)
-        {
-        }
     }
 }
 
@@ -482,9 +390,10 @@ namespace UnityEngine
 {
     public class ScriptableObject : Object
     {
-        public static ScriptableObject CreateInstance(Type type)
+        public static T CreateInstance<T>() where T : ScriptableObject
         {
-            ScriptableObject so = (ScriptableObject)Activator.CreateInstance(type, true);
+            Type type = typeof(T);
+            T so = (T)Activator.CreateInstance(type, true);
             foreach (string message in new[] { "Awake", "OnEnable" })
             {
                 for (Type t = type; t != null && t != typeof(ScriptableObject); t = t.BaseType)
@@ -497,7 +406,5 @@ namespace UnityEngine
             }
             return so;
         }
-
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
     }
 }

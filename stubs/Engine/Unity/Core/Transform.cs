@@ -1,5 +1,4 @@
 // Stand-in for the Unity engine (Transform, RectTransform): plain hierarchy with real math; not the real engine.
-using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -10,7 +9,7 @@ namespace UnityEngine
         Self
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal Transform m_Parent;
         internal readonly List<Transform> m_Children = new List<Transform>();
@@ -40,7 +39,6 @@ namespace UnityEngine
 
         public int childCount => m_Children.Count;
         public Transform GetChild(int index) => m_Children[index];
-        public bool hasChanged { get; set; }
 
         public Vector3 localPosition
         {
@@ -75,39 +73,15 @@ namespace UnityEngine
             set => localRotation = m_Parent == null ? value : Quaternion.Inverse(m_Parent.rotation) * value;
         }
 
-        public Vector3 eulerAngles
-        {
-            get => rotation.eulerAngles;
-            set => rotation = Quaternion.Euler(value);
-        }
-
-        public Vector3 localEulerAngles
-        {
-            get => m_LocalRotation.eulerAngles;
-            set => localRotation = Quaternion.Euler(value);
-        }
+        public Vector3 eulerAngles => rotation.eulerAngles;
+        public Vector3 localEulerAngles => m_LocalRotation.eulerAngles;
 
         public Vector3 lossyScale => m_Parent == null ? m_LocalScale : Vector3.Scale(m_Parent.lossyScale, m_LocalScale);
 
-        public Vector3 forward
-        {
-            get => rotation * Vector3.forward;
-            set => rotation = Quaternion.LookRotation(value);
-        }
+        public Vector3 forward => rotation * Vector3.forward;
+        public Vector3 right => rotation * Vector3.right;
+        public Vector3 up => rotation * Vector3.up;
 
-        public Vector3 right
-        {
-            get => rotation * Vector3.right;
-            set => rotation = Quaternion.FromToRotation(Vector3.right, value);
-        }
-
-        public Vector3 up
-        {
-            get => rotation * Vector3.up;
-            set => rotation = Quaternion.FromToRotation(Vector3.up, value);
-        }
-
-        public Matrix4x4 localToWorldMatrix => AffineFrom(TransformPoint);
         public Matrix4x4 worldToLocalMatrix => AffineFrom(InverseTransformPoint);
 
         private static Matrix4x4 AffineFrom(System.Func<Vector3, Vector3> map)
@@ -131,8 +105,6 @@ namespace UnityEngine
             return m_Parent == null ? local : m_Parent.TransformPoint(local);
         }
 
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
-
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             Vector3 local = m_Parent == null ? p : m_Parent.InverseTransformPoint(p);
@@ -143,63 +115,12 @@ namespace UnityEngine
         private static float Div(float a, float b) => b == 0f ? 0f : a / b;
 
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => TransformPoint(v) - TransformPoint(Vector3.zero);
-        public Vector3 InverseTransformVector(Vector3 v) => InverseTransformPoint(v) - InverseTransformPoint(Vector3.zero);
-
-        public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
-        {
-            this.position = position;
-            this.rotation = rotation;
-        }
-
-        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation)
-        {
-            this.localPosition = localPosition;
-            this.localRotation = localRotation;
-        }
-
-        public void Translate(Vector3 translation) => Translate(translation, Space.Self);
-
-        public void Translate(Vector3 translation, Space relativeTo)
-        {
-            position += relativeTo == Space.World ? translation : TransformDirection(translation);
-        }
-
-        public void Rotate(Vector3 eulers) => Rotate(eulers, Space.Self);
 
         public void Rotate(Vector3 eulers, Space relativeTo)
         {
             Quaternion q = Quaternion.Euler(eulers);
             if (relativeTo == Space.Self) localRotation = m_LocalRotation * q;
             else rotation = q * rotation;
-        }
-
-        public void Rotate(float xAngle, float yAngle, float zAngle) => Rotate(new Vector3(xAngle, yAngle, zAngle), Space.Self);
-        public void Rotate(float xAngle, float yAngle, float zAngle, Space relativeTo) => Rotate(new Vector3(xAngle, yAngle, zAngle), relativeTo);
-        public void Rotate(Vector3 axis, float angle) => Rotate(axis, angle, Space.Self);
-
-        public void Rotate(Vector3 axis, float angle, Space relativeTo)
-        {
-            if (relativeTo == Space.Self) localRotation = m_LocalRotation * Quaternion.AngleAxis(angle, axis);
-            else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-        }
-
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            Quaternion q = Quaternion.AngleAxis(angle, axis);
-            position = point + q * (position - point);
-            rotation = q * rotation;
-        }
-
-        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
-        public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
-        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
-        {
-            Vector3 d = worldPosition - position;
-            if (d.sqrMagnitude > 1E-10f) rotation = Quaternion.LookRotation(d, worldUp);
         }
 
         public void SetParent(Transform p) => SetParent(p, true);
@@ -241,17 +162,8 @@ namespace UnityEngine
             Transform t = this;
             foreach (string part in n.Split('/'))
             {
-                Transform next = null;
-                foreach (Transform c in t.m_Children)
-                {
-                    if (c.name == part)
-                    {
-                        next = c;
-                        break;
-                    }
-                }
-                if (next == null) return null;
-                t = next;
+                t = t.m_Children.Find(c => c.name == part);
+                if (t == null) return null;
             }
             return t;
         }
@@ -265,8 +177,6 @@ namespace UnityEngine
             return false;
         }
 
-        public int GetSiblingIndex() => m_Parent == null ? 0 : m_Parent.m_Children.IndexOf(this);
-
         public void SetSiblingIndex(int index)
         {
             if (m_Parent == null) return;
@@ -277,13 +187,6 @@ namespace UnityEngine
 
         public void SetAsFirstSibling() => SetSiblingIndex(0);
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-
-        public void DetachChildren()
-        {
-            foreach (Transform c in m_Children.ToArray()) c.SetParent(null, true);
-        }
-
-        public IEnumerator GetEnumerator() => m_Children.ToArray().GetEnumerator();
 
         internal virtual void CopyTransformTo(Transform dst)
         {
@@ -323,16 +226,6 @@ namespace UnityEngine
         {
             get => m_AnchoredPosition;
             set => m_AnchoredPosition = value;
-        }
-
-        public Vector3 anchoredPosition3D
-        {
-            get => new Vector3(m_AnchoredPosition.x, m_AnchoredPosition.y, m_LocalPosition.z);
-            set
-            {
-                m_AnchoredPosition = value;
-                m_LocalPosition.z = value.z;
-            }
         }
 
         public Vector2 sizeDelta
@@ -416,24 +309,6 @@ namespace UnityEngine
             m_LocalPosition.z = v.z;
         }
 
-        public void SetSizeWithCurrentAnchors(RectTransform.Axis axis, float size)
-        {
-            Vector2 s = m_SizeDelta;
-            Vector2 ps = ParentRect.size;
-            int i = (int)axis;
-            s[i] = size - ps[i] * (m_AnchorMax[i] - m_AnchorMin[i]);
-            m_SizeDelta = s;
-        }
-
-        public void GetWorldCorners(Vector3[] fourCornersArray)
-        {
-            Rect r = rect;
-            fourCornersArray[0] = TransformPoint(new Vector3(r.xMin, r.yMin, 0f));
-            fourCornersArray[1] = TransformPoint(new Vector3(r.xMin, r.yMax, 0f));
-            fourCornersArray[2] = TransformPoint(new Vector3(r.xMax, r.yMax, 0f));
-            fourCornersArray[3] = TransformPoint(new Vector3(r.xMax, r.yMin, 0f));
-        }
-
         internal override void CopyTransformTo(Transform dst)
         {
             base.CopyTransformTo(dst);
@@ -447,10 +322,5 @@ namespace UnityEngine
             }
         }
 
-        public enum Axis
-        {
-            Horizontal,
-            Vertical
-        }
     }
 }
