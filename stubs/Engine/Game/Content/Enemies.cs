@@ -1,4 +1,4 @@
-// Stand-in for the game's enemy classes (R.E.P.O.): plain, holds values and spawn state; not the real game.
+// Stand-in for the game's enemy classes: plain, holds values and spawn state; not the real game.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Photon.Pun;

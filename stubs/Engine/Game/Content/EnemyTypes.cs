@@ -1,4 +1,4 @@
-// Stand-in for the game's enemy-specific classes (R.E.P.O.): plain, holds targets, states and timers; not the real game.
+// Stand-in for the game's enemy-specific classes: plain, holds targets, states and timers; not the real game.
 using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;

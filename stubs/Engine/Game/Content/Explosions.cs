@@ -1,4 +1,4 @@
-// Stand-in for the game's hurt colliders, explosions and area affects (R.E.P.O.): plain, hurts what is in range; not the real game.
+// Stand-in for the game's hurt colliders, explosions and area affects: plain, hurts what is in range; not the real game.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Photon.Pun;

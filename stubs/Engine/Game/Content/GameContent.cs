@@ -1,4 +1,4 @@
-// Stand-in for the game's content (R.E.P.O.): creates the enemy, item and valuable prefabs the plug-in names; not the real game.
+// Stand-in for the game's content: creates the enemy, item and valuable prefabs the plug-in names; not the real game.
 using System;
 using System.Collections.Generic;
 using Photon.Pun;

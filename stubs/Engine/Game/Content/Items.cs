@@ -1,4 +1,4 @@
-// Stand-in for the game's item classes (R.E.P.O.): plain, holds toggle, tick and orb state; not the real game.
+// Stand-in for the game's item classes: plain, holds toggle, tick and orb state; not the real game.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Photon.Pun;

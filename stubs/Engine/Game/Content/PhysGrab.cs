@@ -1,4 +1,4 @@
-// Stand-in for the game's grabbable physics objects (R.E.P.O.): plain, holds grab and impact state; not the real game.
+// Stand-in for the game's grabbable physics objects: plain, holds grab and impact state; not the real game.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Photon.Pun;

@@ -1,4 +1,4 @@
-// Stand-in for the game's trap classes (R.E.P.O.): plain, holds trap state and timers; not the real game.
+// Stand-in for the game's trap classes: plain, holds trap state and timers; not the real game.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 

@@ -1,4 +1,4 @@
-// Stand-in for the game's valuable classes (R.E.P.O.): plain, holds value and effect state; not the real game.
+// Stand-in for the game's valuable classes: plain, holds value and effect state; not the real game.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Photon.Pun;

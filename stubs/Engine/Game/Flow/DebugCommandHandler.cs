@@ -1,4 +1,4 @@
-// Stand-in for the game's command console (R.E.P.O. DebugCommandHandler): plain; not the real game.
+// Stand-in for the game's command console (DebugCommandHandler): plain; not the real game.
 using System;
 using System.Collections.Generic;
 using UnityEngine;

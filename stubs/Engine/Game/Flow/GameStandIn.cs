@@ -1,4 +1,4 @@
-// Stand-in for the game's start and level flow (R.E.P.O.): builds a plain world; not the real game.
+// Stand-in for the game's start and level flow: builds a plain world; not the real game.
 using System.Collections.Generic;
 using Photon.Pun;
 using Strobotnik.Klattersynth;

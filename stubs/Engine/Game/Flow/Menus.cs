@@ -1,4 +1,4 @@
-// Stand-in for the game's menu classes (R.E.P.O.): plain pages and buttons that hold values; not the real game.
+// Stand-in for the game's menu classes: plain pages and buttons that hold values; not the real game.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;

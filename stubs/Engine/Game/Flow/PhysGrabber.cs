@@ -1,4 +1,4 @@
-// Stand-in for the game's grab beam classes (R.E.P.O.): plain, holds values; not the real game.
+// Stand-in for the game's grab beam classes: plain, holds values; not the real game.
 using UnityEngine;
 
 public class PhysGrabber : MonoBehaviour

@@ -1,4 +1,4 @@
-// Stand-in for the game's player classes (R.E.P.O.): plain, holds values; not the real game.
+// Stand-in for the game's player classes: plain, holds values; not the real game.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Photon.Pun;

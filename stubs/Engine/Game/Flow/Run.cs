@@ -1,4 +1,4 @@
-// Stand-in for the game's run, level and stats classes (R.E.P.O.): plain, holds values; not the real game.
+// Stand-in for the game's run, level and stats classes: plain, holds values; not the real game.
 using System.Collections.Generic;
 using UnityEngine;
 

@@ -1,4 +1,4 @@
-// Stand-in for the game's SemiFunc helper class (R.E.P.O.): plain, computed from the run state; not the real game.
+// Stand-in for the game's SemiFunc helper class: plain, computed from the run state; not the real game.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using Photon.Pun;

@@ -1,4 +1,4 @@
-// Stand-in for the game's truck (van) classes (R.E.P.O.): plain, holds values; not the real game.
+// Stand-in for the game's truck (van) classes: plain, holds values; not the real game.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 

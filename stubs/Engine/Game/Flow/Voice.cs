@@ -1,4 +1,4 @@
-// Stand-in for the game's voice and text-to-speech classes (R.E.P.O.): plain, holds values; not the real game.
+// Stand-in for the game's voice and text-to-speech classes: plain, holds values; not the real game.
 using System.Runtime.CompilerServices;
 using Strobotnik.Klattersynth;
 using UnityEngine;
