@@ -43,16 +43,14 @@ namespace Host
         {
             Directory.CreateDirectory(Root);
             Paths.SetRoot(Root);
-            // The chainloader's part: every plug-in found is listed, then each is added to the manager object.
-            foreach (Type type in new[] { typeof(Plugin) })
+            // The chainloader's part: the plug-in is listed with its metadata, then added to the manager object.
+            BepInPlugin metadata = typeof(Plugin).GetCustomAttribute<BepInPlugin>();
+            foreach (BepInDependency dependency in typeof(Plugin).GetCustomAttributes<BepInDependency>())
             {
-                BepInPlugin metadata = type.GetCustomAttribute<BepInPlugin>();
-                foreach (BepInDependency dependency in type.GetCustomAttributes<BepInDependency>())
-                {
-                    Console.WriteLine("[Host] " + metadata.Name + " depends on " + dependency.DependencyGUID + " (" + dependency.Flags + ")");
-                }
-                Chainloader.PluginInfos[metadata.GUID] = new PluginInfo { Metadata = metadata };
+                Console.WriteLine("[Host] " + metadata.Name + " depends on " + dependency.DependencyGUID + " (" + dependency.Flags + ")");
             }
+            PluginInfo info = new PluginInfo { Metadata = metadata };
+            Chainloader.PluginInfos[metadata.GUID] = info;
             // The soft dependency TwitchChatAPI is loaded first when its DLL is in the plug-in folder.
             string chatApi = Path.Combine(Paths.PluginPath, "TwitchChatAPI.dll");
             if (File.Exists(chatApi))
@@ -63,7 +61,7 @@ namespace Host
             }
             GameObject manager = new GameObject("BepInEx_Manager");
             UnityEngine.Object.DontDestroyOnLoad(manager);
-            Chainloader.PluginInfos["dalvino.repo.twitchintegration"].Instance = manager.AddComponent<Plugin>();
+            info.Instance = manager.AddComponent<Plugin>();
             GameStandIn.Start();
         }
 
