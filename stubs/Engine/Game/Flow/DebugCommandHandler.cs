@@ -1,7 +1,9 @@
 // Stand-in for the game's command console (DebugCommandHandler): plain; not the real game.
 using System;
 using System.Collections.Generic;
+using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 
 public class DebugCommandHandler : MonoBehaviour
 {
@@ -59,6 +61,56 @@ public class DebugCommandHandler : MonoBehaviour
         {
             Input.SetKey(KeyCode.Mouse0, true);
             Input.SetKey(KeyCode.Mouse0, false);
+        }, null, () => PlayerAvatar.instance != null, false));
+        Register(new ChatCommand("screen", "Prints each visible text and image: where it sits, its alpha and what it shows.", (console, args) =>
+        {
+            foreach (Graphic graphic in FindObjectsByType<Graphic>(FindObjectsSortMode.InstanceID))
+            {
+                string shown = graphic is TMP_Text text ? text.text : graphic is Image image && image.sprite != null ? "sprite " + image.sprite.name : null;
+                float alpha = graphic.color.a;
+                foreach (CanvasGroup group in graphic.GetComponentsInParent<CanvasGroup>())
+                {
+                    alpha *= group.enabled ? group.alpha : 1f;
+                }
+                if (!graphic.isActiveAndEnabled || string.IsNullOrWhiteSpace(shown) || alpha <= 0f)
+                {
+                    continue;
+                }
+                // A UI graphic sits where its outermost RectTransform below the canvas is anchored; a world one at its position.
+                Canvas canvas = null;
+                RectTransform outer = null;
+                for (Transform t = graphic.transform; t.parent != null; t = t.parent)
+                {
+                    if (t.parent.GetComponent<Canvas>() is Canvas c && t is RectTransform r)
+                    {
+                        canvas = c;
+                        outer = r;
+                    }
+                }
+                string where = canvas == null || canvas.renderMode == RenderMode.WorldSpace
+                    ? "world " + graphic.transform.position
+                    : "anchor " + outer.anchorMin + " at " + outer.anchoredPosition;
+                string parent = graphic.transform.parent == null ? "" : graphic.transform.parent.name + "/";
+                Reply(parent + graphic.name + " alpha " + alpha.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) + " " + where + ": " + shown.Replace("\r", "").Replace("\n", " | "));
+            }
+        }, null, () => true, false));
+        Register(new ChatCommand("goto", "Walks the player to stand 1.3 m in front of the named object, looking at it.", (console, args) =>
+        {
+            string wanted = string.Join(" ", args);
+            GameObject target = Array.Find(FindObjectsByType<GameObject>(FindObjectsSortMode.InstanceID), o => o.name.StartsWith(wanted, StringComparison.OrdinalIgnoreCase));
+            if (target == null)
+            {
+                Reply("No active object named " + wanted + ".");
+                return;
+            }
+            // In front: on the side its face is seen from (against its forward), level on the floor.
+            Vector3 at = target.transform.position;
+            Transform player = PlayerAvatar.instance.transform;
+            player.position = new Vector3(at.x, 0f, at.z) + Vector3.Scale(-target.transform.forward, new Vector3(1f, 0f, 1f)).normalized * 1.3f;
+            Vector3 look = at - (player.position + CameraPosition.instance.playerOffset);
+            CameraAim.Instance.aimX = Mathf.Atan2(look.x, look.z) * Mathf.Rad2Deg;
+            CameraAim.Instance.aimY = Mathf.Clamp(-Mathf.Atan2(look.y, new Vector2(look.x, look.z).magnitude) * Mathf.Rad2Deg, -70f, 80f);
+            Reply("Player now at " + player.position + ", looking at " + target.name + ".");
         }, null, () => PlayerAvatar.instance != null, false));
         Register(new ChatCommand("esc", "Opens the escape menu.", (console, args) => MenuManager.instance.PageOpen(MenuPageIndex.Escape), null, () => !SemiFunc.MenuLevel() && !MenuManager.instance.PageCheck(MenuPageIndex.Escape), false));
     }
