@@ -79,16 +79,11 @@ public sealed class AttributionAndVanTests(GameFixture game)
         EnterLevel();
         int mark = game.Mark;
         Redeem("enemyhuntsman", "Reaper", "Enemy spawn success");
-        // The enemy attacks through the game's hurt path: a hurt collider on its body, which the player walks into.
+        // The enemy attacks through the game's hurt path: the hurt collider on its body, which the player walks into.
         game.Main(() =>
         {
             EnemyParent enemy = Object.FindObjectsByType<RepoEnemyNameplate>(FindObjectsSortMode.InstanceID)[0].GetComponent<EnemyParent>();
-            GameObject hit = new GameObject("Hit");
-            hit.transform.SetParent(enemy.EnableObject.transform, false);
-            HurtCollider hurt = hit.AddComponent<HurtCollider>();
-            hurt.playerDamage = 200;
-            hurt.range = 1.5f;
-            PlayerAvatar.instance.transform.position = hit.transform.position + new Vector3(1f, 0f, 0f);
+            PlayerAvatar.instance.transform.position = enemy.EnableObject.transform.position + new Vector3(1f, 0f, 0f);
             return 0;
         });
         Func<string[]> messages = () => game.Main(() => Object.FindObjectsByType<TMP_Text>(FindObjectsSortMode.InstanceID)

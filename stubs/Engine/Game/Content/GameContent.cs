@@ -193,6 +193,12 @@ public static class GameContent
         enemy.Rigidbody = NewChild(enable, "Rigidbody").AddComponent<EnemyRigidbody>();
         enemy.Rigidbody.enemy = enemy;
         enemy.Rigidbody.rb = enemy.Rigidbody.gameObject.AddComponent<Rigidbody>();
+        // Its attack, as the game's hurt path takes it: a hurt collider on its body, live while the enemy is.
+        HurtCollider attack = NewChild(enable, "Hurt Collider").AddComponent<HurtCollider>();
+        attack.playerDamage = 200;
+        attack.range = 1.5f;
+        attack.enemyDamage = 0;
+        attack.physImpact = HurtCollider.BreakImpact.None;
         switch (enemyName)
         {
             case "Gnome":
