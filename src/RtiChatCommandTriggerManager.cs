@@ -25,9 +25,12 @@ internal static class RtiChatCommandTriggerManager
         if (!TryExtractCommandText(message, commandPrefix, out string commandText))
             return false;
 
-        // The TTS chat command (default "!rti tts") shares the prefix; it is left to the TTS manager.
+        // The TTS chat command (default "!rti tts") shares the prefix; it is handed to the TTS manager and claimed.
         if (RtiTwitchTtsTriggerOptions.CommandEnabled && message.TrimStart().StartsWith(RtiTwitchTtsTriggerOptions.ChatCommandName, StringComparison.OrdinalIgnoreCase))
-            return false;
+        {
+            RtiTwitchTtsTriggerManager.TryQueueFromChatMessage(user, message, tags);
+            return true;
+        }
 
         if (!RtiChatCommandTriggerOptions.Enabled)
         {

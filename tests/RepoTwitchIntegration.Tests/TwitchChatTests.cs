@@ -98,8 +98,12 @@ public sealed class TwitchChatTests(GameFixture game)
         try
         {
             EnterReadyLevel(game);
-            Chat("user=Dave&message=!rti tts hello there");
+            int mark = game.Mark;
+            Chat("user=Dave&message=!rti tts&first=true");
+            Chat("user=Dave&message=!rti tts hello there&first=true");
             Assert.True(game.WaitFor(() => Spoken("hello there")), "the chat command's text was not spoken");
+            // The TTS command is claimed: no first-time chatter trigger, and the bare command queues nothing.
+            Assert.Single(Queued(mark, "Dave"));
             Assert.Contains("\"sessions\":1", Viewer(game, "/viewer/redeem?title=Speak&user=Jill&cost=10&input=hello from jill"));
             Assert.True(game.WaitFor(() => Spoken("hello from jill")), "the redeem's text was not spoken");
         }
