@@ -305,6 +305,7 @@ namespace RepoTwitchIntegration
 					hasSafeGroundSpawn = true;
 					lastAirPosition = airPosition;
 
+					TriggerAttributionManager.RegisterSpawnedObject(spawnedObject, result, eventDefinition.Name, eventDefinition.Command, "event");
 					AttachEventValuableExtractionBreakController(spawnedObject, eventDefinition, result);
 
 					RtiNetworkManager.BroadcastEventObjectActivationSync(

@@ -78,32 +78,34 @@ public sealed class AroundEffectsTests(GameFixture game)
     public void EventSlotsHoldEventsBeyondTheLimitAndNeverRunOneTypeTwice()
     {
         Action restore = Set(("Global Options", "Concurrent Event Limit Enabled", true), ("Global Options", "Maximum Concurrent Events", 2),
-            ("Event - Accelerate", "Duration", 1f), ("Event - Discombobulate", "Duration", 1f), ("Event - Zero-G", "Duration", 1f));
+            ("Event - Accelerate", "Duration", 1f), ("Event - Discombobulate", "Duration", 1f), ("Event - Hypnosis", "Duration", 2f));
         try
         {
             game.EnterLevel();
             int mark = game.Mark;
             var started = new Dictionary<string, DateTime>();
-            foreach (string line in new[] { "rti-redeem eventspeed alice", "rti-redeem eventspeed bob", "rti-redeem eventdiscombobulate carol", "rti-redeem eventzerogravity dan" })
+            foreach (string line in new[] { "rti-redeem eventspeed alice", "rti-redeem eventspeed bob", "rti-redeem eventdiscombobulate carol", "rti-redeem eventhypnosis dan", "rti-redeem eventhypnosis erin" })
             {
                 game.Host.Send(line);
             }
             Assert.True(game.WaitFor(() =>
             {
                 string log = game.Since(mark);
-                foreach (string user in new[] { "alice", "bob", "carol", "dan" })
+                foreach (string user in new[] { "alice", "bob", "carol", "dan", "erin" })
                 {
                     if (!started.ContainsKey(user) && log.Contains("Effect executor running on game thread:") && System.Text.RegularExpressions.Regex.IsMatch(log, "Effect executor running on game thread:(\\n  .*)*\\n  User: " + user))
                     {
                         started[user] = DateTime.UtcNow;
                     }
                 }
-                return started.Count == 4;
+                return started.Count == 5;
             }, 20), "not all events started: " + string.Join(",", started.Keys));
-            // carol's event starts while bob's (the same type as alice's) waits; dan's waits for a free slot.
+            // carol's event starts while bob's (the same type as alice's) waits; dan's waits for a free slot;
+            // erin's Hypnosis waits until dan's gumball is gone.
             Assert.True(started["bob"] - started["alice"] > TimeSpan.FromSeconds(1.5), "the same event type ran twice at once");
             Assert.True(started["carol"] < started["bob"], "a free slot was not used");
             Assert.True(started["dan"] - started["carol"] > TimeSpan.FromSeconds(1.5), "more events ran than the limit");
+            Assert.True(started["erin"] - started["dan"] > TimeSpan.FromSeconds(2.5), "Hypnosis ran twice at once");
         }
         finally
         {
