@@ -219,6 +219,8 @@ public sealed class AroundEffectsTests(GameFixture game)
         try
         {
             game.EnterLevel();
+            Func<int> stamina = () => game.Main(() => StatsManager.instance.dictionaryOfDictionaries["playerUpgradeStamina"].GetValueOrDefault(PlayerAvatar.instance.steamID));
+            int staminaBefore = stamina();
             int mark = game.Mark;
             game.Host.Send("rti-redeem booncelerity alice");
             game.Host.Send("rti-redeem boonsoldier bob");
@@ -238,6 +240,8 @@ public sealed class AroundEffectsTests(GameFixture game)
             Assert.Empty(Find<RectTransform>("RTI StatusEffect Icon - Celerity"));
             Assert.Empty(Find<RectTransform>("RTI StatusEffect Overlay - booncelerity"));
             Assert.Equal(0, items());
+            // Celerity's temporary upgrade is restored on the player before the level goes.
+            Assert.Equal(staminaBefore, stamina());
         }
         finally
         {

@@ -85,8 +85,10 @@ public sealed class GameFixture : IDisposable
     /// <summary>Into a fresh singleplayer level, through the game's console.</summary>
     public void EnterLevel()
     {
+        LevelGenerator old = Main(() => LevelGenerator.Instance);
         Host.Send("play");
-        Assert.True(WaitFor(() => Main(() => SemiFunc.RunIsLevel() && LevelGenerator.Instance != null && LevelGenerator.Instance.Generated)), "level not generated");
+        // The old level stays for a frame after the change, as a scene load keeps it.
+        Assert.True(WaitFor(() => Main(() => SemiFunc.RunIsLevel() && LevelGenerator.Instance != null && LevelGenerator.Instance != old && LevelGenerator.Instance.Generated)), "level not generated");
         Thread.Sleep(500); // the plug-in refreshes its player list every 0.25 s
     }
 

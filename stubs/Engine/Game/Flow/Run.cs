@@ -1,4 +1,5 @@
 // Stand-in for the game's run, level and stats classes: plain, holds values; not the real game.
+using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -75,11 +76,27 @@ public class RunManager : MonoBehaviour
         SetLevel(next);
     }
 
+    // As a scene load does, a loaded level's objects stay for a frame after levelCurrent changes;
+    // the newest level set is then built. With no level loaded (a menu) it is built now.
     public void SetLevel(Level level)
     {
         levelPrevious = levelCurrent;
         levelCurrent = level;
-        GameStandIn.BuildWorld(level);
+        if (LevelGenerator.Instance == null)
+        {
+            GameStandIn.BuildWorld(level);
+            return;
+        }
+        StartCoroutine(BuildAfterFrame(level));
+    }
+
+    private IEnumerator BuildAfterFrame(Level level)
+    {
+        yield return null;
+        if (level == levelCurrent)
+        {
+            GameStandIn.BuildWorld(level);
+        }
     }
 }
 
