@@ -95,7 +95,10 @@ public sealed class BoonTests(GameFixture game)
         Assert.True(HasMessage("Gold") && HasMessage("Donation"));
         Assert.True(game.WaitForOutput("Spawned bag records: 1", mark));
         int value = int.Parse(Regex.Match(game.Since(mark), @"Applied value: (\d+)").Groups[1].Value);
-        Assert.InRange(value, 3000, 15000);
+        // ScalingExtract: 0.20-0.75 of the level's haul goal, to the nearest thousand.
+        int goal = game.Main(() => RoundDirector.instance.haulGoal);
+        Assert.Contains("Calculation base label: Current extraction requirement\n  Calculation base value: " + goal + "\n", game.Since(mark));
+        Assert.InRange(value, goal / 5 - 500, goal * 3 / 4 + 500);
         game.Main(() =>
         {
             GameObject gold = Assert.Single(Named("Valuable Museum Golden Swirl(Clone)"));

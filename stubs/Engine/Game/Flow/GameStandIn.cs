@@ -175,6 +175,7 @@ public static class GameStandIn
         if (SemiFunc.RunIsLevel())
         {
             new GameObject("Extraction Point").AddComponent<ExtractionPoint>().transform.position = new Vector3(0f, 0f, 30f);
+            RoundDirector.instance.haulGoal = 10000 + 2500 * run.levelsCompleted;
         }
 
         BuildPlayer(new Vector3(0f, 0f, -3f));

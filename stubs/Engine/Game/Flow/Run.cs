@@ -156,6 +156,8 @@ public class RoundDirector : MonoBehaviour
     public static RoundDirector instance;
     public List<GameObject> dollarHaulList = new List<GameObject>();
     public List<GameObject> valuableBoxHaulList = new List<GameObject>();
+    // The level's extraction goal, set when a level starts.
+    public int haulGoal;
 
     private void Awake()
     {

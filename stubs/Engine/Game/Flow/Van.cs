@@ -16,7 +16,8 @@ public class TruckScreenText : MonoBehaviour
 
 public class ChargingStation : MonoBehaviour
 {
-    public float chargeFloat = 1f;
+    // Half charged at each level's start: the stand-in has no charging items to fill it.
+    public float chargeFloat = 0.5f;
     public int chargeSegments = 10;
     public int chargeSegmentCurrent;
 
