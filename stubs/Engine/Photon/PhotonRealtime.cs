@@ -1,4 +1,4 @@
-// Stand-in for Photon Realtime (Photon.Realtime) and ExitGames.Client.Photon: plain, singleplayer only; not the real Photon.
+// Stand-in for Photon Realtime (Photon.Realtime) and ExitGames.Client.Photon: plain players, room and event types; not the real Photon.
 using System.Collections.Generic;
 using Photon.Pun;
 
@@ -12,7 +12,7 @@ namespace Photon.Realtime
             NickName = nickName;
         }
 
-        public int ActorNumber { get; }
+        public int ActorNumber { get; internal set; }
         public string NickName { get; set; }
         public string UserId { get; set; }
         public bool IsMasterClient => PhotonNetwork.MasterClient != null && PhotonNetwork.MasterClient.ActorNumber == ActorNumber;
@@ -31,7 +31,8 @@ namespace Photon.Realtime
 
     public enum DisconnectCause
     {
-        None
+        None,
+        DisconnectByServerLogic
     }
 
     public enum ReceiverGroup : byte

@@ -155,21 +155,40 @@ namespace REPOLib.Modules
 
     public class NetworkedEvent
     {
+        private static readonly Dictionary<string, NetworkedEvent> Events = new Dictionary<string, NetworkedEvent>();
+        private readonly string name;
         private readonly Action<EventData> eventAction;
+
+        static NetworkedEvent()
+        {
+            PhotonNetwork.MessageReceived += (kind, sender, values) =>
+            {
+                if (kind == PhotonLoopback.Event && Events.TryGetValue((string)values[0], out NetworkedEvent networkedEvent))
+                {
+                    networkedEvent.eventAction?.Invoke(new EventData { Sender = sender, CustomData = values[1] });
+                }
+            };
+        }
 
         public NetworkedEvent(string name, Action<EventData> eventAction)
         {
+            this.name = name;
             this.eventAction = eventAction;
+            Events[name] = this;
         }
 
-        // Singleplayer: the local player is every receiver except "others".
+        // Offline the local player is every receiver except "others"; in a room the event also goes to the others.
         public void RaiseEvent(object eventContent, RaiseEventOptions raiseEventOptions, SendOptions sendingOptions)
         {
-            if (raiseEventOptions.Receivers == ReceiverGroup.Others)
+            ReceiverGroup receivers = raiseEventOptions.Receivers;
+            if (receivers != ReceiverGroup.MasterClient || !PhotonNetwork.IsMasterClient)
             {
-                return;
+                PhotonNetwork.Send(PhotonLoopback.Event, receivers == ReceiverGroup.MasterClient ? PhotonLoopback.ToMaster : PhotonLoopback.ToOthers, name, eventContent);
             }
-            eventAction?.Invoke(new EventData { Sender = PhotonNetwork.LocalPlayer.ActorNumber, CustomData = eventContent });
+            if (receivers == ReceiverGroup.All || receivers == ReceiverGroup.MasterClient && PhotonNetwork.IsMasterClient)
+            {
+                eventAction?.Invoke(new EventData { Sender = PhotonNetwork.LocalPlayer.ActorNumber, CustomData = eventContent });
+            }
         }
     }
 

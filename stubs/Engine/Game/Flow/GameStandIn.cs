@@ -19,9 +19,12 @@ public static class GameStandIn
         }
         started = true;
         PhotonNetwork.OfflineMode = true;
+        // The player's name, as the game takes it from the platform account: GAME_PLAYER_NAME, else "Player".
+        PhotonNetwork.NickName = System.Environment.GetEnvironmentVariable("GAME_PLAYER_NAME") ?? "Player";
         Manager<GameManager>("Game Manager");
         Manager<StatsManager>("Stats Manager");
         Manager<PunManager>("Pun Manager");
+        Manager<NetworkManager>("Network Manager");
         Manager<RunManager>("Run Manager");
         Manager<RoundDirector>("Round Director");
         Manager<LocalizationManager>("Localization Manager");
@@ -191,21 +194,34 @@ public static class GameStandIn
         return point;
     }
 
-    // The local player: avatar, controller, health, grabber, voice, camera and death head.
-    private static void BuildPlayer(Vector3 position)
+    // The local player: avatar, controller, health, grabber, voice, camera and death head. In a room, another
+    // actor's player (remoteActor) has its avatar and parts without the camera, under the view id its owner gave it.
+    internal static PlayerAvatar BuildPlayer(Vector3 position, int remoteActor = 0, int remoteViewId = 0)
     {
+        PlayerAvatar localAvatar = PlayerAvatar.instance;
+        PlayerController localController = PlayerController.instance;
+        PhysGrabber localGrabber = PhysGrabber.instance;
         GameObject playerObject = new GameObject("Player");
         playerObject.transform.position = position;
         PhotonView view = playerObject.AddComponent<PhotonView>();
+        if (remoteActor > 0)
+        {
+            view.ViewID = remoteViewId;
+            view.ownerActor = remoteActor;
+        }
+        else
+        {
+            PhotonNetwork.AllocateViewID(view);
+        }
         PlayerAvatar avatar = playerObject.AddComponent<PlayerAvatar>();
         avatar.photonView = view;
-        avatar.isLocal = true;
-        avatar.playerName = PhotonNetwork.LocalPlayer.NickName;
+        avatar.isLocal = remoteActor == 0;
+        avatar.playerName = view.Owner?.NickName;
         if (string.IsNullOrEmpty(avatar.playerName))
         {
             avatar.playerName = "Player";
         }
-        avatar.steamID = "76561190000000001";
+        avatar.steamID = (76561190000000000L + view.OwnerActorNr).ToString();
         Rigidbody rb = playerObject.AddComponent<Rigidbody>();
         rb.isKinematic = true;
         CapsuleCollider capsule = playerObject.AddComponent<CapsuleCollider>();
@@ -222,7 +238,7 @@ public static class GameStandIn
         avatar.playerExpression = playerObject.AddComponent<PlayerExpression>();
         avatar.physGrabber = playerObject.AddComponent<PhysGrabber>();
         avatar.physGrabber.playerAvatar = avatar;
-        avatar.physGrabber.isLocal = true;
+        avatar.physGrabber.isLocal = remoteActor == 0;
         GameObject beam = Child(playerObject.transform, "Phys Grab Beam");
         beam.AddComponent<PhysGrabBeam>().playerAvatar = avatar;
         avatar.physGrabber.physGrabBeam = beam;
@@ -240,6 +256,18 @@ public static class GameStandIn
         avatar.voiceChat.ttsVoice = AddVoice(voiceObject);
         avatar.voiceChat.ttsVoice.playerAvatar = avatar;
 
+        PlayerDeathHead head = new GameObject("Player Death Head").AddComponent<PlayerDeathHead>();
+        head.playerAvatar = avatar;
+        head.gameObject.SetActive(false);
+        avatar.playerDeathHead = head;
+        if (remoteActor > 0)
+        {
+            PlayerAvatar.instance = localAvatar;
+            PlayerController.instance = localController;
+            PhysGrabber.instance = localGrabber;
+            return avatar;
+        }
+
         GameObject rig = new GameObject("Camera Rig");
         CameraPosition cameraPosition = rig.AddComponent<CameraPosition>();
         cameraPosition.playerTransform = playerObject.transform;
@@ -252,14 +280,10 @@ public static class GameStandIn
         cameraObject.AddComponent<CameraZoom>();
         cameraObject.AddComponent<CameraGlitch>();
 
-        PlayerDeathHead head = new GameObject("Player Death Head").AddComponent<PlayerDeathHead>();
-        head.playerAvatar = avatar;
-        head.gameObject.SetActive(false);
-        avatar.playerDeathHead = head;
-
         PlayerExpressionsUI expressions = new GameObject("Player Expressions UI").AddComponent<PlayerExpressionsUI>();
         expressions.playerAvatarVisuals = avatar.playerAvatarVisuals;
         expressions.playerExpression = expressions.gameObject.AddComponent<PlayerExpression>();
         new GameObject("Lobby Chat UI").AddComponent<LobbyChatUI>().isGameplay = true;
+        return avatar;
     }
 }

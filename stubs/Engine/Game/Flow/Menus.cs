@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
+using Photon.Pun;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Events;
@@ -197,13 +198,23 @@ public class MenuPageMain : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ButtonEventHostGame()
     {
+        if (!PhotonNetwork.CreateRoom(null))
+        {
+            return;
+        }
+        GameManager.instance.SetGameMode(1);
         RunManager.instance.SetLevel(RunManager.instance.levelLobbyMenu);
     }
 
+    // Joins the room; the host's level (its lobby menu) follows once in it.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ButtonEventPlayRandom()
     {
-        RunManager.instance.SetLevel(RunManager.instance.levelLobbyMenu);
+        if (!PhotonNetwork.JoinRandomRoom())
+        {
+            return;
+        }
+        GameManager.instance.SetGameMode(1);
     }
 }
 

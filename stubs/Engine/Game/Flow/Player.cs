@@ -69,6 +69,10 @@ public class PlayerAvatar : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ChatMessageSpeak(string message, bool crouching)
     {
+        if (isLocal)
+        {
+            NetworkManager.ChatSent(message, crouching);
+        }
         if (voiceChat != null && voiceChat.ttsVoice != null)
         {
             voiceChat.ttsVoice.TTSSpeakNow(message, crouching);

@@ -79,6 +79,7 @@ public class RunManager : MonoBehaviour
     {
         levelPrevious = levelCurrent;
         levelCurrent = level;
+        NetworkManager.LevelSet(level);
         GameStandIn.BuildWorld(level);
     }
 }

@@ -375,6 +375,8 @@ namespace UnityEngine
         public static Thread MainThread { get; private set; }
         public static bool IsMainThread => Thread.CurrentThread == MainThread;
         private static bool shutDown;
+        // Runs first in every frame, on the main thread (the network applies what arrived).
+        internal static Action FrameStarted;
 
         internal static void NoteMainThread()
         {
@@ -413,6 +415,7 @@ namespace UnityEngine
             Time.m_DeltaTime = dt * Time.timeScale;
             Time.m_Time += Time.m_DeltaTime;
             Application.FlushLogs();
+            FrameStarted?.Invoke();
 
             RunStarts();
             fixedAccumulator += Time.m_DeltaTime;
