@@ -118,6 +118,8 @@ public sealed class RoomFixture : IDisposable
     }
 }
 
+// In the game collection so that the child processes do not crowd the in-process tests' timings.
+[Collection("game")]
 public sealed class MultiplayerTests(RoomFixture room) : IClassFixture<RoomFixture>
 {
     [Fact]
@@ -155,6 +157,7 @@ public sealed class MultiplayerTests(RoomFixture room) : IClassFixture<RoomFixtu
     }
 }
 
+[Collection("game")]
 public sealed class MultiplayerEndTests
 {
     [Fact]

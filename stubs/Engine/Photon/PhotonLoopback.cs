@@ -124,7 +124,7 @@ namespace Photon.Pun
             {
                 foreach (Peer peer in Peers)
                 {
-                    if (peer.Actor > 0 && (PhotonNetwork.IsMasterClient ? to == ToOthers || to == peer.Actor : true)) Write(peer, frame);
+                    if (peer.Actor > 0 && (!PhotonNetwork.IsMasterClient || to == ToOthers || to == peer.Actor)) Write(peer, frame);
                 }
             }
         }

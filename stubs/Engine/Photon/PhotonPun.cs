@@ -191,7 +191,7 @@ namespace Photon.Pun
                     view.RunRpc((string)values[1], (object[])values[2], CurrentRoom?.GetPlayer(sender));
                     return;
                 case PhotonLoopback.Instantiated:
-                    GameObject prefab = Resources.Load<GameObject>((string)values[0]);
+                    GameObject prefab = LoadPrefab((string)values[0]);
                     if (prefab != null)
                     {
                         AssignViews(Object.Instantiate(prefab, (Vector3)values[2], (Quaternion)values[3]), (int)values[1], sender);
@@ -261,6 +261,13 @@ namespace Photon.Pun
             return true;
         }
 
+        // A Resources prefab, or one REPOLib registered with Photon's prefab pool.
+        private static GameObject LoadPrefab(string prefabName)
+        {
+            GameObject prefab = Resources.Load<GameObject>(prefabName);
+            return prefab != null || !REPOLib.Modules.NetworkPrefabs.TryGetNetworkPrefabRef(prefabName, out PrefabRef prefabRef) ? prefab : prefabRef.Prefab;
+        }
+
         internal static void Send(byte kind, int to, params object[] values)
         {
             if (InRoom)
@@ -271,7 +278,7 @@ namespace Photon.Pun
 
         public static GameObject Instantiate(string prefabName, Vector3 position, Quaternion rotation, byte group = 0, object[] data = null)
         {
-            GameObject prefab = Resources.Load<GameObject>(prefabName);
+            GameObject prefab = LoadPrefab(prefabName);
             if (prefab == null)
             {
                 Debug.LogError("PhotonNetwork.Instantiate: no Resources prefab named " + prefabName);

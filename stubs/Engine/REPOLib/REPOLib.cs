@@ -94,8 +94,7 @@ namespace REPOLib.Modules
 
         public static GameObject SpawnItem(Item item, Vector3 position, Quaternion rotation)
         {
-            GameObject prefab = item?.prefab?.Prefab;
-            return prefab == null ? null : UnityEngine.Object.Instantiate(prefab, position, rotation);
+            return Valuables.Spawn(item?.prefab, position, rotation);
         }
     }
 
@@ -115,8 +114,18 @@ namespace REPOLib.Modules
 
         public static GameObject SpawnValuable(PrefabRef valuable, Vector3 position, Quaternion rotation)
         {
-            GameObject prefab = valuable?.Prefab;
-            return prefab == null ? null : UnityEngine.Object.Instantiate(prefab, position, rotation);
+            return Spawn(valuable, position, rotation);
+        }
+
+        // In a room the object is made through Photon, so it exists in every player's world.
+        internal static GameObject Spawn(PrefabRef prefabRef, Vector3 position, Quaternion rotation)
+        {
+            GameObject prefab = prefabRef?.Prefab;
+            if (prefab == null)
+            {
+                return null;
+            }
+            return PhotonNetwork.InRoom ? PhotonNetwork.Instantiate(prefabRef.ResourcePath, position, rotation) : UnityEngine.Object.Instantiate(prefab, position, rotation);
         }
     }
 
