@@ -151,8 +151,9 @@ namespace Photon.Pun
                 Peer from = item.From;
                 if (item.Frame == null)
                 {
-                    lock (Peers) Peers.Remove(from);
-                    if (from.Actor > 0) PeerLost?.Invoke(from.Actor);
+                    bool current;
+                    lock (Peers) current = Peers.Remove(from);
+                    if (current && from.Actor > 0) PeerLost?.Invoke(from.Actor);
                     continue;
                 }
                 var reader = new BinaryReader(new MemoryStream(item.Frame));

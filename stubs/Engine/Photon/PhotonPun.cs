@@ -58,7 +58,7 @@ namespace Photon.Pun
             return 0;
         }
 
-        public static void AddCallbackTarget(MonoBehaviourPunCallbacks target)
+        internal static void AddCallbackTarget(MonoBehaviourPunCallbacks target)
         {
             if (!CallbackTargets.Contains(target))
             {
@@ -66,7 +66,7 @@ namespace Photon.Pun
             }
         }
 
-        public static void RemoveCallbackTarget(MonoBehaviourPunCallbacks target)
+        internal static void RemoveCallbackTarget(MonoBehaviourPunCallbacks target)
         {
             CallbackTargets.Remove(target);
         }
@@ -91,7 +91,7 @@ namespace Photon.Pun
         }
 
         // Opens the room on this machine; this process becomes its master client, actor 1.
-        public static bool CreateRoom(string roomName)
+        internal static bool CreateRoom()
         {
             if (InRoom || !PhotonLoopback.Open())
             {
@@ -103,12 +103,11 @@ namespace Photon.Pun
             CurrentRoom.Players[1] = LocalPlayer;
             Listen();
             Debug.Log("Photon: room open on 127.0.0.1:" + PhotonLoopback.Port + " as " + LocalPlayer.NickName + " (actor 1).");
-            OnJoinedRoomCallbacks();
             return true;
         }
 
         // Joins the room open on this machine; in it once the host's welcome arrives.
-        public static bool JoinRandomRoom()
+        internal static bool JoinRandomRoom()
         {
             if (InRoom || !PhotonLoopback.Connect())
             {
@@ -120,7 +119,7 @@ namespace Photon.Pun
             return true;
         }
 
-        public static void LeaveRoom()
+        internal static void LeaveRoom()
         {
             PhotonLoopback.Close();
             if (CurrentRoom == null)
@@ -131,11 +130,6 @@ namespace Photon.Pun
             LocalPlayer.ActorNumber = 1;
             Debug.Log("Photon: left the room.");
             Callbacks(c => c.OnLeftRoom());
-        }
-
-        private static void OnJoinedRoomCallbacks()
-        {
-            Callbacks(c => c.OnJoinedRoom());
         }
 
         private static void Listen()
@@ -168,7 +162,6 @@ namespace Photon.Pun
                         CurrentRoom.Players[actors[i]] = actors[i] == LocalPlayer.ActorNumber ? LocalPlayer : new Player(actors[i], names[i]);
                     }
                     Debug.Log("Photon: joined the room on 127.0.0.1:" + PhotonLoopback.Port + " as " + LocalPlayer.NickName + " (actor " + LocalPlayer.ActorNumber + ").");
-                    OnJoinedRoomCallbacks();
                     return;
                 case PhotonLoopback.Joined:
                     if (CurrentRoom != null && !CurrentRoom.Players.ContainsKey((int)values[0]))
@@ -250,7 +243,7 @@ namespace Photon.Pun
             }
         }
 
-        public static bool AllocateViewID(PhotonView view)
+        internal static bool AllocateViewID(PhotonView view)
         {
             if (!InRoom)
             {
@@ -462,10 +455,6 @@ namespace Photon.Pun
         public virtual void OnDisable()
         {
             PhotonNetwork.RemoveCallbackTarget(this);
-        }
-
-        public virtual void OnJoinedRoom()
-        {
         }
 
         public virtual void OnLeftRoom()

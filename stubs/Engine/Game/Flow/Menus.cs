@@ -198,7 +198,7 @@ public class MenuPageMain : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ButtonEventHostGame()
     {
-        if (!PhotonNetwork.CreateRoom(null))
+        if (!PhotonNetwork.CreateRoom())
         {
             return;
         }

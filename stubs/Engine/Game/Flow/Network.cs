@@ -28,7 +28,7 @@ public class NetworkManager : MonoBehaviourPunCallbacks
         }
         else if (PhotonNetwork.IsMasterClient)
         {
-            PhotonNetwork.Send(LevelMessage, PhotonLoopback.ToOthers, level.name);
+            PhotonNetwork.Send(LevelMessage, PhotonLoopback.ToOthers, level.name, RunManager.instance.levelsCompleted);
         }
     }
 
@@ -42,7 +42,7 @@ public class NetworkManager : MonoBehaviourPunCallbacks
     {
         if (PhotonNetwork.IsMasterClient)
         {
-            PhotonNetwork.Send(LevelMessage, newPlayer.ActorNumber, RunManager.instance.levelCurrent.name);
+            PhotonNetwork.Send(LevelMessage, newPlayer.ActorNumber, RunManager.instance.levelCurrent.name, RunManager.instance.levelsCompleted);
         }
     }
 
@@ -96,6 +96,7 @@ public class NetworkManager : MonoBehaviourPunCallbacks
                 if (level != null)
                 {
                     Debug.Log("The host moves the game to " + level.NarrativeName + ".");
+                    run.levelsCompleted = (int)values[1];
                     run.SetLevel(level);
                 }
                 return;
