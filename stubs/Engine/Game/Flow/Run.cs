@@ -82,6 +82,7 @@ public class RunManager : MonoBehaviour
     {
         levelPrevious = levelCurrent;
         levelCurrent = level;
+        NetworkManager.LevelSet(level);
         if (LevelGenerator.Instance == null)
         {
             GameStandIn.BuildWorld(level);
