@@ -628,10 +628,10 @@ namespace RepoTwitchIntegration
             {
                 case RtiTargetCategory.Enemy:
                     // Enemy config value 0 maps to TargetPlayer and any other value maps to
-                    // AllPlayers. Enemies never default to RandomPlayer.
+                    // RandomPlayer.
                     return (int)Plugin.EnemySpawnHandling.Value == 0
                         ? MultiplayerHandlingOption.TargetPlayer
-                        : MultiplayerHandlingOption.AllPlayers;
+                        : MultiplayerHandlingOption.RandomPlayer;
 
                 case RtiTargetCategory.Boon:
                     return
