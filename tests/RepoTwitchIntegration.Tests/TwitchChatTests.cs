@@ -120,7 +120,7 @@ public sealed class TwitchChatTests(GameFixture game)
     public void LaunchConfirmationShowsTheChatConnection()
     {
         game.Host.Send("menu");
-        Assert.True(game.WaitFor(() => game.Main(() => SemiFunc.MenuLevel() && LevelGenerator.Instance == null)), "not at the main menu");
+        Assert.True(game.WaitFor(() => game.Main(() => SemiFunc.MenuLevel() && LevelGenerator.Instance == null && UnityEngine.Object.FindObjectsByType<MenuLib.MonoBehaviors.REPOButton>(FindObjectsSortMode.None).Length > 0)), "not at the main menu");
         Assert.True(game.WaitFor(() => OptionalTwitchChatApiBridge.IsConnected(out _, out _, out _)), "TwitchChatAPI did not connect");
         game.Host.Send("click Singleplayer");
         Assert.True(game.WaitFor(() => game.Main(() => UnityEngine.Object.FindObjectsByType<MenuPageTwoOptions>(FindObjectsSortMode.None)

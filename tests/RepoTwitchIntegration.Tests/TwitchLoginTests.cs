@@ -15,7 +15,7 @@ public sealed class TwitchLoginTests(GameFixture game)
     public void LoginFromTheMenuSavesTheTokenAndClearRemovesIt()
     {
         game.Host.Send("menu");
-        Assert.True(game.WaitFor(() => game.Main(() => SemiFunc.MenuLevel() && LevelGenerator.Instance == null)), "not at the main menu");
+        Assert.True(game.WaitFor(() => game.Main(() => SemiFunc.MenuLevel() && LevelGenerator.Instance == null && UnityEngine.Object.FindObjectsByType<MenuLib.MonoBehaviors.REPOButton>(FindObjectsSortMode.None).Length > 0)), "not at the main menu");
         game.Host.Send("click RTI Twitch Login");
         Assert.True(game.WaitFor(() => StatusPage(game).Length > 0), "the login page did not open");
         int mark = game.Mark;
