@@ -66,13 +66,8 @@ namespace REPOLib.Modules
             }
             foreach (PrefabRef spawnObject in enemySetup.spawnObjects)
             {
-                GameObject prefab = spawnObject?.Prefab;
-                if (prefab == null)
-                {
-                    continue;
-                }
-                GameObject clone = UnityEngine.Object.Instantiate(prefab, position, rotation);
-                EnemyParent enemyParent = clone.GetComponent<EnemyParent>();
+                GameObject clone = Valuables.Spawn(spawnObject, position, rotation);
+                EnemyParent enemyParent = clone?.GetComponent<EnemyParent>();
                 if (enemyParent == null)
                 {
                     continue;

@@ -57,8 +57,13 @@ public class EnemyParent : MonoBehaviour
         }
     }
 
+    // The master client's enemy keeps the time; its copies in the other players' worlds follow it (SpawnedRPC).
     private void Update()
     {
+        if (!PhotonNetwork.IsMasterClient)
+        {
+            return;
+        }
         if (Spawned)
         {
             if (SpawnedTimer > 0f && (SpawnedTimer -= Time.deltaTime) <= 0f)
@@ -101,6 +106,7 @@ public class EnemyParent : MonoBehaviour
                 listener.OnSpawn();
             }
         }
+        SpawnedSent();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -112,6 +118,27 @@ public class EnemyParent : MonoBehaviour
         if (EnableObject != null)
         {
             EnableObject.SetActive(false);
+        }
+        SpawnedSent();
+    }
+
+    private void SpawnedSent()
+    {
+        if (PhotonNetwork.InRoom && PhotonNetwork.IsMasterClient && Enemy != null)
+        {
+            Enemy.photonView.RPC(nameof(SpawnedRPC), RpcTarget.Others, Spawned);
+        }
+    }
+
+    private void SpawnedRPC(bool spawned)
+    {
+        if (spawned)
+        {
+            Spawn();
+        }
+        else
+        {
+            Despawn();
         }
     }
 

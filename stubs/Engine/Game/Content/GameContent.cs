@@ -185,7 +185,8 @@ public static class GameContent
         Enemy enemy = enable.AddComponent<Enemy>();
         enemyParent.Enemy = enemy;
         enemy.EnemyParent = enemyParent;
-        enemy.photonView = enable.AddComponent<PhotonView>();
+        // Its network view on the root, above every part that hurts (so a copy in another world is found from its parts).
+        enemy.photonView = root.AddComponent<PhotonView>();
         enemy.HasHealth = true;
         enemy.Health = enable.AddComponent<EnemyHealth>();
         enemy.Health.enemy = enemy;

@@ -67,7 +67,7 @@ public class NetworkManager : MonoBehaviourPunCallbacks
         }
     }
 
-    // A few times a second: the local avatar's state to the others.
+    // A few times a second, and at once when it dies: the local avatar's state to the others.
     private void Update()
     {
         PlayerAvatar local = PlayerAvatar.instance;
@@ -76,6 +76,11 @@ public class NetworkManager : MonoBehaviourPunCallbacks
             return;
         }
         avatarTimer = 0.2f;
+        AvatarSent(local);
+    }
+
+    public static void AvatarSent(PlayerAvatar local)
+    {
         PhotonNetwork.Send(AvatarMessage, PhotonLoopback.ToOthers, local.photonView.ViewID, RunManager.instance.levelCurrent.name,
             local.transform.position, local.playerName, local.playerHealth.health, local.deadSet);
     }

@@ -99,6 +99,10 @@ public class PlayerAvatar : MonoBehaviour
             playerDeathHead.transform.position = transform.position + Vector3.up * 0.5f;
             playerDeathHead.gameObject.SetActive(true);
         }
+        if (isLocal)
+        {
+            NetworkManager.AvatarSent(this);
+        }
         Debug.Log("Player " + playerName + " died (enemy index " + enemyIndex + ").");
     }
 }
@@ -129,7 +133,8 @@ public class PlayerHealth : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Hurt(int damage, bool savingGrace, int enemyIndex = -1, bool hurtByHeal = false)
     {
-        if (playerAvatar == null || playerAvatar.deadSet || godMode || damage <= 0)
+        // Only the owner's process hurts its avatar; the copies in the other worlds follow its messages.
+        if (playerAvatar == null || !playerAvatar.isLocal || playerAvatar.deadSet || godMode || damage <= 0)
         {
             return;
         }
