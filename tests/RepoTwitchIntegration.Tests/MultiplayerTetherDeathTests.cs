@@ -1,9 +1,9 @@
 namespace RepoTwitchIntegration.Tests;
 
-/// <summary>B11's room, with extended logging (session ends and scans log only then).</summary>
+/// <summary>B11's room, with extended logging (session ends and scans log only then) and a Mimic blast that kills.</summary>
 public sealed class ExtendedLoggingRoom : IDisposable
 {
-    public RoomFixture Room { get; } = new RoomFixture("\n[Global Options]\nExtended Logging = true\n");
+    public RoomFixture Room { get; } = new RoomFixture("\n[Global Options]\nExtended Logging = true\n\n[Event - Mimic]\nExplosion Damage = 200\n");
 
     public void Dispose() => Room.Dispose();
 }
@@ -18,7 +18,7 @@ public sealed class MultiplayerTetherDeathTests(ExtendedLoggingRoom fixture) : I
     {
         Assert.True(host.Type("lobby", "The host moves the game to Truck", guest), "no lobby");
         Assert.True(host.Type("next", "The host moves the game to", guest), "no level");
-        Assert.True(Poll(host, "rti-targets", "Name: Gabe, Local: False, Host: False, Dead: False"), "the guest is not alive in the host's level");
+        Assert.True(Poll(host, "rti-targets event target 2", "Name: Gabe, Position:"), "the guest is not alive in the host's level");
     }
 
     /// <summary>Types the line again (for up to 10 s) until its answer holds the expected text.</summary>
@@ -64,5 +64,18 @@ public sealed class MultiplayerTetherDeathTests(ExtendedLoggingRoom fixture) : I
         Assert.True(Poll(guest, "screen", "<color=#C77DFF>Carol</color>'s <color=#FF0000>Reaper</color> killed you"), "no death message on the guest");
         Assert.True(host.Type("goto Player Death Head", "Dead ally scan message shown."), "the host saw no dead ally");
         Assert.True(Poll(host, "screen", "killed by <color=#A855FF>Carol</color>"), "no scan nameplate"); // RTI Dead Ally Scan Nameplate
+    }
+
+    [Fact]
+    public void GuestKilledByAViewersEventExplosionSeesWhoKilledIt()
+    {
+        NewLevel();
+        int h = host.Mark, g = guest.Mark;
+        Assert.Equal(202, guest.Get("/redeem?effect=mimic&user=Mia"));
+        Assert.True(host.WaitFor("Spawned mimic bags: 1", h), "no mimic bag");
+        Assert.True(guest.Type("goto Surplus Valuable", "looking at Surplus Valuable"), "the bag is not in the guest's world");
+        Assert.True(Poll(host, "goto Surplus Valuable\ngrab", "Mimic fuse started."), "the host's hold lit no fuse");
+        Assert.True(guest.WaitFor("Player Gabe died", g), "the blast did not reach the guest");
+        Assert.True(Poll(guest, "screen", "<color=#C77DFF>Mia</color>'s <color=#FF0000>Mimic</color> event killed you"), "no death message on the guest");
     }
 }

@@ -125,7 +125,7 @@ public class ParticleScriptExplosion : MonoBehaviour
     public float force;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public ParticlePrefabExplosion Spawn(Vector3 position, float size, int damage, int enemyDamage, float forceMultiplier = 1f, bool onlyParticleEffect = false, bool disableSound = false, float shakeMultiplier = 1f, float delay = 0f)
+    public ParticlePrefabExplosion Spawn(Vector3 position, float size, int damage, int enemyDamage, float forceMultiplier = 1f, bool disableEnemyImpact = false, bool disableSound = false, float shakeMultiplier = 1f, float delay = 0f)
     {
         GameObject explosionObject = explosionPrefab != null
             ? Instantiate(explosionPrefab.gameObject, position, Quaternion.identity)
@@ -137,20 +137,17 @@ public class ParticleScriptExplosion : MonoBehaviour
             explosion = explosionObject.AddComponent<ParticlePrefabExplosion>();
         }
         explosion.explosionSize = size;
-        if (!onlyParticleEffect)
+        HurtCollider hurtCollider = explosion.HurtCollider;
+        if (hurtCollider == null)
         {
-            HurtCollider hurtCollider = explosion.HurtCollider;
-            if (hurtCollider == null)
-            {
-                GameObject hurtObject = new GameObject("Hurt Collider");
-                hurtObject.transform.SetParent(explosionObject.transform, false);
-                hurtCollider = hurtObject.AddComponent<HurtCollider>();
-                explosion.HurtCollider = hurtCollider;
-            }
-            hurtCollider.range = Mathf.Max(0.1f, size * 2f);
-            hurtCollider.playerDamage = damage;
-            hurtCollider.enemyDamage = enemyDamage;
+            GameObject hurtObject = new GameObject("Hurt Collider");
+            hurtObject.transform.SetParent(explosionObject.transform, false);
+            hurtCollider = hurtObject.AddComponent<HurtCollider>();
+            explosion.HurtCollider = hurtCollider;
         }
+        hurtCollider.range = Mathf.Max(0.1f, size * 2f);
+        hurtCollider.playerDamage = damage;
+        hurtCollider.enemyDamage = disableEnemyImpact ? 0 : enemyDamage;
         if (!disableSound)
         {
             PlayExplosionSoundBig(position);

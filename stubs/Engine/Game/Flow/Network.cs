@@ -48,7 +48,13 @@ public class NetworkManager : MonoBehaviourPunCallbacks
 
     public override void OnPlayerLeftRoom(Player otherPlayer)
     {
-        PlayerAvatar avatar = Avatar(otherPlayer.ActorNumber);
+        RemoveAvatar(otherPlayer.ActorNumber);
+    }
+
+    // An actor's copy goes when the actor leaves, or when its avatar of a newer level load arrives.
+    private static void RemoveAvatar(int actor)
+    {
+        PlayerAvatar avatar = Avatar(actor);
         if (avatar != null)
         {
             Destroy(avatar.playerDeathHead.gameObject);
@@ -110,8 +116,12 @@ public class NetworkManager : MonoBehaviourPunCallbacks
                 {
                     return;
                 }
-                PlayerAvatar avatar = PhotonView.Find((int)values[0])?.GetComponent<PlayerAvatar>()
-                    ?? GameStandIn.BuildPlayer((Vector3)values[2], sender, (int)values[0]);
+                PlayerAvatar avatar = PhotonView.Find((int)values[0])?.GetComponent<PlayerAvatar>();
+                if (avatar == null)
+                {
+                    RemoveAvatar(sender);
+                    avatar = GameStandIn.BuildPlayer((Vector3)values[2], sender, (int)values[0]);
+                }
                 avatar.transform.position = (Vector3)values[2];
                 avatar.playerName = (string)values[3];
                 avatar.playerHealth.health = (int)values[4];

@@ -46,6 +46,13 @@ public class PhysGrabber : MonoBehaviour
         {
             ReleaseObject(-1, 0.1f);
         }
+        // The grab button takes the phys object the local player looks at, within reach, and holds it.
+        if (isLocal && Input.GetMouseButtonDown(0) && Camera.main != null
+            && Physics.Raycast(new Ray(Camera.main.transform.position, Camera.main.transform.forward), out RaycastHit hit, grabRange)
+            && hit.collider.GetComponentInParent<PhysGrabObject>() is PhysGrabObject target)
+        {
+            GrabStart(target);
+        }
     }
 
     public void GrabStart(PhysGrabObject target)
