@@ -269,6 +269,17 @@ namespace Photon.Pun
             }
         }
 
+        // An event's or RPC's receivers: in a room it goes to the others (or only the master client); true where the
+        // local player receives it too (every receiver offline but "others").
+        internal static bool SendToReceivers(bool all, bool masterOnly, byte kind, params object[] values)
+        {
+            if (!masterOnly || !IsMasterClient)
+            {
+                Send(kind, masterOnly ? PhotonLoopback.ToMaster : PhotonLoopback.ToOthers, values);
+            }
+            return all || masterOnly && IsMasterClient;
+        }
+
         public static GameObject Instantiate(string prefabName, Vector3 position, Quaternion rotation, byte group = 0, object[] data = null)
         {
             GameObject prefab = LoadPrefab(prefabName);
@@ -280,10 +291,13 @@ namespace Photon.Pun
             GameObject clone = Object.Instantiate(prefab, position, rotation);
             if (InRoom)
             {
-                int firstId = LocalPlayer.ActorNumber * NetworkIdRange + lastNetworkViewId + 1;
-                AssignViews(clone, firstId, LocalPlayer.ActorNumber);
-                lastNetworkViewId += clone.GetComponentsInChildren<PhotonView>(true).Length;
-                PhotonLoopback.Send(PhotonLoopback.Instantiated, PhotonLoopback.ToOthers, prefabName, firstId, position, rotation);
+                // Consecutive ids from the first, as AssignViews gives them in the other worlds.
+                PhotonView[] views = clone.GetComponentsInChildren<PhotonView>(true);
+                foreach (PhotonView view in views)
+                {
+                    AllocateViewID(view);
+                }
+                PhotonLoopback.Send(PhotonLoopback.Instantiated, PhotonLoopback.ToOthers, prefabName, views.Length > 0 ? views[0].ViewID : 0, position, rotation);
             }
             return clone;
         }
@@ -382,11 +396,7 @@ namespace Photon.Pun
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
         {
             parameters ??= new object[0];
-            if (target != RpcTarget.MasterClient || !PhotonNetwork.IsMasterClient)
-            {
-                PhotonNetwork.Send(PhotonLoopback.Rpc, target == RpcTarget.MasterClient ? PhotonLoopback.ToMaster : PhotonLoopback.ToOthers, ViewID, methodName, parameters);
-            }
-            if (target == RpcTarget.All || PhotonNetwork.IsMasterClient && target == RpcTarget.MasterClient)
+            if (PhotonNetwork.SendToReceivers(target == RpcTarget.All, target == RpcTarget.MasterClient, PhotonLoopback.Rpc, ViewID, methodName, parameters))
             {
                 RunRpc(methodName, parameters, PhotonNetwork.LocalPlayer);
             }

@@ -185,11 +185,7 @@ namespace REPOLib.Modules
         public void RaiseEvent(object eventContent, RaiseEventOptions raiseEventOptions, SendOptions sendingOptions)
         {
             ReceiverGroup receivers = raiseEventOptions.Receivers;
-            if (receivers != ReceiverGroup.MasterClient || !PhotonNetwork.IsMasterClient)
-            {
-                PhotonNetwork.Send(PhotonLoopback.Event, receivers == ReceiverGroup.MasterClient ? PhotonLoopback.ToMaster : PhotonLoopback.ToOthers, name, eventContent);
-            }
-            if (receivers == ReceiverGroup.All || receivers == ReceiverGroup.MasterClient && PhotonNetwork.IsMasterClient)
+            if (PhotonNetwork.SendToReceivers(receivers == ReceiverGroup.All, receivers == ReceiverGroup.MasterClient, PhotonLoopback.Event, name, eventContent))
             {
                 eventAction?.Invoke(new EventData { Sender = PhotonNetwork.LocalPlayer.ActorNumber, CustomData = eventContent });
             }
