@@ -1191,6 +1191,7 @@ namespace RepoTwitchIntegration
                     }
 
                     sectionLines.RemoveRange(removeStart, removeCount);
+                    i = removeStart;
                     changed = true;
                     continue;
                 }
@@ -1263,6 +1264,7 @@ namespace RepoTwitchIntegration
                 }
 
                 sectionLines.RemoveRange(removeStart, removeCount);
+                i = removeStart;
                 changed = true;
             }
 

@@ -27,7 +27,8 @@ public sealed class GameFixture : IDisposable
         Port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
         File.WriteAllText(Path.Combine(root, "config", "dalvino.repo.twitchintegration.cfg"),
-            "[Global Options]\nDebug Test Commands Enabled = true\n\n[Web Request Config]\nWeb Request Port = " + Port + "\n");
+            "[Global Options]\nDebug Test Commands Enabled = true\n\n[Web Request Config]\nWeb Request Port = " + Port + "\n\n" +
+            "[Twitch Raid Triggers]\n## An older setting, removed at start.\n# Setting type: Int32\nRugrat Every X Raiders = 5\n\n");
         // The Twitch stand-in, in-process on a free port, and TwitchChatAPI in the plug-in folder (read once at start).
         probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();

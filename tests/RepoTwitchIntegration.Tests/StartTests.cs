@@ -20,6 +20,8 @@ public sealed class StartTests(GameFixture game)
         int web = cfg.IndexOf("[Web Request Config]");
         Assert.True(global >= 0 && web > global, "sections out of order");
         Assert.Contains("Web Request Port = " + game.Port, cfg);
+        // The fixture's legacy raid key ends its section: removing it with its comment lines must not fail the migration.
+        Assert.DoesNotContain("Failed to migrate legacy config sections", game.Output);
     }
 
     [Fact]
