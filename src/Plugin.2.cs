@@ -193,10 +193,9 @@ namespace RepoTwitchIntegration
             rect.anchorMax = new Vector2(0.5f, 0.5f);
             rect.pivot = new Vector2(0.5f, 0.5f);
             rect.anchoredPosition = Vector2.zero;
-            // A 3600-unit square scaled by at least 1.55 has an inscribed radius of at least 2790,
-            // well past the 1920x1080 half-diagonal of about 1101, so no corner shows at any
-            // angle.
-            rect.sizeDelta = new Vector2(3600f, 3600f);
+            // A 1440-unit square scaled by at least 1.55 has an inscribed radius of at least 1116,
+            // past the 1920x1080 half-diagonal of about 1101, so no corner shows at any angle.
+            rect.sizeDelta = new Vector2(1440f, 1440f);
             rect.localScale = Vector3.one * Mathf.Max(1f, scale);
             rect.localRotation = Quaternion.Euler(0f, 0f, initialRotation);
             return image;
