@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Reflection;
 using System.Text;
 using BepInEx;
@@ -53,6 +54,12 @@ namespace RepoTwitchIntegration
             return float.TryParse(rawValue.ToString(), out value);
         }
 
+        private static bool TryParseConfigFloat(string text, out float value)
+        {
+            return float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value)
+                || float.TryParse(text, out value);
+        }
+
         private static bool TryPickFloatFromConfigRange(string rawValue, float fallbackValue, out float selectedValue, out string report)
         {
             selectedValue = fallbackValue;
@@ -60,7 +67,7 @@ namespace RepoTwitchIntegration
 
             // A blank setting falls back to the fallback value as text. For example 2.5 becomes
             // "2.5", which then parses as a single value.
-            string cleaned = string.IsNullOrWhiteSpace(rawValue) ? fallbackValue.ToString("0.###") : rawValue.Trim();
+            string cleaned = string.IsNullOrWhiteSpace(rawValue) ? fallbackValue.ToString("0.###", CultureInfo.InvariantCulture) : rawValue.Trim();
 
             // Range wording is normalised to a single hyphen. "3 to 5", "3 – 5" and "3 - 5" all
             // become "3-5". En and em dashes are replaced only when spaced.
@@ -78,7 +85,7 @@ namespace RepoTwitchIntegration
                 return false;
             }
 
-            if (!float.TryParse(parts[0], out float firstValue))
+            if (!TryParseConfigFloat(parts[0], out float firstValue))
             {
                 report = "Could not parse minimum value. Raw value: " + rawValue;
                 return false;
@@ -87,7 +94,7 @@ namespace RepoTwitchIntegration
             float secondValue = firstValue;
 
             // Parts after the second are ignored, so "1-2-3" is read as 1 to 2.
-            if (parts.Length >= 2 && !float.TryParse(parts[1], out secondValue))
+            if (parts.Length >= 2 && !TryParseConfigFloat(parts[1], out secondValue))
             {
                 report = "Could not parse maximum value. Raw value: " + rawValue;
                 return false;
