@@ -649,7 +649,8 @@ namespace RepoTwitchIntegration
                     FieldInfo[] fields = current_type.GetFields(
                         BindingFlags.Instance |
                         BindingFlags.Public |
-                        BindingFlags.NonPublic
+                        BindingFlags.NonPublic |
+                        BindingFlags.DeclaredOnly
                     );
 
                     foreach (FieldInfo field in fields)
@@ -681,7 +682,8 @@ namespace RepoTwitchIntegration
                     PropertyInfo[] properties = current_type.GetProperties(
                         BindingFlags.Instance |
                         BindingFlags.Public |
-                        BindingFlags.NonPublic
+                        BindingFlags.NonPublic |
+                        BindingFlags.DeclaredOnly
                     );
 
                     foreach (PropertyInfo property in properties)
