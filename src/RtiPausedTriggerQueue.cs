@@ -177,9 +177,9 @@ internal static class RtiPausedTriggerQueue {
             // and restart the start delay.
             if (!playable || !Enabled || TriggerSafetyManager.IsGlobalTriggerKillSwitchActive() || !RtiPlayerEffectLifecycle.IsLevelGenerationCurrent(request.LevelGeneration) || !RtiNetworkManager.HasExecutionAuthority(request.AuthorityActorNumber) || !RtiPlayableLevelGate.TryEvaluateCurrentStateOnMainThread(out var currentKey, out _) || !string.Equals(levelKey, currentKey, StringComparison.Ordinal)) { inFlight = null; playable = false; return; }
             Pending.RemoveFirst(); inFlight = null; nextExecution = Now + Seconds(interval, 3f, .1f);
-            // When in a room, a request whose origin is absent from the player snapshot is
-            // consumed without playing.
-            if (room != null && !Actors.Contains(request.OriginActorNumber)) return;
+            // When in a room, a request whose positive origin is absent from the player snapshot
+            // is consumed without playing.
+            if (request.OriginActorNumber > 0 && room != null && !Actors.Contains(request.OriginActorNumber)) return;
         }
         // Settings may change while queued, so the source and the chosen effect are checked again
         // at playback.
@@ -218,9 +218,9 @@ internal static class RtiPausedTriggerQueue {
     internal static bool ContainsTwitchActivity(string key) { lock (Sync) { foreach (var request in Pending) if (string.Equals(request.TwitchActivityKey, key, StringComparison.Ordinal)) return true; return false; } }
     /// <summary>
     /// A notice shows only in the same epoch, while still capturing in a pause with authority, and
-    /// while the origin is still present.
+    /// while a positive origin is still present.
     /// </summary>
-    internal static bool CanShowConfirmation(int epoch, int originActor) { lock (Sync) return epoch == confirmationEpoch && Enabled && authoritative && !playable && capture && !TriggerSafetyManager.IsGlobalTriggerKillSwitchActive() && RtiNetworkManager.HasExecutionAuthority(authority) && (room == null || Actors.Contains(originActor)); }
+    internal static bool CanShowConfirmation(int epoch, int originActor) { lock (Sync) return epoch == confirmationEpoch && Enabled && authoritative && !playable && capture && !TriggerSafetyManager.IsGlobalTriggerKillSwitchActive() && RtiNetworkManager.HasExecutionAuthority(authority) && (room == null || originActor <= 0 || Actors.Contains(originActor)); }
     /// <summary>
     /// Drops the reserved head and spaces the next attempt by one interval.
     /// </summary>
