@@ -566,6 +566,10 @@ namespace RepoTwitchIntegration
             // level 3 gives 8.
             float speedValue = Math.Max(1.0f, speedUpgradeLevel) + 5f;
 
+            float originalCrouchSpeed = playerController.CrouchSpeed;
+            float originalMoveSpeed = playerController.MoveSpeed;
+            float originalSprintSpeed = playerController.SprintSpeed;
+
             playerController.CrouchSpeed = speedValue;
             playerController.MoveSpeed = speedValue;
             playerController.SprintSpeed = speedValue;
@@ -612,6 +616,14 @@ namespace RepoTwitchIntegration
                 // The reset targets whatever PlayerController.instance is now, not the cached
                 // controller.
                 PlayerController.instance.OverrideSpeed(1.0f, 0.1f, -1.0f);
+            }
+
+            // The speeds saved before the boost are written back to the cached controller.
+            if (playerController != null)
+            {
+                playerController.CrouchSpeed = originalCrouchSpeed;
+                playerController.MoveSpeed = originalMoveSpeed;
+                playerController.SprintSpeed = originalSprintSpeed;
             }
 
             if (Plugin.ExtendedLogging.Value)

@@ -221,12 +221,8 @@ public class PlayerController : MonoBehaviour
         if (overrideTimeScaleTimer > 0f && (overrideTimeScaleTimer -= dt) <= 0f) overrideTimeScale = 1f;
     }
 
-    // The override hands the walk, crouch and sprint speeds back to the player's own ones.
     public void OverrideSpeed(float speedMulti, float time, float releaseTime)
     {
-        MoveSpeed = 1f;
-        CrouchSpeed = 0.5f;
-        SprintSpeed = playerOriginalSprintSpeed;
         overrideSpeedMultiplier = speedMulti;
         overrideSpeedTimer = time;
     }
