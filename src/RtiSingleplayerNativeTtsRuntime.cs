@@ -432,13 +432,13 @@ namespace RepoTwitchIntegration
                     PendingSpeeches.Dequeue();
                     continuationUntilTime = Time.time + ChatManagerContinuationSeconds;
                 }
-                else if (Time.realtimeSinceStartup - pendingSpeech.QueuedAtRealtime > PendingSpeechTimeoutSeconds)
+                else if (!IsRuntimeReady() && Time.realtimeSinceStartup - pendingSpeech.QueuedAtRealtime > PendingSpeechTimeoutSeconds)
                 {
                     PendingSpeeches.Dequeue();
                     continuationUntilTime = Time.time + ChatManagerContinuationSeconds;
                     Plugin.Log.LogWarning($"Singleplayer native TTS discarded a queued message because the native TTS prefab did not become ready within {PendingSpeechTimeoutSeconds:0.###} seconds.");
                 }
-                else if (TryEnsureRuntime(activeAvatar, out _) && !IsAudioSourcePlaying() && IsRuntimeReady())
+                else if (TryEnsureRuntime(activeAvatar, out _) && !IsAudioSourcePlaying() && Time.time >= speechStartGraceUntilTime && IsRuntimeReady())
                 {
                     PendingSpeeches.Dequeue();
                     try
