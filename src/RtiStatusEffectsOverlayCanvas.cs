@@ -478,7 +478,7 @@ internal static class RtiStatusEffectsOverlayCanvas
     /// </summary>
     public static GameObject GetOrCreateCanvas()
     {
-        GameObject canvasObject = FindCanvasObject(CanvasName);
+        GameObject canvasObject = cachedCanvasObject != null ? cachedCanvasObject : FindCanvasObject(CanvasName);
         if (canvasObject == null)
         {
             // A canvas under the older name is renamed and reused rather than left beside a second
