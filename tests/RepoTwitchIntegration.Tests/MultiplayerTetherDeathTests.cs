@@ -1,6 +1,6 @@
 namespace RepoTwitchIntegration.Tests;
 
-/// <summary>B11's room, with extended logging (session ends and scans log only then) and a Mimic blast that kills.</summary>
+/// <summary>The two-player room of MultiplayerTests, with extended logging (session ends and scans log only then) and a Mimic blast that kills.</summary>
 public sealed class ExtendedLoggingRoom : IDisposable
 {
     public RoomFixture Room { get; } = new RoomFixture("\n[Global Options]\nExtended Logging = true\n\n[Event - Mimic]\nExplosion Damage = 200\n");

@@ -5,7 +5,7 @@ using static RepoTwitchIntegration.Tests.TwitchLoginTests;
 
 namespace RepoTwitchIntegration.Tests;
 
-// B8: chat, cheers, subs, raids, first-time chatters and TTS from the Twitch stand-in's chat,
+// Chat, cheers, subs, raids, first-time chatters and TTS from the Twitch stand-in's chat,
 // through the TwitchChatAPI stand-in the host loads from the plug-in folder.
 [Collection("game")]
 public sealed class TwitchChatTests(GameFixture game)

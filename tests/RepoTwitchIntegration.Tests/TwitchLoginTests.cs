@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace RepoTwitchIntegration.Tests;
 
-// B7: the Twitch login and EventSub redeems against the Twitch stand-in the fixture starts.
+// The Twitch login and EventSub redeems against the Twitch stand-in the fixture starts.
 [Collection("game")]
 public sealed class TwitchLoginTests(GameFixture game)
 {
