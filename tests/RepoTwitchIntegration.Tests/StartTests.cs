@@ -128,7 +128,7 @@ public sealed class StartTests(GameFixture game)
 
     private static ConfigEntry<string> KeyEntry()
     {
-        BaseUnityPlugin plugin = (BaseUnityPlugin)Chainloader.PluginInfos["dalvino.repo.twitchintegration"].Instance;
+        BaseUnityPlugin plugin = Chainloader.PluginInfos["dalvino.repo.twitchintegration"].Instance;
         return (ConfigEntry<string>)plugin.Config[new ConfigDefinition("Web Request Config", "Web Request Key")];
     }
 

@@ -97,7 +97,7 @@ public sealed class TwitchLoginTests(GameFixture game)
     {
         game.Main(() =>
         {
-            BaseUnityPlugin plugin = (BaseUnityPlugin)Chainloader.PluginInfos["dalvino.repo.twitchintegration"].Instance;
+            BaseUnityPlugin plugin = Chainloader.PluginInfos["dalvino.repo.twitchintegration"].Instance;
             return ((ConfigEntry<T>)plugin.Config[new ConfigDefinition(section, key)]).Value = value;
         });
         string text = value is bool b ? (b ? "true" : "false") : Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
