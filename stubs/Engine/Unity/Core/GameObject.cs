@@ -300,7 +300,7 @@ namespace UnityEngine
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             GameObject go = new GameObject(type.ToString());
-            MeshFilter filter = go.AddComponent<MeshFilter>();
+            go.AddComponent<MeshFilter>();
             go.AddComponent<MeshRenderer>();
             switch (type)
             {
