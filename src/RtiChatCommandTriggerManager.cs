@@ -44,7 +44,7 @@ internal static class RtiChatCommandTriggerManager
             return true;
         }
 
-        if (!TriggerAliasRegistry.TryResolveChatCommandEffect(commandText, out string effectRN, out string rejectionReason))
+        if (!TriggerAliasRegistry.TryResolveChatCommandEffect(commandText, out string resolvedEffect, out string rejectionReason))
         {
             LogIgnored("Ignored RTI chat command because the alias is not enabled for chat commands.", user, message, rejectionReason);
             return true;
@@ -52,7 +52,7 @@ internal static class RtiChatCommandTriggerManager
 
         RtiTargetCategory category;
         // Effects without a registered category share the Event cooldown.
-        if (!TriggerAliasRegistry.TryGetResolvedEffectCategory(effectRN, out category))
+        if (!TriggerAliasRegistry.TryGetResolvedEffectCategory(resolvedEffect, out category))
             category = RtiTargetCategory.Event;
 
         string viewerName = GetViewerName(user);
@@ -98,7 +98,7 @@ internal static class RtiChatCommandTriggerManager
 
         TriggerRequest request = new TriggerRequest
         {
-            Effect = effectRN,
+            Effect = resolvedEffect,
             User = viewerName,
             QueueDisplayName = commandPrefix + " " + commandText,
             Source = "twitchchatcommand",
@@ -134,7 +134,7 @@ internal static class RtiChatCommandTriggerManager
                 "  User: " + request.User + "\n" +
                 "  Message: " + message + "\n" +
                 "  Alias: " + commandText + "\n" +
-                "  Effect: " + effectRN + "\n" +
+                "  Effect: " + resolvedEffect + "\n" +
                 "  Category: " + category.ToString() + "\n" +
                 "  Cooldown authority: " + (hostAuthority ? "host/singleplayer" : (RtiChatCommandTriggerOptions.SharedUserCooldown ? "host after forwarding" : "host global/category plus client-local per-user")) + "\n" +
                 "  Queue response: " + queueResponse);

@@ -98,7 +98,7 @@ internal static class RtiPausedTriggerQueue {
     /// true means the queue decided, and accepted says which way.
     /// </summary>
     internal static bool TryAdmit(TriggerRequest request, out bool accepted, out string reason) {
-        int confirmationActor = -1; accepted = false; reason = "";
+        int confirmationEpochAtAdmission = -1; accepted = false; reason = "";
         lock (Sync) {
             if (!Enabled) return false;
             if (!authoritative || (!playable && !capture)) return false;
@@ -121,13 +121,13 @@ internal static class RtiPausedTriggerQueue {
             SeenOrder.Enqueue(key);
             while (SeenOrder.Count > 2048) Seen.Remove(SeenOrder.Dequeue());
             request.PausedQueueOwned = true; request.SuppressIndividualMessage = false;
-            // Despite its name, this captures the current confirmation epoch; -1 means no notice.
+            // This captures the current confirmation epoch; -1 means no notice.
             // A later clear bumps the epoch, so the scheduled notice is refused.
-            Pending.AddLast(request); if (!playable) confirmationActor = confirmationEpoch;
+            Pending.AddLast(request); if (!playable) confirmationEpochAtAdmission = confirmationEpoch;
             accepted = true; reason = "Queued effect for the next playable level: " + request.Effect + ". Pending actions: " + Pending.Count;
         }
         // Scheduling happens outside the lock.
-        if (confirmationActor >= 0) RtiQueuedTriggerNotices.Schedule(request, confirmationActor);
+        if (confirmationEpochAtAdmission >= 0) RtiQueuedTriggerNotices.Schedule(request, confirmationEpochAtAdmission);
         RtiCrashBreadcrumbs.MarkRequest("PAUSED_QUEUE_ACCEPTED", request, reason, true);
         return true;
     }
