@@ -137,7 +137,7 @@ namespace RepoTwitchIntegration
             // Worked example: a 10 s duration starts the fade-out 8 s from now (10 - 2). A 1 s
             // duration gives max(0.5, -1) = 0.5, so the fade-out never starts before the 0.5 s
             // fade-in has finished.
-            float readableDuration = Math.Max(LoomShaderFadeOutOpacity, duration);
+            float readableDuration = Math.Max(0.10f, duration);
             float fade_out_start_seconds = Math.Max(LoomShaderFadeInSeconds, readableDuration - LoomShaderFadeOutSeconds);
             // Time is absolute game time. The -1 default means no lifetime was set, and the
             // overlay then stays at full opacity after fading in.

@@ -108,7 +108,7 @@ internal sealed class RtiProteinPlayerScaleController : MonoBehaviour
 
         // A refresh can extend the expiry but never shorten it, and the added time is at least
         // 0.10s. Example: expiry 10, time 8, duration 5 gives an expiry of 13.
-        expireAtTime = Mathf.Max(expireAtTime, Time.time + Mathf.Max(FirstPersonCeilingClearanceHoldSeconds, duration));
+        expireAtTime = Mathf.Max(expireAtTime, Time.time + Mathf.Max(0.10f, duration));
         triggerId = refreshedTriggerId ?? "";
         source = refreshedSource ?? "";
 

@@ -791,8 +791,8 @@ namespace RepoTwitchIntegration
 
             if (RtiTeleportEventOptions.UseIndoorFallbackRanges)
             {
-                AddSearchRange(ranges, RaycastStartHeight, 60f, "indoor fallback 1");
-                AddSearchRange(ranges, DesiredPointNavMeshSearchDistance, 40f, "indoor fallback 2");
+                AddSearchRange(ranges, 20f, 60f, "indoor fallback 1");
+                AddSearchRange(ranges, 10f, 40f, "indoor fallback 2");
                 AddSearchRange(ranges, 5f, 25f, "indoor fallback 3");
                 AddSearchRange(ranges, 3f, 15f, "nearby fallback");
             }

@@ -682,7 +682,7 @@ namespace RepoTwitchIntegration
                 return false;
             }
 
-            if (HasHurtColliderBelow(candidate, LevelReadyDelaySeconds))
+            if (HasHurtColliderBelow(candidate, 2.5f))
             {
                 return false;
             }

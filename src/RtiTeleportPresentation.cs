@@ -98,8 +98,8 @@ namespace RepoTwitchIntegration
                 float frequency = Mathf.Lerp(880f, 180f, normalized);
                 // A half sine, zero at both ends, so the clip starts and stops without clicks.
                 float envelope = Mathf.Sin(normalized * Mathf.PI);
-                // Scaling by ClipDurationSeconds caps the peak amplitude at 0.35.
-                float value = Mathf.Sin(Mathf.PI * 2f * frequency * time) * envelope * ClipDurationSeconds;
+                // The 0.35 factor caps the peak amplitude.
+                float value = Mathf.Sin(Mathf.PI * 2f * frequency * time) * envelope * 0.35f;
                 samples[i] = value;
             }
 

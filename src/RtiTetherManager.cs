@@ -1022,7 +1022,7 @@ namespace RepoTwitchIntegration
             Vector3 desired = anchorPosition + (direction * clampedTeleportDistance);
             desired.y = anchorPosition.y;
             float minTargetDistance = Mathf.Max(0.5f, clampedTeleportDistance * 0.65f);
-            float maxTargetDistance = Mathf.Max(minTargetDistance + TeleportLandingVerticalOffset, clampedTeleportDistance * TetherIntersectionEndpointScaleMultiplier);
+            float maxTargetDistance = Mathf.Max(minTargetDistance + 0.25f, clampedTeleportDistance * 1.35f);
             Vector3 destination = desired;
             string destinationReport;
 
@@ -1517,7 +1517,7 @@ namespace RepoTwitchIntegration
                 UnityEngine.Color rimColor = UnityEngine.Color.Lerp(
                     tetherColor,
                     UnityEngine.Color.white,
-                    TetherIntersectionBaseOpacity);
+                    0.18f);
 
                 rimColor.a = Mathf.Lerp(TetherIntersectionBaseOpacity, 0.42f, tension) * fade;
 
@@ -1530,7 +1530,7 @@ namespace RepoTwitchIntegration
                 SetTetherMaterialFloatIfPresent(material, "_IntersectionWidth", Mathf.Lerp(0.30f, 0.52f, tension));
                 SetTetherMaterialFloatIfPresent(material, "_IntersectionPower", Mathf.Lerp(1.20f, 1.75f, tension));
                 SetTetherMaterialFloatIfPresent(material, "_RimPower", 1.75f);
-                SetTetherMaterialFloatIfPresent(material, "_NoiseStrength", Mathf.Lerp(0.08f, TetherIntersectionBaseOpacity, tension));
+                SetTetherMaterialFloatIfPresent(material, "_NoiseStrength", Mathf.Lerp(0.08f, 0.18f, tension));
                 SetTetherMaterialFloatIfPresent(material, "_NoiseScale", Mathf.Lerp(5.5f, 8.5f, tension));
                 SetTetherMaterialFloatIfPresent(material, "_ScrollSpeed", Mathf.Lerp(0.65f, 1.25f, tension));
 
@@ -2803,7 +2803,7 @@ namespace RepoTwitchIntegration
                     + (outwardArc.normalized * maximumOutwardDistance);
 
                 UnityEngine.Color visibleCoreColor =
-                    UnityEngine.Color.Lerp(coreColor, beamColor, TetherIntersectionBaseOpacity);
+                    UnityEngine.Color.Lerp(coreColor, beamColor, 0.18f);
 
                 visibleCoreColor.a = Mathf.Lerp(0.42f, TetherIntersectionOutlineOpacity, activity) * Mathf.Clamp01(opacityFactor);
 
@@ -2931,7 +2931,7 @@ namespace RepoTwitchIntegration
                 return UnityEngine.Color.Lerp(safe, warning, t / 0.65f);
             }
 
-            return UnityEngine.Color.Lerp(warning, danger, (t - 0.65f) / TetherBreakFadeSeconds);
+            return UnityEngine.Color.Lerp(warning, danger, (t - 0.65f) / 0.35f);
         }
 
         private static UnityEngine.Color GetTetherCoreColor(float tension)
@@ -3441,7 +3441,7 @@ namespace RepoTwitchIntegration
 
             try
             {
-                float movement = violent ? strength * dt * TetherBreakFadeSeconds : strength * dt * 0.08f;
+                float movement = violent ? strength * dt * 0.35f : strength * dt * 0.08f;
                 localAvatar.transform.position = localAvatar.transform.position + (direction * movement);
 
                 // The controller is moved along with the avatar when they are separate objects.
@@ -3465,7 +3465,7 @@ namespace RepoTwitchIntegration
             // Every candidate name and overload is tried; TryInvokeRuntimeMethod only calls a
             // method whose name and argument count match, so missing ones are simply skipped.
             object tumble = GetRuntimeMemberObject(localAvatar, "tumble");
-            float tumbleTime = TetherStandingAnchorHeight;
+            float tumbleTime = 0.75f;
 
             if (tumble != null)
             {

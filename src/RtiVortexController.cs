@@ -60,16 +60,16 @@ namespace RepoTwitchIntegration
 
         public void Initialize(float effectDuration, float pullRadius, float effectPullStrength, float effectSurgeForce, bool shouldProtectValuables, float effectValuableProtectionTimer, string effectUser, string effectTriggerId)
         {
-            // The scan-interval constant doubles as a floor here. A zero or negative duration or
-            // radius becomes 0.1, so the effect always lives and reaches at least that far.
-            duration = Math.Max(VortexAttributionScanInterval, effectDuration);
-            radius = Math.Max(VortexAttributionScanInterval, pullRadius);
+            // A zero or negative duration or radius becomes 0.1, so the effect always lives and
+            // reaches at least that far.
+            duration = Math.Max(0.10f, effectDuration);
+            radius = Math.Max(0.10f, pullRadius);
             pullStrength = Math.Max(0f, effectPullStrength);
             surgeForce = Math.Max(0f, effectSurgeForce);
             protectValuables = shouldProtectValuables;
             // This floor of 0.05 s keeps each lease refresh from expiring the moment it is
             // granted.
-            valuableProtectionTimer = Math.Max(VortexPlayerAffectScanInterval, effectValuableProtectionTimer);
+            valuableProtectionTimer = Math.Max(0.05f, effectValuableProtectionTimer);
             user = effectUser ?? "";
             triggerId = effectTriggerId ?? "";
             // expireAtTime stays 0 until this runs, and Update destroys the object once Time.time
@@ -187,7 +187,7 @@ namespace RepoTwitchIntegration
             TrySetRuntimeMemberValue(slowWalkerAttack, "surgeForce", surgeForce, out report);
             // The surge reaches half the pull radius, with a 0.1 floor. For example, radius 6
             // gives surgeRadius 3.
-            TrySetRuntimeMemberValue(slowWalkerAttack, "surgeRadius", Math.Max(VortexAttributionScanInterval, radius * 0.5f), out report);
+            TrySetRuntimeMemberValue(slowWalkerAttack, "surgeRadius", Math.Max(0.10f, radius * 0.5f), out report);
 
             object vacuumSphereObject = GetRuntimeMemberObject(slowWalkerAttack, "vacuumSphere");
             Transform foundVacuumSphere = vacuumSphereObject as Transform;
@@ -196,7 +196,7 @@ namespace RepoTwitchIntegration
                 vacuumSphere = foundVacuumSphere;
                 // Scale is set to the diameter. For example, radius 6 gives a localScale of 12 on
                 // every axis.
-                vacuumSphere.localScale = Vector3.one * Math.Max(VortexAttributionScanInterval, radius * 2f);
+                vacuumSphere.localScale = Vector3.one * Math.Max(0.10f, radius * 2f);
             }
 
             string nativePlayerSuppressionReport;
@@ -297,7 +297,7 @@ namespace RepoTwitchIntegration
                 // Keeping the native timer equal to the remaining lifetime stops the native state
                 // from ending early or outlasting expiry. For example, 2.3 s left writes 2.3, and
                 // the 0.1 floor applies in the last moments.
-                TrySetRuntimeMemberValue(slowWalkerAttack, "stateTimer", Math.Max(VortexAttributionScanInterval, expireAtTime - Time.time), out report);
+                TrySetRuntimeMemberValue(slowWalkerAttack, "stateTimer", Math.Max(0.10f, expireAtTime - Time.time), out report);
             }
         }
 
@@ -414,7 +414,7 @@ namespace RepoTwitchIntegration
 
                 // Bodies within 0.05 of the centre are left alone, avoiding a direction taken from
                 // an almost zero vector.
-                if (distance <= VortexPlayerAffectScanInterval)
+                if (distance <= 0.05f)
                 {
                     continue;
                 }
@@ -423,7 +423,7 @@ namespace RepoTwitchIntegration
                 // edge objects moving. For example, radius 6, distance 4.5 and pullStrength 20
                 // give falloff 0.25 and an acceleration of 5, independent of mass.
                 float falloff = 1f - Mathf.Clamp01(distance / radius);
-                float strength = pullStrength * Math.Max(VortexAttributionScanInterval, falloff);
+                float strength = pullStrength * Math.Max(0.10f, falloff);
 
                 hitRigidbody.AddForce(toCenter.normalized * strength, ForceMode.Acceleration);
             }
