@@ -369,7 +369,7 @@ namespace RepoTwitchIntegration
 
                 for (int i = 0; i < sampleCount; i++)
                 {
-                    float t = (float)i / (float)sampleRate;
+                    float t = (float)i / sampleRate;
                     float tone = Mathf.Sin(t * 471.2389f) * 0.38f + Mathf.Sin(t * 644.0265f) * 0.16f + Mathf.Sin(t * 816.8141f) * 0.08f;
                     // The peak is bounded by (0.38 + 0.16 + 0.08) * 0.45 = 0.279, so samples stay
                     // well inside -1 to 1.
