@@ -89,7 +89,7 @@ internal static class RtiPausedTriggerQueue {
     /// A web source wins over the kind. The three TTS kinds map to their own categories; any other
     /// kind passes through lowercased, and one with no bound category is refused while paused.
     /// </summary>
-    private static string Category(TriggerRequest r) { if (string.Equals(r.Source, "web", StringComparison.OrdinalIgnoreCase)) return "web"; var k = (r.TriggerKind ?? "").ToLowerInvariant(); if (k == "ttschannelpoint") return "channelpointredeem"; if (k == "ttscustompowerup") return "custompowerupredeem"; if (k == "ttscommand") return "chatcommand"; return k; }
+    private static string Category(TriggerRequest request) { if (string.Equals(request.Source, "web", StringComparison.OrdinalIgnoreCase)) return "web"; var kind = (request.TriggerKind ?? "").ToLowerInvariant(); if (kind == "ttschannelpoint") return "channelpointredeem"; if (kind == "ttscustompowerup") return "custompowerupredeem"; if (kind == "ttscommand") return "chatcommand"; return kind; }
 
     internal static bool ShouldDeferSelection => Enabled;
 

@@ -115,11 +115,11 @@ namespace RepoTwitchIntegration
                 // Rejects when no session is stored for this trigger, when it has expired, while
                 // it is still inside its activation grace period, or when a newer run of the same
                 // trigger has replaced it.
-                if (!NetworkPullSessions.TryGetValue(triggerId, out var s) || s == null || s.Expires <= Time.time || Time.time < s.PullsAllowedAt || !IsSessionVersionCurrent(triggerId, s.Version)) return false;
+                if (!NetworkPullSessions.TryGetValue(triggerId, out var session) || session == null || session.Expires <= Time.time || Time.time < session.PullsAllowedAt || !IsSessionVersionCurrent(triggerId, session.Version)) return false;
                 // Pair order does not matter: a request for (7, 3) matches a link stored as 3-7.
-                foreach (var y in s.Links)
-                    if ((y.FirstActor == first && y.SecondActor == second) || (y.FirstActor == second && y.SecondActor == first))
-                    { strength = s.Settings.TumblePullStrength; gracePeriod = s.Settings.ActivationGracePeriod; return true; }
+                foreach (var link in session.Links)
+                    if ((link.FirstActor == first && link.SecondActor == second) || (link.FirstActor == second && link.SecondActor == first))
+                    { strength = session.Settings.TumblePullStrength; gracePeriod = session.Settings.ActivationGracePeriod; return true; }
             }
             return false;
         }
