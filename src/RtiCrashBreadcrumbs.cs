@@ -1010,16 +1010,15 @@ namespace RepoTwitchIntegration
                 return false;
             }
 
-            string normalized = stage;
-            return string.Equals(normalized, "SESSION_START", StringComparison.OrdinalIgnoreCase)
-                || string.Equals(normalized, "SESSION_END", StringComparison.OrdinalIgnoreCase)
-                || normalized.IndexOf("UNHANDLED_EXCEPTION", StringComparison.OrdinalIgnoreCase) >= 0
-                || normalized.IndexOf("WORKER_EXCEPTION", StringComparison.OrdinalIgnoreCase) >= 0
-                || normalized.IndexOf("MAIN_THREAD_EXECUTION_START", StringComparison.OrdinalIgnoreCase) >= 0
-                || normalized.IndexOf("EVENT_EXECUTION_CALL_START", StringComparison.OrdinalIgnoreCase) >= 0
-                || normalized.IndexOf("MAIN_THREAD_EVENT_COMPLETED", StringComparison.OrdinalIgnoreCase) >= 0
-                || normalized.IndexOf("MAIN_THREAD_BOON_COMPLETED", StringComparison.OrdinalIgnoreCase) >= 0
-                || normalized.IndexOf("MIMIC_CONFIGURED_EXPLOSION", StringComparison.OrdinalIgnoreCase) >= 0;
+            return string.Equals(stage, "SESSION_START", StringComparison.OrdinalIgnoreCase)
+                || string.Equals(stage, "SESSION_END", StringComparison.OrdinalIgnoreCase)
+                || stage.IndexOf("UNHANDLED_EXCEPTION", StringComparison.OrdinalIgnoreCase) >= 0
+                || stage.IndexOf("WORKER_EXCEPTION", StringComparison.OrdinalIgnoreCase) >= 0
+                || stage.IndexOf("MAIN_THREAD_EXECUTION_START", StringComparison.OrdinalIgnoreCase) >= 0
+                || stage.IndexOf("EVENT_EXECUTION_CALL_START", StringComparison.OrdinalIgnoreCase) >= 0
+                || stage.IndexOf("MAIN_THREAD_EVENT_COMPLETED", StringComparison.OrdinalIgnoreCase) >= 0
+                || stage.IndexOf("MAIN_THREAD_BOON_COMPLETED", StringComparison.OrdinalIgnoreCase) >= 0
+                || stage.IndexOf("MIMIC_CONFIGURED_EXPLOSION", StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
         private static void StartWriterThread()

@@ -526,13 +526,11 @@ namespace RepoTwitchIntegration
                 sourceForExplosion.DisplaySelectedNameOverride = "Donation";
             }
 
-            TriggerResult explosionSource = sourceForExplosion;
-
             // Attribution is registered on this gameObject before the explosion is spawned with
             // the same gameObject.
             TriggerAttributionManager.RegisterSpawnedObject(
                 gameObject,
-                explosionSource,
+                sourceForExplosion,
                 "Mimic",
                 "eventmimic",
                 "event");
@@ -546,19 +544,19 @@ namespace RepoTwitchIntegration
                     "  Reason: " + reason + "\n" +
                     "  Fuse type: " + fuseType + "\n" +
                     "  Fuse seconds: " + activeFuseSeconds.ToString("0.###") + "\n" +
-                    "  User: " + explosionSource.User + "\n" +
-                    "  Trigger ID: " + explosionSource.TriggerId);
+                    "  User: " + sourceForExplosion.User + "\n" +
+                    "  Trigger ID: " + sourceForExplosion.TriggerId);
             }
 
             // Holders are resolved from playerGrabbing before the Break and destroy methods run
             // and before colliders are disabled, so the popup targets the players who were
             // carrying the bag at that moment.
-            ShowRevealPopupToHolders(explosionSource);
+            ShowRevealPopupToHolders(sourceForExplosion);
 
             TryBreakOrHideBag();
 
             // Do the visible boom before destroying the bag.
-            RtiMimicExplosionHelper.SpawnHumanGrenadeExplosion(explosionPosition, explosionSource, gameObject);
+            RtiMimicExplosionHelper.SpawnHumanGrenadeExplosion(explosionPosition, sourceForExplosion, gameObject);
 
             DestroyBagObject();
         }

@@ -2310,8 +2310,6 @@ internal static class RtiMimicExplosionHelper
             return false;
         }
 
-        var value = text;
-
         var nonExplosionTerms = new[]
         {
             "countdown",
@@ -2331,7 +2329,7 @@ internal static class RtiMimicExplosionHelper
 
         foreach (var term in nonExplosionTerms)
         {
-            if (ContainsOrdinalIgnoreCase(value, term))
+            if (ContainsOrdinalIgnoreCase(text, term))
             {
                 return true;
             }
