@@ -818,7 +818,7 @@ namespace RepoTwitchIntegration
                 localEffectLight = RtiPlayerEffectManager.CreateLocalPlayerEffectLightSource(
                     "RTI Moshpit Boombox Zone Player Lights",
                     localAvatar.transform,
-                    new UnityEngine.Vector3(0f, BananaSongPlaybackBehindToleranceSeconds, 0f),
+                    new UnityEngine.Vector3(0f, 1.25f, 0f),
                     Mathf.Max(0.5f, endTime - Time.time),
                     RtiPlayerEffectManager.GetMoshpitPrimaryColor(bananaModeEnabledForThisObject),
                     RtiPlayerEffectManager.GetMoshpitSecondaryColor(bananaModeEnabledForThisObject),
