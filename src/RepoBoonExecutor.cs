@@ -71,7 +71,7 @@ namespace RepoTwitchIntegration
         {
             var allItems = REPOLib.Modules.Items.AllItems;
             int registryCount = REPOLib.Modules.Items.AllItems == null ? 0 : REPOLib.Modules.Items.AllItems.Count;
-            int scene = (int)UnityEngine.SceneManagement.SceneManager.GetActiveScene().handle;
+            int scene = UnityEngine.SceneManagement.SceneManager.GetActiveScene().handle;
             // The dirty flag is read and cleared atomically before the other checks. An
             // invalidation that arrives after this line survives until the next refresh instead of
             // being lost.

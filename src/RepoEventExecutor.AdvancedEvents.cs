@@ -144,7 +144,7 @@ public static partial class RepoEventExecutor {
 
     StringBuilder hitReport = new StringBuilder();
     hitReport.AppendLine("Camera-to-gumball ray diagnostics:");
-    hitReport.AppendLine("      Camera: " + ((UnityEngine.Object) cameraTransform).name);
+    hitReport.AppendLine("      Camera: " + cameraTransform.name);
     hitReport.AppendLine("      Raw origin: " + cameraPosition.ToString());
     hitReport.AppendLine("      Adjusted origin: " + rayOrigin.ToString());
     hitReport.AppendLine("      Focus point: " + gumballPoint.ToString());
@@ -171,7 +171,7 @@ public static partial class RepoEventExecutor {
 
       // The diagnostics are added before the skip decisions. The report therefore lists every hit
       // examined, up to and including the one that decides.
-      hitReport.AppendLine("      Hit:\n        Collider: " + ((UnityEngine.Object) hit.collider).name + "\n        Object: " + ((UnityEngine.Object) ((UnityEngine.Component) hit.collider).gameObject).name + "\n        Layer: " + ((UnityEngine.Component) hit.collider).gameObject.layer.ToString() + " / " + LayerMask.LayerToName(((UnityEngine.Component) hit.collider).gameObject.layer) + "\n        Distance: " + hit.distance.ToString("0.###") + "\n        Point: " + hit.point.ToString() + "\n        Ignored near origin: " + hitIsNearStart.ToString() + "\n        Ignored target avatar: " + hitIsTargetAvatar.ToString() + "\n        Is spawned gumball: " + hitIsSpawnedGumball.ToString() + "\n        Path: " + BuildTransformPathForLog(hitTransform));
+      hitReport.AppendLine("      Hit:\n        Collider: " + hit.collider.name + "\n        Object: " + hit.collider.gameObject.name + "\n        Layer: " + hit.collider.gameObject.layer.ToString() + " / " + LayerMask.LayerToName(hit.collider.gameObject.layer) + "\n        Distance: " + hit.distance.ToString("0.###") + "\n        Point: " + hit.point.ToString() + "\n        Ignored near origin: " + hitIsNearStart.ToString() + "\n        Ignored target avatar: " + hitIsTargetAvatar.ToString() + "\n        Is spawned gumball: " + hitIsSpawnedGumball.ToString() + "\n        Path: " + BuildTransformPathForLog(hitTransform));
 
       if (hitIsNearStart) {
         continue;
@@ -208,7 +208,7 @@ public static partial class RepoEventExecutor {
     Transform current = transform;
 
     while (current != null) {
-      parts.Add(((UnityEngine.Object) current).name);
+      parts.Add(current.name);
       current = current.parent;
     }
 
@@ -228,11 +228,11 @@ public static partial class RepoEventExecutor {
     }
 
     Component component = FindComponentByTypeNameIncludingBaseTypes(spawnedObject, componentName);
-    if (((UnityEngine.Object) component) == null) {
+    if (component == null) {
       return false;
     }
 
-    FieldInfo field = FindFieldIncludingBaseTypes(((object) component).GetType(), fieldName);
+    FieldInfo field = FindFieldIncludingBaseTypes(component.GetType(), fieldName);
     if (field == null) {
       return false;
     }
@@ -467,11 +467,11 @@ public static partial class RepoEventExecutor {
     }
 
     Component component = FindComponentByTypeNameIncludingBaseTypes(spawnedObject, componentName);
-    if (((UnityEngine.Object) component) == null) {
+    if (component == null) {
       return false;
     }
 
-    MethodInfo method = FindMethodIncludingBaseTypes(((object) component).GetType(), methodName, new Type[] { typeof(PlayerAvatar) });
+    MethodInfo method = FindMethodIncludingBaseTypes(component.GetType(), methodName, new Type[] { typeof(PlayerAvatar) });
     if (method == null) {
       return false;
     }
@@ -563,12 +563,12 @@ public static partial class RepoEventExecutor {
     }
 
     Component component = FindComponentByTypeNameIncludingBaseTypes(spawnedObject, componentName);
-    if (((UnityEngine.Object) component) == null) {
+    if (component == null) {
       return false;
     }
 
     MethodInfo method = FindMethodIncludingBaseTypes(
-      ((object) component).GetType(),
+      component.GetType(),
       methodName,
       new Type[] {
         typeof(PlayerAvatar),
@@ -585,7 +585,7 @@ public static partial class RepoEventExecutor {
       return true;
     }
     catch (Exception ex) {
-      Plugin.Log.LogWarning("Failed to invoke " + ((object) component).GetType().Name + "." + methodName + "(PlayerAvatar, GameObject) on " + spawnedObject.name + ": " + ex.Message);
+      Plugin.Log.LogWarning("Failed to invoke " + component.GetType().Name + "." + methodName + "(PlayerAvatar, GameObject) on " + spawnedObject.name + ": " + ex.Message);
       return false;
     }
   }
@@ -694,12 +694,12 @@ public static partial class RepoEventExecutor {
     }
 
     Component component = FindComponentByTypeNameIncludingBaseTypes(spawnedObject, componentName);
-    if (((UnityEngine.Object) component) == null) {
+    if (component == null) {
       return false;
     }
 
     // An empty parameter list matches only the no-argument overload.
-    MethodInfo method = FindMethodIncludingBaseTypes(((object) component).GetType(), methodName, new Type[0]);
+    MethodInfo method = FindMethodIncludingBaseTypes(component.GetType(), methodName, new Type[0]);
     if (method == null) {
       return false;
     }
@@ -709,7 +709,7 @@ public static partial class RepoEventExecutor {
       return true;
     }
     catch (Exception ex) {
-      Plugin.Log.LogWarning("Failed to invoke " + ((object) component).GetType().Name + "." + methodName + "() on " + spawnedObject.name + ": " + ex.Message);
+      Plugin.Log.LogWarning("Failed to invoke " + component.GetType().Name + "." + methodName + "() on " + spawnedObject.name + ": " + ex.Message);
       return false;
     }
   }
@@ -720,11 +720,11 @@ public static partial class RepoEventExecutor {
     }
 
     Component component = FindComponentByTypeNameIncludingBaseTypes(spawnedObject, componentName);
-    if (((UnityEngine.Object) component) == null) {
+    if (component == null) {
       return false;
     }
 
-    MethodInfo method = FindMethodIncludingBaseTypes(((object) component).GetType(), methodName, new Type[] { typeof(bool) });
+    MethodInfo method = FindMethodIncludingBaseTypes(component.GetType(), methodName, new Type[] { typeof(bool) });
     if (method == null) {
       return false;
     }
@@ -736,7 +736,7 @@ public static partial class RepoEventExecutor {
     catch (Exception ex) {
       // MethodInfo.Invoke wraps the method's own exception in a TargetInvocationException.
       // GetBaseException logs the underlying one.
-      Plugin.Log.LogWarning("Failed to invoke " + ((object) component).GetType().Name + "." + methodName + "(" + value + ") on " + spawnedObject.name + ": " + ex.GetBaseException());
+      Plugin.Log.LogWarning("Failed to invoke " + component.GetType().Name + "." + methodName + "(" + value + ") on " + spawnedObject.name + ": " + ex.GetBaseException());
       return false;
     }
   }
@@ -747,11 +747,11 @@ public static partial class RepoEventExecutor {
     }
 
     Component component = FindComponentByTypeNameIncludingBaseTypes(spawnedObject, componentName);
-    if (((UnityEngine.Object) component) == null) {
+    if (component == null) {
       return false;
     }
 
-    MethodInfo method = FindMethodIncludingBaseTypes(((object) component).GetType(), methodName, new Type[] { typeof(bool), typeof(int) });
+    MethodInfo method = FindMethodIncludingBaseTypes(component.GetType(), methodName, new Type[] { typeof(bool), typeof(int) });
     if (method == null) {
       return false;
     }
@@ -761,7 +761,7 @@ public static partial class RepoEventExecutor {
       return true;
     }
     catch (Exception ex) {
-      Plugin.Log.LogWarning("Failed to invoke " + ((object) component).GetType().Name + "." + methodName + "(" + boolValue + ", " + intValue + ") on " + spawnedObject.name + ": " + ex.Message);
+      Plugin.Log.LogWarning("Failed to invoke " + component.GetType().Name + "." + methodName + "(" + boolValue + ", " + intValue + ") on " + spawnedObject.name + ": " + ex.Message);
       return false;
     }
   }

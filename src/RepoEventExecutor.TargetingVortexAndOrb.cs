@@ -481,7 +481,7 @@ namespace RepoTwitchIntegration
             MultiplayerHandlingOption handling =
                 eventDefinition == null
                     ? MultiplayerHandlingOption.TargetPlayer
-                    : (MultiplayerHandlingOption)eventDefinition.MultiplayerHandling;
+                    : eventDefinition.MultiplayerHandling;
 
             bool protectedAllPlayersHandling =
                 eventDefinition == null
@@ -552,7 +552,7 @@ namespace RepoTwitchIntegration
             MultiplayerHandlingOption handling =
                 eventDefinition == null
                     ? MultiplayerHandlingOption.TargetPlayer
-                    : (MultiplayerHandlingOption)eventDefinition.MultiplayerHandling;
+                    : eventDefinition.MultiplayerHandling;
 
             bool protectedAllPlayersHandling =
                 eventDefinition == null
