@@ -623,7 +623,7 @@ public static partial class RepoEventExecutor {
     // The name and asset fall back to fixed values when eventDefinition is null.
     yield return BreakValuableThenCleanupAfterDelay(
       spawnedObject,
-      GumballCameraRayOriginForwardOffset,
+      0.05f,
       10f,
       eventDefinition == null ? "Hypnosis" : eventDefinition.Name,
       eventDefinition == null ? "Valuable Museum Gumball" : eventDefinition.AssetName,

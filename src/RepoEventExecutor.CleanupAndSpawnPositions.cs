@@ -745,7 +745,7 @@ namespace RepoTwitchIntegration
                 -0.75f,
                 0.75f,
                 -1.25f,
-                GumballMachineMinimumSafeDistanceFromPlayer
+                1.25f
             };
 
             StringBuilder rejectedReports = new StringBuilder();
@@ -961,7 +961,7 @@ namespace RepoTwitchIntegration
             Vector3 direction = pathEnd - pathStart;
             float distance = direction.magnitude;
 
-            if (distance <= GumballCameraRayOriginForwardOffset)
+            if (distance <= 0.05f)
             {
                 report = "Path distance was effectively zero.";
                 return false;

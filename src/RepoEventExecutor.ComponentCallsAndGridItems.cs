@@ -16,7 +16,7 @@ public static partial class RepoEventExecutor {
     /// <summary>
     /// Builds a launch direction pointing away from the local player along the ground, tilted up by
     /// a fixed 0.35 and jittered by a random vector inside a sphere of radius
-    /// GumballMachineSpawnPathNearTargetIgnoreDistance. With no spawned object or no local avatar
+    /// 0.2. With no spawned object or no local avatar
     /// the base is Vector3.forward. Example: an offset of (3, 0, 4) normalizes to (0.6, 0, 0.8),
     /// then becomes (0.6, 0.35, 0.8) before the jitter and the final normalize.
     /// </summary>
@@ -37,7 +37,7 @@ public static partial class RepoEventExecutor {
 
         direction.Normalize();
         direction += Vector3.up * 0.35f;
-        direction += UnityEngine.Random.insideUnitSphere * GumballMachineSpawnPathNearTargetIgnoreDistance;
+        direction += UnityEngine.Random.insideUnitSphere * 0.20f;
 
         return direction.normalized;
     }
@@ -890,7 +890,7 @@ public static partial class RepoEventExecutor {
                 // candidate is skipped.
                 for (int attempt = 0; attempt <= 6; attempt++) {
 
-                    if (!HasObjectInsidePoint(targetPosition, GumballLineOfSightCheckInterval)) {
+                    if (!HasObjectInsidePoint(targetPosition, 0.15f)) {
                         lineOfSightBlocked = false;
                         break;
                     }

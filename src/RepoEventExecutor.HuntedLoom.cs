@@ -550,7 +550,7 @@ namespace RepoTwitchIntegration
 
             string speedReport;
             // A skipped speed override appears in the report only when extended logging is on.
-            if (TryApplyHuntedLoomSpeedOverride(spawnedObject, GumballMachineMinimumSafeDistanceFromPlayer, out speedReport))
+            if (TryApplyHuntedLoomSpeedOverride(spawnedObject, 1.25f, out speedReport))
             {
                 anyApplied = true;
                 sb.Append("speed override applied. ");

@@ -859,7 +859,7 @@ namespace RepoTwitchIntegration
             string user = result == null ? "" : result.User;
             string triggerId = result == null ? "" : result.TriggerId;
 
-            yield return new WaitForSeconds(Math.Max(GumballCameraRayOriginForwardOffset, breakDelaySeconds));
+            yield return new WaitForSeconds(Math.Max(0.05f, breakDelaySeconds));
 
             // A destroyed Unity object compares equal to null, so this ends the routine if the
             // valuable was removed during the break delay by anything else.

@@ -703,7 +703,7 @@ namespace RepoTwitchIntegration
 
             if (eventDefinition.Command == "eventpyromania")
             {
-                return position + Vector3.up * GumballMachineUpOffset;
+                return position + Vector3.up * 2.15f;
             }
 
             if (eventDefinition.Command == "eventfan")
