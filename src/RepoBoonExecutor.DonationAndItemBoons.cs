@@ -379,7 +379,7 @@ namespace RepoTwitchIntegration
 
             // Donation spawns exactly one bag per target regardless of the boon's Amount, unlike
             // the configured valuable and item boons.
-            int spawnCountPerTarget = 1;
+            int spawnCountPerTarget = DonationSpawnCountPerTarget;
             int spawnedCount = 0;
             int skippedCount = 0;
             Vector3 lastSpawnPosition = Vector3.zero;

@@ -575,7 +575,7 @@ namespace RepoTwitchIntegration
         {
             // Adds 0.35 on top of the projected point. When ground was found, that point is
             // already 0.5 above the hit, so the item appears about 0.85 above the floor.
-            return GetBoonSpawnPositionInFrontOfTarget(target) + Vector3.up * 0.35f;
+            return GetBoonSpawnPositionInFrontOfTarget(target) + Vector3.up * BoonSpawnedItemExtraLift;
         }
 
         /// <summary>
@@ -654,7 +654,7 @@ namespace RepoTwitchIntegration
 
             // When all 15 candidates fail, this point is used without any ground or clearance
             // check.
-            Vector3 fallbackPoint = playerOrigin + forward * BoonForwardSpawnMinDistance + Vector3.up * 0.5f;
+            Vector3 fallbackPoint = playerOrigin + forward * BoonForwardSpawnMinDistance + Vector3.up * BoonSpawnHeightOffset;
 
             if (Plugin.ExtendedLogging.Value)
             {
@@ -698,13 +698,13 @@ namespace RepoTwitchIntegration
 
             Vector3 rayStart = candidate + Vector3.up * BoonGroundRayStartHeight;
 
-            if (!Physics.Raycast(rayStart, Vector3.down, out RaycastHit hit, 6f, DefaultLayerMask))
+            if (!Physics.Raycast(rayStart, Vector3.down, out RaycastHit hit, BoonGroundRayDistance, DefaultLayerMask))
                 return false;
 
-            if (hit.normal.y < 0.5f)
+            if (hit.normal.y < MinimumGroundNormalY)
                 return false;
 
-            groundedPoint = hit.point + Vector3.up * 0.5f;
+            groundedPoint = hit.point + Vector3.up * BoonSpawnHeightOffset;
             return true;
         }
 
@@ -719,7 +719,7 @@ namespace RepoTwitchIntegration
             Vector3 bottom = position + Vector3.up * 0.35f;
             Vector3 top = position + Vector3.up * BoonSpawnClearanceHeight;
 
-            const float radius = 0.35f;
+            const float radius = BoonSpawnClearanceRadius;
 
             int hitCount = Physics.OverlapCapsuleNonAlloc(
                 bottom,

@@ -30,7 +30,7 @@ namespace RepoTwitchIntegration
             }
 
             // Levels below 1, including negative ones, count as 1, so the speed is never below 6.
-            float speedValue = Math.Max(1f, speedUpgradeLevel) + 5f;
+            float speedValue = Math.Max(1f, speedUpgradeLevel) + PlayerSpeedEffectiveBonus;
 
             PlayerController.instance.CrouchSpeed = speedValue;
             PlayerController.instance.MoveSpeed = speedValue;
@@ -867,7 +867,7 @@ namespace RepoTwitchIntegration
 
             // Example with three ducks and the index at 1: if duck 1 is not due and duck 2 is,
             // duck 2 is ticked and the index becomes 3. It wraps to 0 on the next call.
-            while (ActiveRubberDuckEffects.Count > 0 && checkedCount < initialCount && processedCount < 1)
+            while (ActiveRubberDuckEffects.Count > 0 && checkedCount < initialCount && processedCount < RubberDuckEffectMaximumUpdatesPerFrame)
             {
                 if (rubberDuckEffectRoundRobinIndex >= ActiveRubberDuckEffects.Count)
                 {
@@ -979,7 +979,7 @@ namespace RepoTwitchIntegration
                 DumpStaffRuntimeState(spawnedObject, "before staff activation delay");
             }
 
-            yield return new WaitForSeconds(1.5f);
+            yield return new WaitForSeconds(StaffActivationDelaySeconds);
 
             // The staff can be destroyed during the delay.
             if (spawnedObject == null)
@@ -1207,7 +1207,7 @@ namespace RepoTwitchIntegration
             }
 
             // A Radius of 0 or less falls back to 10.
-            float radius = eventDefinition.Radius > 0f ? eventDefinition.Radius : 10f;
+            float radius = eventDefinition.Radius > 0f ? eventDefinition.Radius : ZeroGravityOrbDefaultRadius;
             ItemOrb orb = ResolveZeroGravityOrbItemOrb(spawnedObject);
 
             if (orb != null)
@@ -1261,7 +1261,7 @@ namespace RepoTwitchIntegration
                 levitation.Duration = eventDefinition.LevitationDuration;
                 levitation.Force = eventDefinition.LevitationForce;
                 levitation.TumblePlayer = eventDefinition.LevitationTumblePlayer;
-                levitation.TumbleTime = 2f;
+                levitation.TumbleTime = ZeroGravityOrbTumbleTime;
             }
         }
 

@@ -165,7 +165,7 @@ public static partial class RepoEventExecutor {
 
       // Hits within 0.10 of the adjusted origin are skipped. This test runs before the gumball
       // test, so a gumball collider that close is skipped as well, not counted as a clear hit.
-      bool hitIsNearStart = hit.distance <= 0.10f;
+      bool hitIsNearStart = hit.distance <= GumballCameraNearOriginIgnoreDistance;
       bool hitIsTargetAvatar = TransformIsSameOrChildOf(hitTransform, targetAvatar.transform);
       bool hitIsSpawnedGumball = TransformIsSameOrChildOf(hitTransform, spawnedObject.transform);
 
@@ -624,7 +624,7 @@ public static partial class RepoEventExecutor {
     yield return BreakValuableThenCleanupAfterDelay(
       spawnedObject,
       0.05f,
-      10f,
+      EventBrokenValuableCleanupDelaySeconds,
       eventDefinition == null ? "Hypnosis" : eventDefinition.Name,
       eventDefinition == null ? "Valuable Museum Gumball" : eventDefinition.AssetName,
       result

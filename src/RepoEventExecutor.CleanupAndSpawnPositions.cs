@@ -395,7 +395,7 @@ namespace RepoTwitchIntegration
                      * complain about with "Base RPC Destroy Missing Object". 0.5s
                      * gives several syncer cycles to deliver every outstanding RPC.
                      */
-                    yield return new WaitForSecondsRealtime(0.5f);
+                    yield return new WaitForSecondsRealtime(EventNetworkCleanupGraceSeconds);
 
                     if (cleanupRoot == null)
                     {
@@ -457,7 +457,7 @@ namespace RepoTwitchIntegration
                                             "  PhotonView ID: " + viewId + "\n" +
                                             "  TrapStop invoked: " + trapStopInvoked + "\n" +
                                             "  Grabbers released: " + releasedGrabberCount + "\n" +
-                                            "  Grace seconds: " + 0.5f.ToString("0.###")
+                                            "  Grace seconds: " + EventNetworkCleanupGraceSeconds.ToString("0.###")
                                         );
                                     }
 
@@ -760,7 +760,7 @@ namespace RepoTwitchIntegration
                     // The radius never drops below 1.5. For example, radius 2 with the -1.25
                     // offset would give 0.75, which becomes 1.5.
                     float candidateRadius = Mathf.Max(
-                        1.5f,
+                        GumballMachineMinimumRingRadius,
                         radius + radiusOffset
                     );
 
@@ -995,7 +995,7 @@ namespace RepoTwitchIntegration
                 // Ignore hits right at the start of the cast.
                 // The sphere is cast from chest height, so it may hit body colliders that the
                 // final floating machine does not hit.
-                if (hit.distance <= 0.35f)
+                if (hit.distance <= GumballMachineSpawnPathNearOriginIgnoreDistance)
                 {
                     continue;
                 }
@@ -1056,7 +1056,7 @@ namespace RepoTwitchIntegration
 
             int hitCount = Physics.OverlapSphereNonAlloc(
                 airClearanceCenter,
-                0.45f,
+                GumballMachineAirClearanceRadius,
                 SpawnClearanceHits,
                 DefaultLayerMask,
                 QueryTriggerInteraction.Ignore
@@ -1080,7 +1080,7 @@ namespace RepoTwitchIntegration
                     "Air clearance blocked by " + hit.name +
                     " on " + hit.gameObject.name + ".\n" +
                     "      Clearance center: " + airClearanceCenter + "\n" +
-                    "      Radius: " + 0.45f + "\n" +
+                    "      Radius: " + GumballMachineAirClearanceRadius + "\n" +
                     "      Layer: " + hit.gameObject.layer +
                     " / " + LayerMask.LayerToName(hit.gameObject.layer);
 
@@ -1090,7 +1090,7 @@ namespace RepoTwitchIntegration
             report =
                 "Air clearance clear.\n" +
                 "      Clearance center: " + airClearanceCenter + "\n" +
-                "      Radius: " + 0.45f;
+                "      Radius: " + GumballMachineAirClearanceRadius;
 
             return false;
         }
@@ -1146,7 +1146,7 @@ namespace RepoTwitchIntegration
              * wider ring. This keeps props off top of the player without changing their
              * intended spawn theme.
              */
-            for (int attempt = 0; attempt < 4; attempt++)
+            for (int attempt = 0; attempt < RingSpawnCandidateAttempts; attempt++)
             {
                 float angleOffset = 0f;
                 float radiusOffset = 0f;
@@ -1202,7 +1202,7 @@ namespace RepoTwitchIntegration
         {
             spawnPosition = desiredPosition;
 
-            Vector3 rayStart = desiredPosition + Vector3.up * 2f;
+            Vector3 rayStart = desiredPosition + Vector3.up * GroundRayStartHeight;
 
             // RaycastNonAlloc returns hits in no set order and drops any past the 8-slot buffer,
             // so the loop below picks the nearest one itself.
@@ -1210,7 +1210,7 @@ namespace RepoTwitchIntegration
                 rayStart,
                 Vector3.down,
                 GroundCheckHits,
-                6f,
+                GroundRayDistance,
                 DefaultLayerMask,
                 QueryTriggerInteraction.Ignore
             );
@@ -1274,15 +1274,15 @@ namespace RepoTwitchIntegration
                 return false;
             }
 
-            Vector3 candidate = bestHit.point + Vector3.up * 0.25f;
+            Vector3 candidate = bestHit.point + Vector3.up * RingSpawnHeightOffset;
 
             // The clearance sphere, radius 0.45, is centred 1 unit above the hit floor (0.25 lift
             // plus 0.75), so it spans about 0.55 to 1.45 above the floor. Any non-trigger Default
             // collider in it rejects the spot, except the local PlayerAvatar's own colliders;
             // other players' colliders still reject it.
             int clearanceHitCount = Physics.OverlapSphereNonAlloc(
-                candidate + Vector3.up * 0.75f,
-                0.45f,
+                candidate + Vector3.up * SpawnClearanceHeight,
+                SpawnClearanceRadius,
                 SpawnClearanceHits,
                 DefaultLayerMask,
                 QueryTriggerInteraction.Ignore
@@ -1339,7 +1339,7 @@ namespace RepoTwitchIntegration
                 Mathf.Cos(radians) * safeRadius
             );
 
-            return playerTransform.position + ringOffset + Vector3.up * 0.25f;
+            return playerTransform.position + ringOffset + Vector3.up * RingSpawnHeightOffset;
         }
 
         /// <summary>

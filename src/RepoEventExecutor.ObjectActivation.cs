@@ -1185,7 +1185,7 @@ namespace RepoTwitchIntegration
                 case "eventspiderjar":
                     // The activation radius is a fixed 8, not taken from the definition, and it is
                     // applied immediately instead of after a frame.
-                    ApplySpiderPotionActivationRadius(spawnedObject, 8f, result);
+                    ApplySpiderPotionActivationRadius(spawnedObject, SpiderPotionActivationRadius, result);
                     break;
 
                 case "eventzerogravity":

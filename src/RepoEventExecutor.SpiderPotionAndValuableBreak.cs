@@ -183,14 +183,14 @@ namespace RepoTwitchIntegration
 
             // The radius is set before activation and before the break is scheduled, so the potion
             // is already configured when it starts running.
-            ApplySpiderPotionActivationRadius(spawnedObject, 8f, result);
+            ApplySpiderPotionActivationRadius(spawnedObject, SpiderPotionActivationRadius, result);
             ActivateSpawnedEventObject(eventDefinition, spawnedObject, result);
 
             // The break delay of 1 second is passed explicitly, so eventDefinition.Duration is
             // ignored for this event. The 1 and 10 second values in the success message are
             // written out separately and must change together with this call and the 10 second
             // cleanup delay in ScheduleValuableBreakCleanup.
-            ScheduleValuableBreakCleanup(spawnedObject, eventDefinition, result, 1f);
+            ScheduleValuableBreakCleanup(spawnedObject, eventDefinition, result, SpiderPotionBreakDelaySeconds);
 
             if (Plugin.ExtendedLogging.Value)
             {
@@ -811,7 +811,7 @@ namespace RepoTwitchIntegration
                 BreakValuableThenCleanupAfterDelay(
                     spawnedObject,
                     breakDelaySeconds,
-                    10f,
+                    EventBrokenValuableCleanupDelaySeconds,
                     eventDefinition.Name,
                     eventDefinition.AssetName,
                     result

@@ -1047,7 +1047,7 @@ namespace RepoTwitchIntegration
             // A non-positive radius falls back to 10; Radius 0 gives 10 and Radius 4 stays 4.
             float orbRadius = eventDefinition.Radius > 0f
                 ? eventDefinition.Radius
-                : 10f;
+                : ZeroGravityOrbDefaultRadius;
 
             int spawnedCount = 0;
             int skippedCount = 0;
@@ -1156,7 +1156,7 @@ namespace RepoTwitchIntegration
                     levitationController.Duration = eventDefinition.LevitationDuration;
                     levitationController.Force = eventDefinition.LevitationForce;
                     levitationController.TumblePlayer = eventDefinition.LevitationTumblePlayer;
-                    levitationController.TumbleTime = 2f;
+                    levitationController.TumbleTime = ZeroGravityOrbTumbleTime;
                 }
 
                 // Activation waits a frame and runs through the main-thread dispatcher.
@@ -1270,7 +1270,7 @@ namespace RepoTwitchIntegration
                 eventDefinition.Grabbable,
                 eventDefinition.Equippable,
                 Math.Max(1f, eventDefinition.Duration + 0.5f),
-                0.25f,
+                EventObjectInteractionEnforcerRefreshSeconds,
                 staggerSeconds);
         }
 

@@ -655,7 +655,7 @@ namespace RepoTwitchIntegration
 
                         // This polls every 0.75 seconds. With a duration of 8, ticks land at 0,
                         // 0.75, … 7.5, which is 11 apply attempts.
-                        yield return new WaitForSeconds(0.75f);
+                        yield return new WaitForSeconds(DirectedEnemyDirectorUpdateIntervalSeconds);
                     }
 
                     if (Plugin.ExtendedLogging.Value)
@@ -738,7 +738,7 @@ namespace RepoTwitchIntegration
                         fallbackApplySuccesses++;
                     }
 
-                    yield return new WaitForSeconds(0.75f);
+                    yield return new WaitForSeconds(DirectedEnemyFallbackUpdateIntervalSeconds);
                 }
 
                 if (Plugin.ExtendedLogging.Value)

@@ -194,7 +194,7 @@ namespace RepoTwitchIntegration
 			int safeAttemptsPerTarget = Math.Max(1, eventDefinition.SpawnAttempts);
 			int spawnAttemptsPerTarget = Math.Max(safeAttemptsPerTarget, GumballMachineMinimumSafeSpawnAttempts);
 			float ringRadius = eventDefinition.Radius > 0f ? eventDefinition.Radius : GumballMachineDefaultRingRadius;
-			ringRadius = Math.Max(1.5f, ringRadius);
+			ringRadius = Math.Max(GumballMachineMinimumRingRadius, ringRadius);
 
 			int spawnedCount = 0;
 			int skippedCount = 0;
