@@ -182,20 +182,20 @@ public class EventDefinition
             // eventfan relabels the radius as the inner ring and additionally binds the
             // air-conditioning options into the same section. Those options exist only when
             // UsesRadius is true.
-            bool airingRadius = string.Equals(Command, "eventfan", StringComparison.OrdinalIgnoreCase);
+            bool isAirConditioningEvent = string.Equals(Command, "eventfan", StringComparison.OrdinalIgnoreCase);
             radiusConfig = ConfigFileOrderManager.Bind(
                 config,
                 groupName,
-                airingRadius ? "Inner Ring Radius" : "Radius",
+                isAirConditioningEvent ? "Inner Ring Radius" : "Radius",
                 DefaultRadius,
-                airingRadius
+                isAirConditioningEvent
                     ? "Radius around each selected target player used to place the inner ring of fans."
                     : string.Equals(Command, "eventmoshpit", StringComparison.OrdinalIgnoreCase)
                     ? "Radius around the spawned boombox where players are affected by Moshpit. This does not control where the boombox spawns."
                     : string.Equals(Command, "eventchronoshifters", StringComparison.OrdinalIgnoreCase)
                     ? "Radius around each target player's current position used when attempting to place Chronoshifter spheres."
                     : "Radius around the player used when placing spawned event objects.");
-            if (airingRadius)
+            if (isAirConditioningEvent)
             {
                 RtiAirConditioningEventOptions.BindConfigs(config, groupName);
             }

@@ -589,14 +589,14 @@ namespace RepoTwitchIntegration
                 Vector3 preferredSpawnPosition=GetBoonItemSpawnPositionInFrontOfTarget(target);
                 // The front-of-target position is only a preference. The spawn, the VFX and the
                 // reported last position all use the position that the placement resolver returns.
-                Vector3 swordSpawnPosition=RtiSpawnPlacementResolver.ResolveNearTarget(target,preferredSpawnPosition,RtiSafeSpawnPlacementSize.MediumItem,"Medkit boon",out string placementReport);
+                Vector3 medkitSpawnPosition=RtiSpawnPlacementResolver.ResolveNearTarget(target,preferredSpawnPosition,RtiSafeSpawnPlacementSize.MediumItem,"Medkit boon",out string placementReport);
                 // VFX is played and synced before the spawn, so it fires even for a target whose
                 // spawn comes back null.
-                PlayAndSyncBoonObjectVfx(boonDefinition,result,swordSpawnPosition,"Medkit boon");
+                PlayAndSyncBoonObjectVfx(boonDefinition,result,medkitSpawnPosition,"Medkit boon");
 
                 Quaternion spawnRotation=GetBoonObjectSpawnRotation(target);
-                GameObject spawnedObject=Items.SpawnItem(itemDefinition,swordSpawnPosition,spawnRotation);
-                ApplyBoonSpawnedItemLift(spawnedObject,swordSpawnPosition);
+                GameObject spawnedObject=Items.SpawnItem(itemDefinition,medkitSpawnPosition,spawnRotation);
+                ApplyBoonSpawnedItemLift(spawnedObject,medkitSpawnPosition);
                 RtiSpawnPlacementResolver.StabilizeSpawnedObject(spawnedObject);
 
                 if(Plugin.ExtendedLogging.Value)
@@ -626,7 +626,7 @@ namespace RepoTwitchIntegration
                 }
 
                 spawnedCount++;
-                lastSpawnPosition=swordSpawnPosition;
+                lastSpawnPosition=medkitSpawnPosition;
             }
 
             if(spawnedCount<=0)

@@ -711,9 +711,9 @@ namespace RepoTwitchIntegration
             }
 
             // A value of 0 or less disables the override. The value is passed as the agent speed.
-            float overrideSeconds = RtiHuntedEventOptions.LoomSpeedOverride;
+            float loomSpeedOverride = RtiHuntedEventOptions.LoomSpeedOverride;
 
-            if (overrideSeconds <= 0f)
+            if (loomSpeedOverride <= 0f)
             {
                 report = "Speed override is disabled.";
                 return false;
@@ -726,7 +726,7 @@ namespace RepoTwitchIntegration
                 return false;
             }
 
-            float speed = overrideSeconds;
+            float speed = loomSpeedOverride;
             float acceleration = 80f;
             // Acceleration is fixed at 80, and the override time is at least 0.1 s.
             float time = Math.Max(0.1f, overrideTime);

@@ -220,7 +220,7 @@ namespace RepoTwitchIntegration
 				bool hasSafeGroundSpawn = false;
 				// One random base angle per target is shared by all attempts, so the candidates
 				// for a target step around the ring from the same random start.
-				float randomiseEyeX = targetTransform.eulerAngles.y + UnityEngine.Random.Range(0f, 360f);
+				float baseAngle = targetTransform.eulerAngles.y + UnityEngine.Random.Range(0f, 360f);
 
 				for (int attempt = 0; attempt < spawnAttemptsPerTarget; attempt++)
 				{
@@ -230,7 +230,7 @@ namespace RepoTwitchIntegration
 						attempt,
 						spawnAttemptsPerTarget,
 						ringRadius,
-						randomiseEyeX,
+						baseAngle,
 						out groundPosition,
 						out string spawnReport);
 
