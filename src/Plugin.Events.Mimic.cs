@@ -120,10 +120,9 @@ namespace RepoTwitchIntegration
         {
             report = "";
 
-            string configValue = FuseTimerRange;
             float selectedValue;
 
-            if (!TryPickFloatFromRange(configValue, 2f, 10f, 0f, 100f, out selectedValue, out report))
+            if (!TryPickFloatFromRange(FuseTimerRange, 2f, 10f, 0f, 100f, out selectedValue, out report))
             {
                 selectedValue = UnityEngine.Random.Range(2f, 10f);
             }

@@ -70,10 +70,9 @@ namespace RepoTwitchIntegration
                         fallbackCount++;
                     }
 
-                    Vector3 itemSafeSpawnPosition = spawnPosition;
                     spawnPosition = RtiSpawnPlacementResolver.ResolveNearTransform(
                         playerTransform,
-                        itemSafeSpawnPosition,
+                        spawnPosition,
                         RtiSafeSpawnPlacementSize.SmallItem,
                         eventDefinition.Name + " item ring event",
                         out string itemSafePlacementReport);
@@ -445,10 +444,9 @@ namespace RepoTwitchIntegration
                             // Position adjustments are applied before safe placement, so the
                             // resolver checks the adjusted point.
                             spawnPosition = ApplyValuablePositionAdjustments(eventDefinition, spawnPosition);
-                            Vector3 valuableSafeSpawnPosition = spawnPosition;
                             spawnPosition = RtiSpawnPlacementResolver.ResolveNearTransform(
                                 playerTransform,
-                                valuableSafeSpawnPosition,
+                                spawnPosition,
                                 RtiSafeSpawnPlacementSize.Valuable,
                                 eventDefinition.Name + " valuable ring event",
                                 out valuableSafePlacementReport);
