@@ -456,7 +456,7 @@ public static partial class RepoBoonExecutor
         // chargeFloat is treated as a 0 to 1 fraction, with energyAmount read as percent. For
         // example, before 0.35 plus amount 20 gives 0.35 + 0.2 = 0.55. Amount 150 clamps the
         // addition to 1, and the result is capped at 1.
-        float addedPercent = Mathf.Clamp01((float)energyAmount / 100f);
+        float addedPercent = Mathf.Clamp01(energyAmount / 100f);
         afterValue = Mathf.Clamp01(beforeValue + addedPercent);
 
         if (!TrySetVanEnergyNumericMemberValue(target, "chargeFloat", afterValue))
