@@ -24,7 +24,7 @@ namespace RepoTwitchIntegration
                 // 1 second. With 3 seconds left it is 3.5; with the expiry already passed it is 1.
                 EnforceEventItemInteractionOptions(gameObject, grabbable, equippable, Math.Max(1f, expireAtTime - Time.time + 0.5f), nativeToggleReady: true);
             }
-            private float refreshIntervalSeconds = 0.25f;
+            private float refreshIntervalSeconds = EventObjectInteractionEnforcerRefreshSeconds;
         }
         private sealed class RtiEventValuableExtractionBreakController : MonoBehaviour
         {

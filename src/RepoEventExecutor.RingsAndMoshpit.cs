@@ -663,7 +663,7 @@ namespace RepoTwitchIntegration
             int maxSafeSpawnAttempts = Math.Max(spawnAttempts, GumballMachineMinimumSafeSpawnAttempts);
 
             // Radius of the candidate ring searched around each target.
-            float spawnSearchRadius = Math.Max(1.5f, GumballMachineDefaultRingRadius);
+            float spawnSearchRadius = Math.Max(GumballMachineMinimumRingRadius, GumballMachineDefaultRingRadius);
 
             int spawnedCount = 0;
             int skippedCount = 0;

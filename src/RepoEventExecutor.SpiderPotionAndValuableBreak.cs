@@ -57,7 +57,7 @@ namespace RepoTwitchIntegration
                 ? eventDefinition.Radius
                 : GumballMachineDefaultRingRadius;
 
-            spawnRadius = Math.Max(1.5f, spawnRadius);
+            spawnRadius = Math.Max(GumballMachineMinimumRingRadius, spawnRadius);
 
             int skippedTargets = 0;
             int rejectedSpawnPositions = 0;
