@@ -615,7 +615,7 @@ namespace RepoTwitchIntegration
             // Keep the plate small while the player is outside view range.
             // The full multiplier is only applied once the player enters view range.
             float visibilityScaledHeightOffset = Mathf.Lerp(
-                BoundsHeightOffset,
+                0.65f,
                 1f,
                 currentVisibility
             );
