@@ -614,7 +614,7 @@ namespace RepoTwitchIntegration
 
             // Keep the plate small while the player is outside view range.
             // The full multiplier is only applied once the player enters view range.
-            float visibilityScaledHeightOffset = Mathf.Lerp(
+            float visibilityScale = Mathf.Lerp(
                 0.65f,
                 1f,
                 currentVisibility
@@ -627,7 +627,7 @@ namespace RepoTwitchIntegration
                 Vector3.one *
                 BaseWorldScale *
                 Mathf.Max(0.25f, cachedScaleMultiplier) *
-                visibilityScaledHeightOffset;
+                visibilityScale;
         }
 
         private void UpdateNameplateVisibility()
