@@ -246,7 +246,7 @@ namespace RepoTwitchIntegration
             return false;
         }
 
-        private static bool TryParseFloat(string value, out float result)
+        internal static bool TryParseFloat(string value, out float result)
         {
             // Invariant culture is tried first, so "0.5" parses under any locale. The current
             // culture is tried next, for input like "0,5" under comma-decimal cultures.

@@ -1055,9 +1055,9 @@ namespace RepoTwitchIntegration
                 return false;
             }
 
-            if (!TryParseConfigFloat(pieces[0].Trim(), out float smallWeight) ||
-                !TryParseConfigFloat(pieces[1].Trim(), out float mediumWeight) ||
-                !TryParseConfigFloat(pieces[2].Trim(), out float largeWeight))
+            if (!RtiMimicEventOptions.TryParseFloat(pieces[0].Trim(), out float smallWeight) ||
+                !RtiMimicEventOptions.TryParseFloat(pieces[1].Trim(), out float mediumWeight) ||
+                !RtiMimicEventOptions.TryParseFloat(pieces[2].Trim(), out float largeWeight))
             {
                 report =
                     $"Could not parse one or more split values. Raw value: {rawValue}";
@@ -1133,7 +1133,7 @@ namespace RepoTwitchIntegration
                 return false;
             }
 
-            if (!TryParseConfigFloat(pieces[0], out minimumValue))
+            if (!RtiMimicEventOptions.TryParseFloat(pieces[0], out minimumValue))
             {
                 report = $"Could not parse minimum value. Raw value: {rawValue}";
                 return false;
@@ -1143,7 +1143,7 @@ namespace RepoTwitchIntegration
 
             if (pieces.Length >= 2)
             {
-                if (!TryParseConfigFloat(pieces[1], out maximumValue))
+                if (!RtiMimicEventOptions.TryParseFloat(pieces[1], out maximumValue))
                 {
                     report = $"Could not parse maximum value. Raw value: {rawValue}";
                     return false;

@@ -54,12 +54,6 @@ namespace RepoTwitchIntegration
             return float.TryParse(rawValue.ToString(), out value);
         }
 
-        private static bool TryParseConfigFloat(string text, out float value)
-        {
-            return float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value)
-                || float.TryParse(text, out value);
-        }
-
         private static bool TryPickFloatFromConfigRange(string rawValue, float fallbackValue, out float selectedValue, out string report)
         {
             selectedValue = fallbackValue;
@@ -85,7 +79,7 @@ namespace RepoTwitchIntegration
                 return false;
             }
 
-            if (!TryParseConfigFloat(parts[0], out float firstValue))
+            if (!RtiMimicEventOptions.TryParseFloat(parts[0], out float firstValue))
             {
                 report = "Could not parse minimum value. Raw value: " + rawValue;
                 return false;
@@ -94,7 +88,7 @@ namespace RepoTwitchIntegration
             float secondValue = firstValue;
 
             // Parts after the second are ignored, so "1-2-3" is read as 1 to 2.
-            if (parts.Length >= 2 && !TryParseConfigFloat(parts[1], out secondValue))
+            if (parts.Length >= 2 && !RtiMimicEventOptions.TryParseFloat(parts[1], out secondValue))
             {
                 report = "Could not parse maximum value. Raw value: " + rawValue;
                 return false;
