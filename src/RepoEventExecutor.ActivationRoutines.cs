@@ -275,7 +275,7 @@ namespace RepoTwitchIntegration
             // shows in the extended log.
             bool trapStarted = InvokeComponentMethod(
                 spawnedObject,
-                "Trap",
+                "FanTrap",
                 "TrapStart"
             );
 

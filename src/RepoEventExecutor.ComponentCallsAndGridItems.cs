@@ -853,7 +853,7 @@ public static partial class RepoEventExecutor {
         // SpawnAttempts is a per-target cap, floored at 1. Example: three targets with a cap of 2
         // spawn at most six objects.
         int maxSpawnCount = Math.Max(1, eventDefinition.SpawnAttempts);
-        float searchRadius = GridItemSearchRadius;
+        float searchRadius = eventDefinition.Radius > 0f ? eventDefinition.Radius : GridItemSearchRadius;
         float spacing = GetGridItemSpacing(eventDefinition);
         float gridHeightOffset = 2f;
 

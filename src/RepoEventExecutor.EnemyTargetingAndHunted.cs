@@ -1123,7 +1123,8 @@ namespace RepoTwitchIntegration
                     REPOLib.Modules.Enemies.SpawnEnemy(
                         enemySetup,
                         spawnPosition,
-                        Quaternion.identity);
+                        Quaternion.identity,
+                        false);
 
                 if (spawnedEnemies == null)
                 {

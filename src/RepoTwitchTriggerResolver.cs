@@ -786,10 +786,10 @@ namespace RepoTwitchIntegration
 
         public static void QueueRaidTriggers(string user, int viewers)
         {
-            // A raid needs at least 4 viewers. It then queues a single "raidgnomes" request
-            // directly, bypassing the configured rules, the kill-switch check in this class and
-            // the grouped message.
-            if (!RepoTwitchTriggerOptions.TwitchIntegrationEnabled || viewers < 4)
+            // A raid needs raids enabled and at least 4 viewers. It then queues a single
+            // "raidgnomes" request directly, bypassing the configured rules, the kill-switch check
+            // in this class and the grouped message.
+            if (!RepoTwitchTriggerOptions.TwitchIntegrationEnabled || !RepoTwitchTriggerOptions.RaidEnabled || viewers < 4)
                 return;
 
             Plugin.QueueTrigger(new TriggerRequest

@@ -32,9 +32,9 @@ internal static class RtiChatCommandTriggerManager
             return true;
         }
 
-        if (!RtiChatCommandTriggerOptions.Enabled)
+        if (!RepoTwitchTriggerOptions.TwitchIntegrationEnabled || !RtiChatCommandTriggerOptions.Enabled)
         {
-            LogIgnored("Ignored RTI chat command because Chat Commands Triggers are disabled.", user, message);
+            LogIgnored("Ignored RTI chat command because Twitch Integration or Chat Commands Triggers are disabled.", user, message);
             return true;
         }
 

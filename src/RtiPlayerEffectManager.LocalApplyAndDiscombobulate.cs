@@ -486,10 +486,12 @@ namespace RepoTwitchIntegration
         }
 
         /// <summary>
-        /// This is an opt-out list. Any key not named here, including unknown keys, returns true.
+        /// This is an opt-out list, plus a boon whose Play VFX is off. Any other key not named
+        /// here, including unknown keys, returns true.
         /// </summary>
         private static bool ShouldPlayTargetedPlayerEffectVfx(string effectKey)
         {
+            if (BoonRegistry.GetConfiguredBoonByCommand(effectKey) is BoonDefinition boon && !boon.PlayVfx) return false;
             if (IsTeleportEffect(effectKey)) return false;
             if (string.Equals(effectKey, EffectTether, StringComparison.OrdinalIgnoreCase)) return false;
             if (string.Equals(effectKey, EffectTimezones, StringComparison.OrdinalIgnoreCase)) return false;

@@ -102,7 +102,7 @@ namespace RepoTwitchIntegration
                 RtiStatusEffectsManager.ShowEffect(StatusEffectKey, StatusEffectName, 3600f, triggerId ?? "", "flashStart=0");
 
             if (hideIcon)
-                RtiStatusEffectsManager.HideEffect(StatusEffectKey, string.IsNullOrWhiteSpace(triggerId) ? previousTriggerId : triggerId);
+                RtiStatusEffectsManager.HideEffect(StatusEffectKey, string.IsNullOrWhiteSpace(previousTriggerId) ? triggerId : previousTriggerId);
         }
     }
 

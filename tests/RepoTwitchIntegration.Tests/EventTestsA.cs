@@ -181,6 +181,7 @@ public sealed class EventTestsA(GameFixture game)
         Assert.InRange(FlatDistance(loom), 17f, 31f);
         Assert.True(game.WaitFor(() => game.Main(() => loom.GetComponentInChildren<EnemyShadow>(true).playerTarget == PlayerAvatar.instance
             && loom.GetComponentsInChildren<TextMeshProUGUI>(true).Any(t => t.text == "a9hunt"))), "loom not hunting the player with its nameplate");
+        Assert.True(game.Main(() => loom.GetComponent<EnemyParent>().Spawned && loom.GetComponentInChildren<EnemyShadow>() != null), "loom not spawned and active");
         Assert.True(Shown("a9hunt", "hunted"));
         int mark = game.Mark;
         game.EnterLevel();

@@ -8,11 +8,13 @@ namespace RepoTwitchIntegration.Tests;
 [Collection("game")]
 public sealed class EventTestsB(GameFixture game)
 {
-    private T WithDuration<T>(string eventSection, float seconds, Func<T> run)
+    private T WithDuration<T>(string eventSection, float seconds, Func<T> run) => WithSetting(eventSection, "Duration", seconds, run);
+
+    private T WithSetting<T>(string eventSection, string key, float value, Func<T> run)
     {
-        ConfigEntryBase entry = game.Main(() => Chainloader.PluginInfos["dalvino.repo.twitchintegration"].Instance.Config[new ConfigDefinition(eventSection, "Duration")]);
+        ConfigEntryBase entry = game.Main(() => Chainloader.PluginInfos["dalvino.repo.twitchintegration"].Instance.Config[new ConfigDefinition(eventSection, key)]);
         object old = game.Main(() => entry.BoxedValue);
-        game.Main(() => entry.BoxedValue = seconds);
+        game.Main(() => entry.BoxedValue = value);
         try
         {
             return run();
@@ -83,27 +85,27 @@ public sealed class EventTestsB(GameFixture game)
     }
 
     [Fact]
-    public void MinefieldLaysTenArmedMinesOnAGridAroundThePlayerAndClearsThemAfterItsDuration()
+    public void MinefieldLaysArmedMinesOnAGridWithinItsRadiusAroundThePlayerAndClearsThemAfterItsDuration()
     {
         EnterLevel();
-        WithDuration("Event - Minefield", 1.5f, () =>
+        WithSetting("Event - Minefield", "Radius", 4f, () => WithDuration("Event - Minefield", 1.5f, () =>
         {
-            Redeem("eventminefield", "mineviewer", "Spawned targeted grid item event: Minefield, asset: Explosive Mine, max spawn count per target: 10, spawned objects: 10");
+            Redeem("eventminefield", "mineviewer", "Spawned targeted grid item event: Minefield, asset: Explosive Mine, max spawn count per target: 10, spawned objects: 8");
             List<GameObject> mines = Spawned("Item Mine Explosive(Clone)");
-            Assert.Equal(10, mines.Count);
+            Assert.Equal(8, mines.Count);
             Vector3 player = PlayerPosition;
             foreach (Vector3 p in game.Main(() => mines.Select(m => m.transform.position).ToList()))
             {
                 float gx = (p.x - player.x) / 2.7f;
                 float gz = (p.z - player.z) / 2.7f;
                 Assert.True(Math.Abs(gx - Math.Round(gx)) < 0.05f && Math.Abs(gz - Math.Round(gz)) < 0.05f, "mine off the 2.7 grid: " + p);
-                Assert.True(Flat(p, player) > 1f, "mine under the player: " + p);
+                Assert.InRange(Flat(p, player), 1f, 4f);
             }
             Assert.True(game.WaitFor(() => game.Main(() => mines.All(m => m.GetComponent<ItemToggle>().toggleState))), "mines not armed");
             Assert.Equal(1, Messages("mineviewer", "minefield"));
             Assert.True(game.WaitFor(() => game.Main(() => mines.All(m => m == null)), 5), "mines not cleared after the duration");
             return 0;
-        });
+        }));
     }
 
     [Fact]

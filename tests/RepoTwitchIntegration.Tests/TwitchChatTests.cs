@@ -20,7 +20,14 @@ public sealed class TwitchChatTests(GameFixture game)
         try
         {
             EnterReadyLevel(game);
+            // With the master switch off, a chat command is claimed and ignored.
+            SetCfg(game, "Twitch Integration", "Enabled", false);
+            SetCfg(game, "Global Options", "Extended Logging", true);
             int mark = game.Mark;
+            Chat("user=Oscar&message=!rti frog");
+            Assert.True(game.WaitForOutput("Ignored RTI chat command because Twitch Integration or Chat Commands Triggers are disabled.\n  User: Oscar", mark), "chat command not ignored with Twitch Integration off");
+            SetCfg(game, "Twitch Integration", "Enabled", true);
+            mark = game.Mark;
             Chat("user=Carol&message=!rti frog");
             Chat("user=Carol&message=!rti frog");
             Assert.True(game.WaitFor(() => ShownText(game).Any(t => t.StartsWith("Carol triggered the frog party event"))), "no Frog Party message naming Carol");
@@ -29,6 +36,8 @@ public sealed class TwitchChatTests(GameFixture game)
         }
         finally
         {
+            SetCfg(game, "Twitch Integration", "Enabled", true);
+            SetCfg(game, "Global Options", "Extended Logging", false);
             SetCfg(game, "Chat Commands Triggers", "Enabled", false);
             SetCfg(game, "Chat Commands Triggers", "Event Cooldown Seconds", 600f);
             SetCfg(game, "Chat Commands Triggers", "Per-User Cooldown Seconds", 600f);
