@@ -1081,6 +1081,7 @@ namespace RepoTwitchIntegration
             public string DisplayName { get; set; } = "";
             public int OriginalLevel { get; set; }
             public int AppliedLevel { get; set; }
+            public float EndTime { get; set; }
             public string ApplyReport { get; set; } = "";
             public List<TemporaryRuntimeValueChange> RuntimeChanges { get; set; } =
                 new List<TemporaryRuntimeValueChange>();

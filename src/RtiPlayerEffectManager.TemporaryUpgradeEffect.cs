@@ -172,6 +172,13 @@ public static partial class RtiPlayerEffectManager
             yield break;
 
         float endTime = Time.time + duration;
+        // Every change of the session carries its end, so a restore that re-applies a remaining
+        // boon can run that boon's timed runtime effects for the time it has left.
+        lock (TemporaryUpgradeLock)
+        {
+            foreach (TemporaryUpgradeChange change in changesToRestore)
+                change.EndTime = endTime;
+        }
         bool endedEarly = false;
         bool lifecycleReset = false;
         // Captured once so a later player-effect lifecycle reset can be detected while waiting.

@@ -134,7 +134,7 @@ namespace RepoTwitchIntegration
 						playerAvatar,
 						runtimeSetting,
 						recalculatedLevel,
-						1f,
+						remainingStrongestChange.EndTime - Time.time,
 						replacementRuntimeChanges);
 
 					restoreLog.AppendLine("  - " + baseline.DisplayName + ": expired effect removed; recalculated live level " + recalculatedLevel + " (real baseline " + recalculatedRealLevel + ", remaining temporary threshold " + remainingThreshold + ", gained permanent levels during boon " + permanentLevelsGainedDuringBoon + "). " + levelReport + runtimeReport + " Current live read: " + liveReadReport);
@@ -973,8 +973,8 @@ namespace RepoTwitchIntegration
 		/// </summary>
 		private static IEnumerator ApplyUncrouchedCrouchRestRegen(int threshold, float duration)
 		{
-			// Duration is floored at 1 second, so the restore path, which passes 1f, runs the
-			// regen for about a second.
+			// Duration is floored at 1 second, so the restore to the real level, which passes 1f,
+			// runs the regen for about a second.
 			duration = Math.Max(1f, duration);
 			threshold = Math.Max(0, threshold);
 
